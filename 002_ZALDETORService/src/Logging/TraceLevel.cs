@@ -1,0 +1,10 @@
+namespace ZALDETOR_Service.Logging
+{
+    public enum TraceLevel
+    {
+        Debug,
+        Info,
+        Warning,
+        Error,
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using Microsoft.Win32;
+
+namespace ZALDETOR_Service
+{
+    public class OperatingSystemInformation
+    {
+        private OperatingSystem OsVersion;
+        private Version version;
+        private string platform = "";
+
+        private readonly RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(
+            @"SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
+
+        public OperatingSystemInformation()
+        {
+            OsVersion = Environment.OSVersion;
+            version = OsVersion.Version;
+        }
+
+        public string GetOsName()
+        {
+            var os = "";
+            if (OsVersion.Platform == PlatformID.Win32NT)
+                os = "Windows";
+            else if (OsVersion.Platform == PlatformID.Unix)
+                os = "Unix";
+            else if (OsVersion.Platform == PlatformID.MacOSX)
+                os = "Mac";
+            else
+                os = "other";
+
+            return os;
+        }
+
+        public string GetVersion()
+        {
+            try
+            {
+                if (OsVersion.Platform == PlatformID.Win32NT)
+                    platform = version.Major + "." + version.Minor + "." + version.Build;
+                else
+                    platform = version.Major + "." + version.Minor + "." + version.Build;
+
+                return platform;
+            }
+            catch
+            {
+                return "";
+            }
+        }
+
+        public string GetArchitecture()
+        {
+            return Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE",
+                EnvironmentVariableTarget.Machine).ToLower();
+        }
+    }
+}
