@@ -156,7 +156,7 @@ namespace CardReaderLib
         {
             // State, Protocol and ATRLen are unsigned here, while SCardStatus above uses signed
             // ints for the same kind of values.
-            return SCardStatic.SCardState(hCard, ref State, ref Protocol, ref ATR, ref ATRLen);
+            return SCardStatic.SCardGetState(hCard, ref State, ref Protocol, ref ATR, ref ATRLen);
         }
 
         /// <summary>

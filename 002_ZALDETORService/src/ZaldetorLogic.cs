@@ -11,7 +11,7 @@ using System.Xml.Serialization;
 using ZALDETOR_Service.Logging;
 using PelbeLia;
 using CardReaderLib;
-using CardReaderLib.Cards.MifareClassic;
+using static CardReaderLib.Cards.MifareClassic;
 using Microsoft.Win32;
 using ICardReader = CardReaderLib.ICardReader;
 

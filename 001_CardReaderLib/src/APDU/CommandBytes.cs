@@ -1,4 +1,4 @@
-using CardReaderLib.Cards.MifareClassic;
+using static CardReaderLib.Cards.MifareClassic;
 using CardReaderLib.ReaderExceptions;
 
 namespace CardReaderLib.APDU

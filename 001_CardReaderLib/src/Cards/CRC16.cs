@@ -27,6 +27,17 @@ namespace CardReaderLib.Cards
             castMask = 0xffff;
             msbMask = 0x8000;
             calcCrcTable(); 
+            // Table of the reflected polynomial for ComputeChecksum, which shifts right.
+            ushort reflected = (ushort)ReflectGeneric(polynomial, 16);
+            for (int i = 0; i < table.Length; i++)
+            {
+                ushort value = (ushort)i;
+                for (int j = 0; j < 8; j++)
+                {
+                    value = (value & 1) != 0 ? (ushort)((value >> 1) ^ reflected) : (ushort)(value >> 1);
+                }
+                table[i] = value;
+            }
         }
         public static ushort ComputeChecksum(byte[] bytes)
         {

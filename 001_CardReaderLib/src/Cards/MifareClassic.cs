@@ -47,7 +47,7 @@ namespace CardReaderLib.Cards
         public MifareClassic(string readername)
             : base(readername)
         {
-            this.CardType = CardTypes.MifareClassic;
+            this.cardType = CardTypes.MifareClassic;
         }
 
         public MifareClassic()
@@ -847,7 +847,7 @@ namespace CardReaderLib.Cards
             this.retCode = sCard.SCardTransmit(this.hCard, ref this.pioSendRequest, ref this.SendBuff[0], this.SendLen,
                                                ref this.pioSendRequest, ref this.RecvBuff[0], ref this.RecvLen);
             
-            if (this.retCode != SCardStatus.SCARD_S_SUCCESS)
+            if (this.retCode != SCardStatic.SCARD_S_SUCCESS)
             {
                 message = SCardStatic.GetScardErrMsg(this.retCode);
                 return this.retCode;

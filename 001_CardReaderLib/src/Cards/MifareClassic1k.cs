@@ -43,9 +43,8 @@ namespace CardReaderLib.Cards
 
         private void InitializeBase()
         {
-            base.memorySectors = this.memorySectors;
+            base.memorySector = this.memorySectors;
             base.memoryBlocks = this.memoryBlocks;
-            base.blockBreak = this.blockBreak;
             base.blockBytes = this.blockBytes;
             base.cardAtr = this.baATR;
             base.transportConfiguration = this.transportConfiguration;

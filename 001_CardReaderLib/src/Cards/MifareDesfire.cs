@@ -70,8 +70,8 @@ namespace CardReaderLib.Cards
 
         private void InitializeBase()
         {
-            this.atr = this.baATR;
-            this.typeOfCard = this.cardType;
+            this.cardAtr = this.baATR;
+            base.cardType = this.cardType;
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace CardReaderLib.Cards
                 scardPci.dwProtocol = 2;
                 scardPci.cbPciLength = System.Runtime.InteropServices.Marshal.SizeOf(typeof(SCardStatic.SCARD_IO_REQUEST));
                 this.RecvLen = this.RecvBuff.Length;
-                int res = scardApi.SCardTransmit(hCard, ref scardPci, ref this.SendBuff[0], this.SendLen, ref scardPci, ref this.RecvBuff[0], ref this.RecvLen);
+                int res = sCard.SCardTransmit(hCard, ref scardPci, ref this.SendBuff[0], this.SendLen, ref scardPci, ref this.RecvBuff[0], ref this.RecvLen);
                 if (0 != res)
                 {
                     string Info = SCardStatic.GetScardErrMsg(res);
