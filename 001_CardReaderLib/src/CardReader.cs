@@ -306,13 +306,10 @@ namespace CardReaderLib
                             // retried.
                             if (ConnectToCard())
                             {
-                                CardIsRemoved = false;
-                                CardIsInserted = true;
-                                // GetCardType returns null for an unrecognised ATR, and the next
-                                // line then throws; the general catch below swallows it and no
-                                // CardInserted event is raised.
                                 card = GetCardType(states[0].rgbAtr);
                                 card.GetcardUID();
+                                CardIsRemoved = false;
+                                CardIsInserted = true;
                                 // USB details are looked up only once per reader, while the serial
                                 // number is still unknown.
                                 if (string.IsNullOrEmpty(deviceInfo.SerialNumber))
@@ -537,7 +534,7 @@ namespace CardReaderLib
         }
 
         /// <summary>
-        /// Tried in order Classic 1k, Classic 4k, DESFire; returns null when the ATR matches none.
+        /// Tried in order Classic 1k, Classic 4k, DESFire; returns a plain card when the ATR matches none.
         /// </summary>
         [ExcludeFromCodeCoverage]
         private Card GetCardType(byte[] atr)
@@ -547,26 +544,24 @@ namespace CardReaderLib
             MifareDesfire mifareDesfire = new MifareDesfire(readername);
             if (mifareclassic.IsTypeOfCard(atr))
             {
-                // The shared mfClassicCard instance is reused and given the current connection, so
-                // earlier references to it see the new card's state.
+                // The new 1k instance becomes the reader's MifareClassic and is given the current
+                // connection.
+                MifareClassic = mifareclassic;
                 MifareClassic.HCard = card.HCard;
                 MifareClassic.hContext = card.hContext;
                 MifareClassic.IsConnected = card.IsConnected;
-                MifareClassic.MemoryBlocks = mifareclassic.MemoryBlocks;
-                MifareClassic.MemorySector = mifareclassic.MemorySector;
                 MifareClassic.APDUCommand = apduCommand;
 
                 return MifareClassic;
             }
             else if (mifareclassic4k.IsTypeOfCard(atr))
             {
-                // A 4k card is also returned through the MifareClassic instance, with the 4k
-                // memory layout copied in.
+                // A 4k card is returned through the MifareClassic property too, as the 4k
+                // instance, so its layout overrides apply.
+                MifareClassic = mifareclassic4k;
                 MifareClassic.HCard = card.HCard;
                 MifareClassic.hContext = card.hContext;
                 MifareClassic.IsConnected = card.IsConnected;
-                MifareClassic.MemoryBlocks = mifareclassic4k.MemoryBlocks;
-                MifareClassic.MemorySector = mifareclassic4k.MemorySector;
                 MifareClassic.APDUCommand = apduCommand;
 
                 return MifareClassic;
@@ -579,7 +574,9 @@ namespace CardReaderLib
                 return MifareDesfire;
             }
 
-            return null;
+            // An unknown card is handed back as a plain card with the current connection, so its
+            // UID is still read.
+            return new Card(readername) { HCard = card.HCard, hContext = card.hContext, IsConnected = card.IsConnected };
         }
 
         #endregion

@@ -104,7 +104,9 @@ namespace CardReaderLib
             {
 
                 // Readers are added before the commands and USB details are loaded, because both
-                // of those steps only change readers already in the list.
+                // of those steps only change readers already in the list. The configuration they
+                // are checked against is written first when missing.
+                CheckAndCreateConfig();
                 AddConnectedReader();
                 LoadApduCommands();
                 GetUsbInformation();
@@ -710,9 +712,7 @@ namespace CardReaderLib
                     selectedCardReader.StartCardListener();
                     return selectedCardReader;
                 }
-                // This uses selectedCardReader, which is still the previously selected reader or
-                // null. A null here also ends in the catch and returns null.
-                selectedCardReader.ReaderIsConnected = false;
+                cardReaders[index].ReaderIsConnected = false;
                 throw new ReaderException("No Connection to Reader " + cardReaders[index].Name);
             }
             catch (Exception ex)

@@ -18,11 +18,9 @@ namespace CardReaderLib
             Id = id;
             DeviceID = deviceID;
             Vendor = vendor;
-            // TrimStart removes any leading run of the characters V, I, D and underscore, not the
-            // exact prefix, so "VID_DA12" becomes "A12" because the leading D of the hex value is
-            // stripped too.
-            Vid = deviceID.Split('\\')[1].Split('&')[0].TrimStart(new char[] { 'V', 'I', 'D', '_' });
-            Pid = deviceID.Split('\\')[1].Split('&')[1].TrimStart(new char[] { 'P', 'I', 'D', '_' });
+            // Only the exact prefix is removed, so "VID_DA12" becomes "DA12".
+            Vid = deviceID.Split('\\')[1].Split('&')[0].Replace("VID_", "");
+            Pid = deviceID.Split('\\')[1].Split('&')[1].Replace("PID_", "");
             Manufacturer = manufacturer;
             FriendlyName = name;
             HardwareID = hardwareid;

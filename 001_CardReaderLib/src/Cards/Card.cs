@@ -65,7 +65,7 @@ namespace CardReaderLib.Cards
 
         public bool IsTypeOfCard(byte[] atr)
         {
-            for (int i = 0; i < 12; i++)
+            for (int i = 0; i < cardAtr.Length; i++)
             {
 
                 if (atr[i] != cardAtr[i])

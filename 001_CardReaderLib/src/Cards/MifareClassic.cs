@@ -391,8 +391,8 @@ namespace CardReaderLib.Cards
             try
             {
                 // Block 0 and trailers are skipped, nothing at or past 0x3F is read, and any
-                // exception returns null. Each block appends the full response from
-                // ReadBlockAsByte.
+                // exception returns null. Each block appends its data bytes from ReadBlockAsByte,
+                // without the status bytes.
                 byte inBlock = block;
 
                 List<byte> datalist = new List<byte>();
@@ -411,16 +411,16 @@ namespace CardReaderLib.Cards
                     if (IsSectorTrailer(inBlock) || inBlock == 0x00)
                         inBlock += 1;
                     byte[] temp = ReadBlockAsByte(inBlock, keyType, key);
-                    // The two length bytes come from the first block read only.
+                    // The two length bytes (high byte first) come from the first block read only.
                     if (headerlength == 0)
                     {
                         int byte1 = Convert.ToInt32(temp[0]);
                         int byte2 = Convert.ToInt32(temp[1]);
-                        length = byte1 + byte2;
-                        headerlength = temp.Length - 2;
+                        length = byte1 * 256 + byte2;
                     }
+                    headerlength += temp.Length - 2;
 
-                    for (int i = 0; i < temp.Length; i++)
+                    for (int i = 0; i < temp.Length - 2; i++)
                     {
                         datalist.Add(temp[i]);
                     }
@@ -538,9 +538,8 @@ namespace CardReaderLib.Cards
                 {
                     throw new ReaderException("Amount of blocks does not equals size of sector");
                 }
-                blocks[0] = this.GetBlockIndexFromSector(sector, 0);
-                blocks[1] = this.GetBlockIndexFromSector(sector, 1);
-                blocks[2] = this.GetBlockIndexFromSector(sector, 2);
+                for (int i = 0; i < blocks.Length; i++)
+                    blocks[i] = this.GetBlockIndexFromSector(sector, (byte)i);
 
                 for (int i = 0; i < blocks.Length; i++)
                 {
@@ -619,7 +618,6 @@ namespace CardReaderLib.Cards
 
                 if (IsSectorTrailer(inBlock) || inBlock == 0x00) inBlock += 1;
 
-                if (inBlock >= 0x3f) return false;
                 int index = 0;
 
                 byte[] currentBlock = new byte[0x10];
@@ -629,6 +627,7 @@ namespace CardReaderLib.Cards
                     index++;
                     if (i == text.Length - 1 || index == 0x10)
                     {
+                        if (inBlock >= 0x3f) return false;
                         this.WriteToCard(currentBlock, inBlock, keyType, key);
                         inBlock++;
                         if (this.IsSectorTrailer(inBlock))

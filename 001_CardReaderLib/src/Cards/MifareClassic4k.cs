@@ -86,6 +86,18 @@ namespace CardReaderLib.Cards
             }
         }
 
+        /// <summary>
+        /// Sector 31 block 2 is block 126; sector 33 block 2 is 128 + 16 + 2 = 146.
+        /// </summary>
+        public override byte GetBlockIndexFromSector(byte sector, byte block)
+        {
+            if (sector < sectorBreak)
+            {
+                return (byte)(sector * memoryBlocks[0] + block);
+            }
+            return (byte)(blockBreak + (sector - sectorBreak) * memoryBlocks[1] + block);
+        }
+
         public override byte GetBlockSizeOfSector(byte sector)
         {
             if (sector < sectorBreak)
