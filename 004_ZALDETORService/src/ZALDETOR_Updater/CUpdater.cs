@@ -109,8 +109,9 @@ namespace ZALDETOR_Updater
                 }
 
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                Logger.LogError(TraceCode.Updater, string.Format("Error while updating Belleto Check-In Service. {0}", exception));
             }
         }
 
@@ -160,7 +161,7 @@ namespace ZALDETOR_Updater
 
                 Thread.Sleep(10000);
 
-                CreateProcessAsUserWrapper.LaunchChildProcess(csPath + @"\Hansefit Check-In.exe");
+                CreateProcessAsUserWrapper.LaunchChildProcess(csPath + @"\ZALDETOR.exe");
 
                 StartService();
 
@@ -377,6 +378,7 @@ namespace ZALDETOR_Updater
         /// </summary>
         private static void Main(string[] args)
         {
+            Logger.Init(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Logs"), "updater");
 
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]
