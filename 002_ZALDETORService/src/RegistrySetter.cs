@@ -109,6 +109,7 @@ namespace ZALDETOR_Service
                 SetNewKeyToRegistry("CSPath", path);
                 SetNewKeyToRegistry("studio", "", "Studio");
                 SetNewKeyToRegistry("studioPackages", "", "StudioPackages");
+                SetNewKeyToRegistry("networkCheckHost", "google.com", "NetworkCheckHost");
                 settingsKey?.Close();
 
                 return true;
@@ -172,6 +173,9 @@ namespace ZALDETOR_Service
 
                 if (KeyAvailable("studioPackages"))
                     GetKeyFromRegistry("StudioPackages", "studioPackages", typeof(string));
+
+                if (KeyAvailable("networkCheckHost"))
+                    GetKeyFromRegistry("NetworkCheckHost", "networkCheckHost", typeof(string));
             }
 
             settingsKey?.Close();

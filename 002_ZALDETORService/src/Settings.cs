@@ -38,6 +38,7 @@ namespace ZALDETOR_Service
         private string imageUploadUrl = "";
         private string studio = "";
         private string studioPackages = "";
+        private string networkCheckHost = "google.com";
 
         public virtual string ConnectorUrl
         {
@@ -167,7 +168,7 @@ namespace ZALDETOR_Service
         public virtual bool MultipleReaderAllowed
         {
             get { return multipleReaderAllowed; }
-            set { multipleReaderAllowed = true; }
+            set { multipleReaderAllowed = value; }
         }
 
         public virtual bool UseProxy
@@ -192,6 +193,12 @@ namespace ZALDETOR_Service
         {
             get { return studioPackages; }
             set { studioPackages = value; }
+        }
+
+        public virtual string NetworkCheckHost
+        {
+            get { return networkCheckHost; }
+            set { networkCheckHost = value; }
         }
 
         public enum SoundThemeKey

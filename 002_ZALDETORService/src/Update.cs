@@ -40,14 +40,14 @@ namespace ZALDETOR_Service
         {
             try
             {
-                t = new Thread(UpdateZaldetorThread); //Starting thread to enable also the task timer
-                t.Start();
                 http.Url = url;
                 this.pipe = pipe;
                 updateRegistrySetter.SetRoot(registryRoot);
                 var settingsKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\EVBETOR GmbH\\ZALDETOR\\Settings", true);
-                if (settingsKey != null && settingsKey.GetValue("CSpath") != null)
-                    csPath = settingsKey.GetValue("CSpath").ToString();
+                if (settingsKey != null && settingsKey.GetValue("CSPath") != null)
+                    csPath = settingsKey.GetValue("CSPath").ToString();
+                t = new Thread(UpdateZaldetorThread); //Starting thread to enable also the task timer
+                t.Start();
             }
             catch (Exception e)
             {
@@ -116,7 +116,7 @@ namespace ZALDETOR_Service
                     AttachExitEventsToProcess(processes);
                 }
 
-                pipe.SendMessage(PipeCodes.closeProcess, "");
+                pipe.SendMessage(PipeCodes.terminate, "");
             }
             catch (Exception e)
             {
@@ -275,7 +275,7 @@ namespace ZALDETOR_Service
         {
             try
             {
-                var oSC = new ServiceController("ZALDETOR Updater", Environment.MachineName);
+                var oSC = new ServiceController(casupdater, Environment.MachineName);
                 var scp = new ServiceControllerPermission(ServiceControllerPermissionAccess.Control,
                     Environment.MachineName, "Belleto Check-In Service");
                 scp.Assert();

@@ -68,8 +68,11 @@ namespace ZALDETOR_Service
         {
             try
             {
+                Settings = RegistrySetter.GetValuesFromRegistry();
                 RegistryRoot = Settings.RegistryRoot;
-                ConnectorUrl = Settings.ConnectorUrl;
+                ConnectorUrl = RegistrySetter.GetStringValueFromRegistry("connectorUrl");
+                if (string.IsNullOrEmpty(ConnectorUrl))
+                    ConnectorUrl = Settings.ConnectorUrl;
                 Backend = Settings.Backend;
                 EventLogger.WriteLogLevel = EventLogger.LogLevel.Debug;
                 Pipe = pipe;
@@ -83,6 +86,7 @@ namespace ZALDETOR_Service
                 CardReaderManagerIn.ReaderConnected += CardReaderManagerIn_ReaderConnected;
                 CardReaderManagerIn.ReaderRemoved += CardReaderManagerIn_ReaderRemoved;
                 Logger.LogDebug(TraceCode.Debug, "Step 2:");
+                Logger.LogInfo(TraceCode.OnStart, "Reader listener started, check-in reader: " + CardReaderManagerIn.SelectedCardReader?.Name);
 
             }
             catch (Exception e)
@@ -101,8 +105,8 @@ namespace ZALDETOR_Service
                 {
                     AllowedReader.Remove(e.ReaderName);
                 }
-                Pipe.SendMessage(PipeCodes.LoginScreenReaderSetSelected, AllowedReader);
-                Pipe.SendMessage(PipeCodes.LoginScreenReaderSetAvailableNot, NotAllowedReader);
+                Pipe.SendMessage(PipeCodes.selectReader, AllowedReader);
+                Pipe.SendMessage(PipeCodes.inactiveReader, NotAllowedReader);
             }
             catch
             {
@@ -127,7 +131,7 @@ namespace ZALDETOR_Service
                 }
 
                 ConnectionTest();
-                Pipe.SendMessage(PelbeLia.PipeCodes.LoginScreenReaderSetSelected, this.AllowedReader);
+                Pipe.SendMessage(PelbeLia.PipeCodes.selectReader, this.AllowedReader);
             }
             catch
             {
@@ -148,32 +152,32 @@ namespace ZALDETOR_Service
                     messageRequest = request;
                     switch (request.PipeCode)
                     {
-                        case PipeCodes.SetStartCode:
+                        case PipeCodes.startCodeMissing:
                             SetStartCode(request.Message);
                             InitZaldetorService();
                             break;
-                        case PipeCodes.LoginScreenReaderSetSelected:
+                        case PipeCodes.selectReader:
                             SetReader(false, request.Message);
                             break;
-                        case PipeCodes.SetSettings:
+                        case PipeCodes.settingsChanged:
                         {
                             string data = request.Message;
                             SetChangingSettings(data);
                         }
                             break;
-                        case PipeCodes.SelectedConfig:
+                        case PipeCodes.chooseConfiguration:
                         {
                             string data = request.Message;
                             SetChoosenConfig(data);
                             InitZaldetorService();
                         }
                             break;
-                        case PipeCodes.SetConnectionTest:
+                        case PipeCodes.connectionTest:
                         {
                             if (ConnectionTest())
                             {
-                                Pipe.SendMessage(PipeCodes.LoginScreenReaderSetAvailableNot, NotAllowedReader);
-                                Pipe.SendMessage(PipeCodes.SetConnectionTest, _zaldetorConnection);
+                                Pipe.SendMessage(PipeCodes.inactiveReader, NotAllowedReader);
+                                Pipe.SendMessage(PipeCodes.connectionTest, _zaldetorConnection);
                             }
                             else
                             {
@@ -184,53 +188,53 @@ namespace ZALDETOR_Service
                                     Description = "Fehler in der internen Serververbindung."
                                 };
                                 testFailedTitle.SystemMessages.Add(testFailed);
-                                Pipe.SendMessage(PipeCodes.SendSystemMessages, testFailedTitle);
+                                Pipe.SendMessage(PipeCodes.message, testFailedTitle);
                             }
                             break;
                         }
-                        case PipeCodes.SetLiveUrl:
+                        case PipeCodes.connectorLive:
                         {
                             SetConnUrl(ConnectorLive, "Live");
                             break;
                         }
 
-                        case PipeCodes.SetBetaUrl:
+                        case PipeCodes.connectorBeta:
                         {
                             SetConnUrl(ConnectorBeta, "Beta");
                             break;
                         }
 
-                        case PipeCodes.SetDevelUrl:
+                        case PipeCodes.connectorDev:
                         {
-                            SetConnUrl(ConnectorDev, "Devel");
+                            SetConnUrl(ConnectorDev, "Dev");
                             break;
                         }
-                        case PipeCodes.SetBackend:
+                        case PipeCodes.backend:
                         {
                             string data = request.Message;
                             break;
                         }
-                        case PipeCodes.SetReclaimCardMode:
+                        case PipeCodes.reclaim:
                         {
                             SetReclaim(request.Message.ToLower());
                             break;
                         }
-                        case PipeCodes.GetAvailableReader:
+                        case PipeCodes.availableReader:
                         {
                             GetAvailableReader(request.Message);
                             break;
                         }
-                        case PipeCodes.LoginScreenReaderSetAvailableNot:
+                        case PipeCodes.inactiveReader:
                         {
                             GetAvailableReader(request.Message);
                             break;
                         }
-                        case PipeCodes.CheckActivateCard:
+                        case PipeCodes.cardActivate:
                         {
                             ActivateCard();
                             break;
                         }
-                        case PipeCodes.GetLoginSession:
+                        case PipeCodes.backendLogin:
                         {
                             GetBackendLoginSession();
                             break;
@@ -251,9 +255,9 @@ namespace ZALDETOR_Service
             try
             {
                 InitZaldetorService();
-                Pipe.SendMessage(PelbeLia.PipeCodes.SetSettings, Settings);
-                Pipe.SendMessage(PelbeLia.PipeCodes.LoginScreenReaderSetAvailable, AllowedReader);
-                Pipe.SendMessage(PelbeLia.PipeCodes.LoginScreenReaderSetAvailableNot, NotAllowedReader);
+                Pipe.SendMessage(PelbeLia.PipeCodes.settingsChanged, Settings);
+                Pipe.SendMessage(PelbeLia.PipeCodes.readerList, AllowedReader);
+                Pipe.SendMessage(PelbeLia.PipeCodes.inactiveReader, NotAllowedReader);
                 return true;
             }
             catch (Exception)
@@ -341,21 +345,22 @@ namespace ZALDETOR_Service
                     ConnectionTest();
                 }
 
-                Request request1 = new Request(PipeCodes.SetAdminMode, AdminMode.ToString());
-                Request request2 = new Request(PipeCodes.SetReclaimCardMode, Reclaim.ToString());
-                Request request4 = new Request(PipeCodes.CheckActivateCard, Settings.CardActivation.ToString());
-                Request request5 = new Request(PipeCodes.CheckImageUpload, Settings.ImageUpload.ToString());
+                Request request1 = new Request(PipeCodes.adminMode, AdminMode.ToString());
+                Request request2 = new Request(PipeCodes.reclaim, Reclaim.ToString());
+                Request request4 = new Request(PipeCodes.cardActivate, Settings.CardActivation.ToString());
+                Request request5 = new Request(PipeCodes.imageUpload, Settings.ImageUpload.ToString());
                 Request request3;
                 if (Settings != null)
-                    request3 = new Request(PipeCodes.SetMultipleReader, Settings.MultipleReaderAllowed.ToString());
+                    request3 = new Request(PipeCodes.multipleReader, Settings.MultipleReaderAllowed.ToString());
                 else
-                    request3 = new Request(PipeCodes.SetMultipleReader, "false");
+                    request3 = new Request(PipeCodes.multipleReader, "false");
 
                 PipeRequests requests = new PipeRequests();
                 requests.Add(request1);
                 requests.Add(request2);
                 requests.Add(request3);
                 requests.Add(request4);
+                requests.Add(request5);
                 Pipe.SendMessage(requests);
                 return true;
             }
@@ -397,7 +402,7 @@ namespace ZALDETOR_Service
             }
             catch (WebException)
             {
-                Pipe.SendMessage(PipeCodes.ConnectorUrlUnreachable, "error");
+                Pipe.SendMessage(PipeCodes.networkConnection, "error");
                 return false;
             }
             catch (Exception e)
@@ -413,8 +418,8 @@ namespace ZALDETOR_Service
             {
                 if (string.IsNullOrEmpty(Settings.CardReaderCheckIn))
                 {
-                    Pipe.SendMessage(PipeCodes.LoginScreenReaderSetAvailableNot, NotAllowedReader);
-                    Pipe.SendMessage(PipeCodes.LoginScreenReaderSetSelected, AllowedReader);
+                    Pipe.SendMessage(PipeCodes.inactiveReader, NotAllowedReader);
+                    Pipe.SendMessage(PipeCodes.selectReader, AllowedReader);
                     EventLogger.Log($"No card reader selected", EventLogger.LogLevel.Warning, EventLogEntryType.Warning);
                 }
                 else
@@ -474,11 +479,11 @@ namespace ZALDETOR_Service
                     string identifier = GetIdentifier();
                     string response = Settings.CardActivationUrl.Replace("!identifier!", identifier)
                         .Replace("!cardUid!", cardUid);
-                    Pipe.SendMessage(PipeCodes.CheckActivateCard, response);
+                    Pipe.SendMessage(PipeCodes.cardActivate, response);
                 }
                 else
                 {
-                    Pipe.SendMessage(PipeCodes.CheckActivateCard, "noCard");
+                    Pipe.SendMessage(PipeCodes.cardActivate, "noCard");
                 }
             }
         }
@@ -486,7 +491,7 @@ namespace ZALDETOR_Service
         private void GetBackendLoginSession()
         {
             string identifier = GetIdentifier();
-            Pipe.SendMessage(PipeCodes.GetLoginSession, identifier);
+            Pipe.SendMessage(PipeCodes.backendLogin, identifier);
         }
 
         private string GetIdentifier()
@@ -664,7 +669,7 @@ namespace ZALDETOR_Service
             }
 
             RegistrySetter.SetValueToRegistry("seperateReaders", Settings.SeperateReaders);
-            RegistrySetter.SetValueToRegistry("useProxy", Settings.UseProxy);
+            RegistrySetter.SetValueToRegistry("useproxy", Settings.UseProxy);
             if (Settings.ProxyUserName != null)
                 RegistrySetter.SetValueToRegistry("prxuser", Settings.ProxyUserName);
             if (Settings.ProxyPassword != null)
@@ -708,7 +713,7 @@ namespace ZALDETOR_Service
             }
             catch (WebException)
             {
-                Pipe.SendMessage(PipeCodes.ConnectorUrlUnreachable, "error");
+                Pipe.SendMessage(PipeCodes.networkConnection, "error");
             }
         }
 
@@ -983,7 +988,7 @@ namespace ZALDETOR_Service
             {
                 ConnectionTest con = _zaldetor.ConnectionTest;
                 RegistrySetter.SetValueToRegistry("firstUse", "false");
-                Pipe.SendMessage(PipeCodes.SetConnectionTest, con);
+                Pipe.SendMessage(PipeCodes.connectionTest, con);
             }
             SetAllowedAndNotAllowedReaders(_zaldetor.ConnectionTest.Readers);
             this._zaldetorConnection = _zaldetor.ConnectionTest;
@@ -995,9 +1000,7 @@ namespace ZALDETOR_Service
             {
                 if (_zaldetor.Messages.SystemMessages != null)
                 {
-                    List<Message> systemMessages = _zaldetor.Messages.SystemMessages;
-                    string s = Serializer.SerializeObject(systemMessages);
-                    Pipe.SendMessage(PipeCodes.SendSystemMessages, s);
+                    Pipe.SendMessage(PipeCodes.message, _zaldetor.Messages);
                 }
 
                 _zaldetor.Messages = null;
@@ -1026,8 +1029,8 @@ namespace ZALDETOR_Service
         {
             try
             {
-                var ping = new Ping();
-                string host = "google.com";
+                var ping = new System.Net.NetworkInformation.Ping();
+                string host = Settings.NetworkCheckHost;
                 byte[] buffer = new byte[32];
                 int timeout = 1000;
                 var pingOptions = new PingOptions();
@@ -1038,7 +1041,7 @@ namespace ZALDETOR_Service
                 {
                     return true;
                 }
-                Pipe.SendMessage(PipeCodes.ConnectorUrlUnreachable, "Keine bestehende Internetverbindung.");
+                Pipe.SendMessage(PipeCodes.networkConnection, "Keine bestehende Internetverbindung.");
                 EventLogger.Log("No network connection", EventLogger.LogLevel.Warning, EventLogEntryType.Warning);
 
                 return false;
@@ -1058,7 +1061,7 @@ namespace ZALDETOR_Service
                 string startCode = RegistrySetter.GetStringValueFromRegistry("startCode");
                 if (string.IsNullOrEmpty(startCode))
                 {
-                    Pipe.SendMessage(PipeCodes.SetStartCode, "");
+                    Pipe.SendMessage(PipeCodes.startCodeMissing, "");
                     EventLogger.Log("CheckConfig - StartCode missing", EventLogger.LogLevel.Debug, EventLogEntryType.Warning);
                     return false;
                 }
@@ -1082,7 +1085,7 @@ namespace ZALDETOR_Service
             }
             catch (WebException)
             {
-                Pipe.SendMessage(PipeCodes.ConnectorUrlUnreachable, "error");
+                Pipe.SendMessage(PipeCodes.networkConnection, "error");
                 return false;
             }
             catch (Exception e)
@@ -1134,7 +1137,7 @@ namespace ZALDETOR_Service
                                     break;
 
                                 RegistrySetter.SetValueToRegistry("auto_login", value);
-                                Pipe.SendMessage(PipeCodes.AutoLogin, value);
+                                Pipe.SendMessage(PipeCodes.autoLoginUrl, value);
                             }
                             break;
                         case "card_activate":
@@ -1145,7 +1148,7 @@ namespace ZALDETOR_Service
                             break;
                         case "backend":
                             Settings.Backend = urls[i].Value;
-                            Pipe.SendMessage(PipeCodes.SetBackendUrl, Settings.Backend);
+                            Pipe.SendMessage(PipeCodes.backend, Settings.Backend);
                             break;
                     }
                 }
@@ -1176,7 +1179,7 @@ namespace ZALDETOR_Service
                 else if(zaldetor.Config.Length > 1)
                 {
                     EventLogger.Log("ConfigKey missing.", EventLogger.LogLevel.Debug, EventLogEntryType.Warning);
-                    Pipe.SendMessage(PipeCodes.SelectedConfig, zaldetor.Config);
+                    Pipe.SendMessage(PipeCodes.chooseConfiguration, zaldetor.Config);
                     return null;
                 }
             }
@@ -1187,13 +1190,13 @@ namespace ZALDETOR_Service
                     Configuration configuration = zaldetor.Config[i];
                     if (configuration.ClientHash == clientHash)
                     {
-                        Pipe.SendMessage(PipeCodes.ChoosenConfigAvailable, i.ToString());
+                        Pipe.SendMessage(PipeCodes.selectedConfig, i.ToString());
                         selectedConfiguration = configuration;
                         break;
                     }
                 }
             }
-            Pipe.SendMessage(PipeCodes.SendConfigsToClient, zaldetor.Config);
+            Pipe.SendMessage(PipeCodes.configurations, zaldetor.Config);
             return selectedConfiguration;
         }
 
@@ -1225,10 +1228,8 @@ namespace ZALDETOR_Service
                 if (setting == null)
                 {
                     Settings.CardActivation = false;
-                    return;
                 }
-
-                if (setting.Value == "1")
+                else if (setting.Value == "1")
                 {
                     Settings.CardActivation = true;
                 }
@@ -1541,11 +1542,11 @@ namespace ZALDETOR_Service
 
                     zaldetor.Authorize = _offlineLogger.LastAuthorization.Authorize;
                 }
-                Pipe.SendMessage(PipeCodes.LoginAnswer, zaldetor.Authorize);
+                Pipe.SendMessage(PipeCodes.cardReceived, zaldetor.Authorize);
             }
             catch (WebException)
             {
-                Pipe.SendMessage(PipeCodes.ConnectorUrlUnreachable, "error");
+                Pipe.SendMessage(PipeCodes.networkConnection, "error");
             }
         }
 
@@ -1651,7 +1652,7 @@ namespace ZALDETOR_Service
                             string identifier = GetIdentifier();
                             url = url.Replace("!identifier!", identifier);
                             url = url.Replace("!cardUid!", cardUid);
-                            Pipe.SendMessage(PipeCodes.CheckImageUpload, url);
+                            Pipe.SendMessage(PipeCodes.imageUpload, url);
                         }
                     }
                 }
@@ -1663,10 +1664,6 @@ namespace ZALDETOR_Service
 
         private void ReclaimCard(Zaldetor zaldetor)
         {
-            string request = GetAsXml(zaldetor);
-            Http.Request(request);
-            Http.GetResponse();
-
             zaldetor = SendRequestToServer(zaldetor);
 
             if (zaldetor != null)
@@ -1675,11 +1672,11 @@ namespace ZALDETOR_Service
                 {
                     EventLogger.Log("Reclaim failed! ", EventLogger.LogLevel.Error,
                         EventLogEntryType.Error);
-                    Pipe.SendMessage(PipeCodes.SetReclaimCardMode, "failed");
+                    Pipe.SendMessage(PipeCodes.reclaim, "failed");
                 }
                 else
                 {
-                    if (zaldetor.Reclaim != null) Pipe.SendMessage(PipeCodes.SetReclaimCardMode, zaldetor.Reclaim);
+                    if (zaldetor.Reclaim != null) Pipe.SendMessage(PipeCodes.reclaim, zaldetor.Reclaim);
                 }
             }
         }

@@ -60,6 +60,7 @@ namespace ZALDETOR_Service
                 if (PipeServer.IsStarted)
                 {
                     System.Diagnostics.EventLog.WriteEntry("Belleto Check-In Service", "PipeServer started");
+                    Logging.Logger.LogInfo(Logging.TraceCode.PipeServer, "PipeServer started: " + _pipeServerName);
                 }
                 else
                 {

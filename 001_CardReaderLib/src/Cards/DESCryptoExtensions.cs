@@ -9,18 +9,20 @@ namespace CardReaderLib.Cards
 {
     /// <summary>
     /// DES and Triple DES transforms that also take weak keys (a new DESFire card has the all-zero
-    /// key), which the framework's providers refuse. The cipher mode of the given provider is kept.
+    /// key), which the framework's providers refuse. The cipher mode of the given provider is kept;
+    /// an 8-byte key is single DES. As with the framework's transforms, each TransformFinalBlock
+    /// starts again from the IV.
     /// </summary>
     public static class DESCryptoExtensions
     {
         public static ICryptoTransform CreateWeakEncryptor(this TripleDESCryptoServiceProvider provider, byte[] key, byte[] iv)
         {
-            return new WeakDesTransform(new DesEdeEngine(), provider.Mode, key, iv, true);
+            return new WeakDesTransform(key.Length == 8 ? new DesEngine() : new DesEdeEngine(), provider.Mode, key, iv, true);
         }
 
         public static ICryptoTransform CreateWeakDecryptor(this TripleDESCryptoServiceProvider provider, byte[] key, byte[] iv)
         {
-            return new WeakDesTransform(new DesEdeEngine(), provider.Mode, key, iv, false);
+            return new WeakDesTransform(key.Length == 8 ? new DesEngine() : new DesEdeEngine(), provider.Mode, key, iv, false);
         }
 
         public static ICryptoTransform CreateWeakDESDecryptor(this DESCryptoServiceProvider provider, byte[] key, byte[] iv)
@@ -31,11 +33,14 @@ namespace CardReaderLib.Cards
         private class WeakDesTransform : ICryptoTransform
         {
             private readonly IBlockCipher cipher;
+            private readonly ICipherParameters parameters;
+            private readonly bool encrypt;
 
             public WeakDesTransform(IBlockCipher engine, CipherMode mode, byte[] key, byte[] iv, bool encrypt)
             {
                 cipher = mode == CipherMode.ECB ? engine : new CbcBlockCipher(engine);
-                ICipherParameters parameters = new KeyParameter(key);
+                this.encrypt = encrypt;
+                parameters = new KeyParameter(key);
                 if (mode != CipherMode.ECB)
                 {
                     parameters = new ParametersWithIV(parameters, iv);
@@ -61,6 +66,7 @@ namespace CardReaderLib.Cards
             {
                 byte[] output = new byte[inputCount];
                 TransformBlock(inputBuffer, inputOffset, inputCount, output, 0);
+                cipher.Init(encrypt, parameters);
                 return output;
             }
 

@@ -111,7 +111,7 @@ namespace CardReaderLib.Cards
                     SetSize(BitConverter.ToString(RecvBuff, 5, 1));
                     try
                     {
-                        int version = Convert.ToInt32(BitConverter.ToString(RecvBuff, 3, 1));
+                        int version = Convert.ToInt32(BitConverter.ToString(RecvBuff, 3, 1), 16);
                         TypeOfDesfire = (DesfireType)version;
                     }
                     catch
@@ -181,11 +181,23 @@ namespace CardReaderLib.Cards
         }
         public bool FreeMemory()
         {
-            return true;
+            byte[] b = new byte[] { 0x90, 0x6e, 0x00, 0x00, 0x00 };
+            CopyToSendBuff(b);
+            return TransmitToCard();
         }
         public string GetDFNames()
         {
-            return "";
+            string names = "";
+            byte[] b = new byte[] { 0x90, 0x6d, 0x00, 0x00, 0x00 };
+            CopyToSendBuff(b);
+            while (TransmitToCard() && RecvLen > 2)
+            {
+                names += BitConverter.ToString(RecvBuff.Take(RecvLen - 2).ToArray()).Replace("-", string.Empty).ToLower() + " ";
+                if (RecvBuff[RecvLen - 1] != ST_ADDITIONAL_FRAME)
+                    break;
+                CopyToSendBuff(new byte[] { 0x90, 0xaf, 0x00, 0x00, 0x00 });
+            }
+            return names.Trim();
         }
         public bool SelectPiccApplication()
         {
@@ -664,7 +676,7 @@ namespace CardReaderLib.Cards
                     b[i] = HexConverter.ConvertHexToByte(words[i]);
                 }
 
-                byte[] decode_RndA = encryptor.TransformFinalBlock(b, 0, b.Length);
+                byte[] decode_RndA = ct.TransformFinalBlock(b, 0, b.Length);
                 int index = 1;
                 res = true;
                 if (RndA[0] == decode_RndA[7])
@@ -934,10 +946,10 @@ namespace CardReaderLib.Cards
                 }
             }
 
-            if (RecvBuff[RecvLen] == 0xAF)
+            if (RecvBuff[RecvLen - 1] == 0xAF)
             {
                 ClearBuffers();
-                b = new byte[] { 0x90, 0x6a, 0x00, 0x00, 0x00 };
+                b = new byte[] { 0x90, 0xaf, 0x00, 0x00, 0x00 };
                 CopyToSendBuff(b);
                 SendLen = 5;
                 res = TransmitToCard();
@@ -1083,7 +1095,7 @@ namespace CardReaderLib.Cards
         }
         public string GetFileIDs()
         {
-            byte[] b = new byte[] { 0x90, 0x45, 0x00, 0x00, 0x00 };
+            byte[] b = new byte[] { 0x90, 0x6f, 0x00, 0x00, 0x00 };
             CopyToSendBuff(b);
             bool res = TransmitToCard();
             string state = BitConverter.ToString(RecvBuff.Take(RecvLen - 2).ToArray()).Replace("-", string.Empty).ToLower();
@@ -1142,10 +1154,10 @@ namespace CardReaderLib.Cards
             this.SendBuff[7] = access2;
             this.SendBuff[8] = access1;
 
-            string s = filesize.ToString().PadLeft(6, '0');
-            this.SendBuff[9] = Convert.ToByte(s.Substring(4, 2));
-            this.SendBuff[10] = Convert.ToByte(s.Substring(2, 2));
-            this.SendBuff[11] = Convert.ToByte(s.Substring(0, 2));
+            string s = HexConverter.ConvertIntToHex6(filesize);
+            this.SendBuff[9] = Convert.ToByte(s.Substring(4, 2), 16);
+            this.SendBuff[10] = Convert.ToByte(s.Substring(2, 2), 16);
+            this.SendBuff[11] = Convert.ToByte(s.Substring(0, 2), 16);
 
             this.SendBuff[12] = 0x00;
             this.SendLen = 13;
@@ -1169,7 +1181,7 @@ namespace CardReaderLib.Cards
         {
             byte[] b = new byte[] { 0x90, 0xcb };
 
-            return true;
+            return CreateStdDataFile(fileno, commSet, access1, access2, filesize, true);
         }
 
         public bool CreateValueFile(byte fileno, byte comset, byte access1, byte access2, int lowerLimit, int upperLimit, int value, byte limitedCredit)
@@ -1221,15 +1233,15 @@ namespace CardReaderLib.Cards
             this.SendBuff[7] = access2;
             this.SendBuff[8] = access1;
 
-            string s = recordSize.ToString().PadLeft(6, '0');
-            this.SendBuff[9] = Convert.ToByte(s.Substring(4, 2));
-            this.SendBuff[10] = Convert.ToByte(s.Substring(2, 2));
-            this.SendBuff[11] = Convert.ToByte(s.Substring(0, 2));
+            string s = HexConverter.ConvertIntToHex6(recordSize);
+            this.SendBuff[9] = Convert.ToByte(s.Substring(4, 2), 16);
+            this.SendBuff[10] = Convert.ToByte(s.Substring(2, 2), 16);
+            this.SendBuff[11] = Convert.ToByte(s.Substring(0, 2), 16);
 
-            s = maxRecords.ToString().PadLeft(6, '0');
-            this.SendBuff[12] = Convert.ToByte(s.Substring(4, 2));
-            this.SendBuff[13] = Convert.ToByte(s.Substring(2, 2));
-            this.SendBuff[14] = Convert.ToByte(s.Substring(0, 2));
+            s = HexConverter.ConvertIntToHex6(maxRecords);
+            this.SendBuff[12] = Convert.ToByte(s.Substring(4, 2), 16);
+            this.SendBuff[13] = Convert.ToByte(s.Substring(2, 2), 16);
+            this.SendBuff[14] = Convert.ToByte(s.Substring(0, 2), 16);
             this.SendBuff[15] = 0x00;
             this.SendLen = 16;
 
@@ -1356,13 +1368,13 @@ namespace CardReaderLib.Cards
             {
                 string s = limitedCredit.ToString();
                 int stf = Convert.ToInt32(s);
-                s = HexConverter.ConvertIntToHex4(stf);
-                string[] sword = SplitInGroups(s, 1);
+                s = HexConverter.ConvertIntToHex8(stf);
+                string[] sword = SplitInGroups(s, 2);
                 byte[] credit = new byte[4];
 
                 for (int i = 0; i < 4; i++)
                 {
-                    credit[i] = Convert.ToByte(sword[i]);
+                    credit[i] = HexConverter.ConvertHexToByte(sword[i]);
                 }
                 byte[] Param = new byte[] { 0x90, 0x1c, 0x00, 0x00, 0x05, fileno, credit[3], credit[2], credit[1], credit[0], 0x00 };
                 CopyToSendBuff(Param);
@@ -1448,7 +1460,7 @@ namespace CardReaderLib.Cards
                     if (text.Length > minlenGBT)
                     {
                         string textdata = text.Substring((int)minlenGBT, text.Length - minlenGBT);
-                        int loop = textdata.Length % minlenGBT;
+                        int loop = (textdata.Length + MoreThanCommand - 1) / MoreThanCommand;
 
                         for (int j = 0; j < loop; j++)
                         {
@@ -1723,7 +1735,7 @@ namespace CardReaderLib.Cards
                     if (text.Length > minlenGBT)
                     {
                         string textdata = text.Substring((int)minlenGBT, text.Length - minlenGBT);
-                        int loop = textdata.Length % minlenGBT;
+                        int loop = (textdata.Length + MoreThanCommand - 1) / MoreThanCommand;
 
                         for (int j = 0; j < loop; j++)
                         {

@@ -51,18 +51,18 @@ namespace ZALDETOR_Themes
         }
 
         /// <summary>
-        /// Reads the state back from the top border's style text. Anything other than the two
-        /// labels gives Denied.
+        /// Reads the state back from the top border's style. Anything other than the two
+        /// styles gives Denied.
         /// </summary>
         public CheckInState State
         {
             get
             {                
-                string state = this.topBorder.Style.ToString();
+                System.Windows.Style state = this.topBorder.Style;
 
-                if (state == "Check-In")
+                if (state == this.Resources["styleCheckIn"] as System.Windows.Style)
                     return CheckInState.Checkin;
-                else if (state == "Check-Out")
+                else if (state == this.Resources["styleCheckOut"] as System.Windows.Style)
                     return CheckInState.Checkout;
                 else
                 {                    

@@ -101,6 +101,8 @@ namespace ZALDETOR_Themes
         /// </summary>
         private void CountdownWindow()
         {
+            // The last card's timer is stopped, so a new card does not count down twice.
+            timer1?.Stop();
             timer1 = new System.Windows.Forms.Timer();
             timer1.Tick += new System.EventHandler(timer1_Tick);
             timer1.Interval = 1000; // in miliseconds
@@ -215,7 +217,7 @@ namespace ZALDETOR_Themes
             try 
             {
                 RegistryKey key = Registry.CurrentUser.OpenSubKey(registryRoot, true);
-                if (key != null || key.ValueCount != 0)
+                if (key != null && key.ValueCount != 0)
                 {
                     key.SetValue("dlgx", this.Left);
                     key.SetValue("dlgy", this.Top);
@@ -241,7 +243,7 @@ namespace ZALDETOR_Themes
             {
                 RegistryKey key = Registry.CurrentUser.OpenSubKey(registryRoot, true);
                 this.Top = System.Convert.ToDouble(key.GetValue("dlgy"));
-                if (key != null || key.ValueCount != 0)
+                if (key != null && key.ValueCount != 0)
                 {
                     double posx =System.Convert.ToDouble(key.GetValue("dlgx").ToString());
                     System.Windows.Forms.Screen[] allScreens = System.Windows.Forms.Screen.AllScreens;

@@ -12,6 +12,7 @@ using System.Media;
 using System.ServiceProcess;
 using System.Windows;
 using System.Xml.Serialization;
+using MessageBox = System.Windows.MessageBox;
 
 namespace ZALDETOR
 {
@@ -44,10 +45,11 @@ namespace ZALDETOR
                 this.backendUrl = backendUrl;
 
                 // These events are subscribed before the catch below, so they stay active even if
-                // a later step fails.
-                zaldetorPipe.PipeServer.ClientConnectedEvent += PipeServer_ClientConnectedEvent;
-                zaldetorPipe.PipeServer.MessageReceivedEvent += PipeServer_MessageReceivedEvent;
-                zaldetorPipe.PipeServer.ClientDisconnectedEvent += PipeServer_ClientDisconnectedEvent;
+                // a later step fails. The pipe raises them on its own thread; they are handled in
+                // turn on the windows' thread.
+                zaldetorPipe.PipeServer.ClientConnectedEvent += (s, e) => Application.Current.Dispatcher.Invoke(() => PipeServer_ClientConnectedEvent(s, e));
+                zaldetorPipe.PipeServer.MessageReceivedEvent += (s, e) => Application.Current.Dispatcher.Invoke(() => PipeServer_MessageReceivedEvent(s, e));
+                zaldetorPipe.PipeServer.ClientDisconnectedEvent += (s, e) => Application.Current.Dispatcher.Invoke(() => PipeServer_ClientDisconnectedEvent(s, e));
 
                 this.settings = settings;
                 themeManager.Countdown = this.settings.TimeoutWindow;
@@ -81,7 +83,7 @@ namespace ZALDETOR
             {
                 try
                 {
-                    zaldetorPipe.SendMessage(PipeCodes.SENDCARDREADERS, "");
+                    zaldetorPipe.SendMessage(PipeCodes.availableReader, "");
                 }
                 catch
                 {
@@ -103,7 +105,7 @@ namespace ZALDETOR
             {
                 try
                 {
-                    zaldetorPipe.SendMessage(PipeCodes.SENDINACTCARDREADERS, "");
+                    zaldetorPipe.SendMessage(PipeCodes.inactiveReader, "");
                 }
                 catch
                 {
@@ -235,7 +237,7 @@ namespace ZALDETOR
                 notifyIcon.ShowTip(100, "Verbindungsaufbau", "Die Verbindung zum Dienst wurde hergestellt.", System.Windows.Forms.ToolTipIcon.Info);
             }
             // Sent after every connect, whether or not the client has started.
-            zaldetorPipe.SendMessage(PipeCodes.OK, "INITTEST");
+            zaldetorPipe.SendMessage(PipeCodes.remoteConnected, "INITTEST");
         }
 
         public void PipeServer_MessageReceivedEvent(object sender, MessageReceivedEventArgs e)
@@ -256,25 +258,25 @@ namespace ZALDETOR
 
             try
             {
-                Requests receivedMessage = serializer.DeserializeToRequesets(message);
+                PipeRequests receivedMessage = serializer.DeserializeToRequesets(message);
 
                 foreach (Request r in receivedMessage.Requests)
                 {
                     switch (r.PipeCode)
                     {
-                        case PipeCodes.MISSINGSTARTCODE:
+                        case PipeCodes.startCodeMissing:
                             //Code 2
                             ShowMissingStartCode();
                             break;
-                        case PipeCodes.HANDSHAKE_TEST:
+                        case PipeCodes.connectionTest:
                             //Code 3
                             ShowConnectionTest(r.Message);
                             break;
-                        case PipeCodes.SELECTCARDREADER:
+                        case PipeCodes.selectReader:
                             //Code 4
                             ShowSelectCardReader(r.Message);
                             break;
-                        case PipeCodes.CONNECTIONFAILED:
+                        case PipeCodes.networkConnection:
                             //Code 20
                             if (r.Message == "error")
                             {
@@ -283,27 +285,27 @@ namespace ZALDETOR
                                    System.Windows.Forms.ToolTipIcon.Error);
                             }
                             break;
-                        case PipeCodes.CARDINSERTED:
+                        case PipeCodes.cardReceived:
                             //Code 5
                             CardInserted(r.Message);
                             break;
-                        case PipeCodes.SELECT_CONFIGURATION:
+                        case PipeCodes.chooseConfiguration:
                             //Code 7
                             Configuration[] conf = serializer.DeserializeToConfigurations(r.Message);
                             SetConfiguration(conf);
                             break;
-                        case PipeCodes.CHECKIN_MESSAGES:
+                        case PipeCodes.message:
                             //Code 0;
                             SetMessages(r.Message);
                             break;
-                        case PipeCodes.CONFIGURATION_DATA:
+                        case PipeCodes.configurations:
                             //Code 14
                             Configuration[] cs = serializer.DeserializeToConfigurations(r.Message);
                             // This replaces the configuration list without showing a dialog;
                             // SELECT_CONFIGURATION is the code that asks the user.
                             settings.Configurations = cs;
                             break;
-                        case PipeCodes.SELECTED_CONFIGURATION_INDEX:
+                        case PipeCodes.selectedConfig:
                             //Code 19: 
                             try
                             {
@@ -316,7 +318,7 @@ namespace ZALDETOR
 
                             }
                             break;
-                        case PipeCodes.ADMIN_MODE:
+                        case PipeCodes.adminMode:
                             //Code 9: 
                             if (r.Message.ToLower() == "true")
                             {
@@ -327,23 +329,23 @@ namespace ZALDETOR
                                 settings.AdminMode = false;
                             }
                             break;
-                        case PipeCodes.RECLAIM:
+                        case PipeCodes.reclaim:
                             //Code 10
                             SetReclaim(r.Message);
                             break;
-                        case PipeCodes.LIVE_URL:
+                        case PipeCodes.connectorLive:
                             //Code 21
                             TrayIcon.SetConnUrl("Live");
                             break;
-                        case PipeCodes.DEV_URL:
+                        case PipeCodes.connectorDev:
                             //Code 22
                             TrayIcon.SetConnUrl("Dev");
                             break;
-                        case PipeCodes.BETA_URL:
+                        case PipeCodes.connectorBeta:
                             //Code 23
                             TrayIcon.SetConnUrl("Beta");
                             break;
-                        case PipeCodes.MULTIPLE_READERS_ACTIVE:
+                        case PipeCodes.multipleReader:
                             //Code 13
                             if (r.Message.ToLower() == "true")
                             {
@@ -354,36 +356,36 @@ namespace ZALDETOR
                                 settings.MultipleReaderAllowed = false;
                             }
                             break;
-                        case PipeCodes.SAVE_CARD_READER_LIST:
+                        case PipeCodes.readerList:
                             //Code 15 schreibt die CardReader in den Setting
                             readers = serializer.DeserializeToStringList(r.Message);
                             break;
-                        case PipeCodes.INACTIVE_CARD_READER:
+                        case PipeCodes.inactiveReader:
                             //Code 30: inaktive Kartenleser
                             inactiveReaders = serializer.DeserializeToStringList(r.Message).Distinct().ToList();
                             break;
-                        case PipeCodes.SAVE_SETTINGS:
+                        case PipeCodes.settingsChanged:
                             //Code 6: holt sich vom Service die Einstellungen
                             SetSettingsFromService(r.Message);
                             break;
-                        case PipeCodes.CARD_ACTIVATION:
+                        case PipeCodes.cardActivate:
                             ActivateCard(r.Message);
                             break;
-                        case PipeCodes.IMAGE_UPLOAD:
+                        case PipeCodes.imageUpload:
                             ImageUpload(r.Message);
                             break;
-                        case PipeCodes.EXIT_PROGRAM:
+                        case PipeCodes.terminate:
                             this.TrayIcon.ExitProgram();
                             break;
-                        case PipeCodes.BACKEND:
+                        case PipeCodes.backend:
                             // Backend auswählen
                             this.TrayIcon.Backend = r.Message;
                             break;
-                        case PipeCodes.OPEN_BACKEND:
+                        case PipeCodes.backendLogin:
                             // Backend öffnen
                             this.TrayIcon.OpenBackend(r.Message);
                             break;
-                        case PipeCodes.AUTOLOGIN:
+                        case PipeCodes.autoLoginUrl:
                             // Autologin URL
                             this.TrayIcon.AutoLoginUrl = r.Message;
                             break;
@@ -526,11 +528,8 @@ namespace ZALDETOR
 
         private void SetConfiguration(Configuration[] configurations)
         {
-            // One dialog is created and reused for every request.
-            if (chooseConf == null)
-            {
-                chooseConf = new ChooseConfiguration();
-            }
+            // A closed window cannot be shown again, so each request gets a new dialog.
+            chooseConf = new ChooseConfiguration();
 
             chooseConf.Configurations = configurations;
             if (configurations != null && configurations.Length > 0)
@@ -539,7 +538,7 @@ namespace ZALDETOR
                 // nothing.
                 if (dialog.ShowDialog(chooseConf) == true)
                 {
-                    zaldetorPipe.SendMessage(PipeCodes.SELECT_CONFIGURATION, chooseConf.SelectedConfig.ClientHash);
+                    zaldetorPipe.SendMessage(PipeCodes.chooseConfiguration, chooseConf.SelectedConfig.ClientHash);
                 }
             }
         }
@@ -556,11 +555,13 @@ namespace ZALDETOR
                     if (m.Display != null)
                     {
                         // Example: FromTimestamp 1000 and ToTimestamp 1060 give a tip time of 60.
-                        // Each message with Display set is shown twice.
                         int timeout = Convert.ToInt32(m.Display.ToTimestamp) - Convert.ToInt32(m.Display.FromTimestamp);
                         notifyIcon.ShowTip(timeout, m.Title, m.Description, System.Windows.Forms.ToolTipIcon.Info);
                     }
-                    notifyIcon.ShowTip(200, m.Title, m.Description, System.Windows.Forms.ToolTipIcon.Info);
+                    else
+                    {
+                        notifyIcon.ShowTip(200, m.Title, m.Description, System.Windows.Forms.ToolTipIcon.Info);
+                    }
                 }
             }
         }
@@ -671,18 +672,14 @@ namespace ZALDETOR
 
         private void ShowMissingStartCode()
         {
-            if (confkey == null)
-            {
-                confkey = new ConfigKey();
-            }
-
-            // The dialog is reused, so StartCode may still hold the value from an earlier call.
+            // A closed window cannot be shown again, so each request gets a new dialog.
+            confkey = new ConfigKey();
             dialog.ShowDialog(confkey);
 
             string cs = confkey.StartCode;
             if (cs != "")
             {
-                zaldetorPipe.SendMessage(PipeCodes.MISSINGSTARTCODE, cs);
+                zaldetorPipe.SendMessage(PipeCodes.startCodeMissing, cs);
             }
         }
 
@@ -699,7 +696,7 @@ namespace ZALDETOR
 
                     settings.CardReaderCheckIn = selectCardReaderWnd.SelectedReader;
                     //Kartenleser wird in angewählten Service übertragen.
-                    zaldetorPipe.SendMessage(PipeCodes.SELECTCARDREADER, settings.CardReaderCheckIn);
+                    zaldetorPipe.SendMessage(PipeCodes.selectReader, settings.CardReaderCheckIn);
                 }
 
                 // Returns true whenever readers exist, even if no dialog was shown.

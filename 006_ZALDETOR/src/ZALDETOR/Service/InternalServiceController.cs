@@ -79,10 +79,9 @@ namespace ZALDETOR.Service
             {
                 sc = new ServiceController(serviceName, machineName);
 
-                GetServiceControllerPermission(ServiceControllerPermissionAccess.Control, Environment.MachineName, "ZALDETOR Service");
+                GetServiceControllerPermission(ServiceControllerPermissionAccess.Control, Environment.MachineName, "Belleto Check-In Service");
 
-                // Already running is the only path that returns true; every path that issues Start
-                // returns false.
+                // Returns true when the service is running, already or after the start below.
                 if (sc.Status.Equals(ServiceControllerStatus.Running))
                 {
                     return true;
@@ -96,6 +95,7 @@ namespace ZALDETOR.Service
                         sc.Refresh();
                     }
                     sc.Start();
+                    sc.Refresh();
                 }
 
                 // Second start attempt for a service still stopped after the first; no timeout
@@ -109,6 +109,7 @@ namespace ZALDETOR.Service
                         sc.Refresh();
                     }
                     sc.Start();
+                    sc.Refresh();
                 }
 
                 while (sc.Status.Equals(ServiceControllerStatus.StartPending))
@@ -117,7 +118,7 @@ namespace ZALDETOR.Service
                     sc.Refresh();
                 }
 
-                return false;
+                return sc.Status.Equals(ServiceControllerStatus.Running);
             }
             catch (Exception e)
             {

@@ -24,9 +24,9 @@ namespace ZALDETOR.TrayIcon.Windows
         {
             InitializeComponent();
 
-            // Files live in OfflineData under the current working directory, so the location
-            // depends on where the process was started.
-            this.path = System.IO.Path.Combine(Environment.CurrentDirectory + "\\OfflineData\\");
+            // Files live in OfflineData under the service's folder, CSPath in its settings.
+            string csPath = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(@"SOFTWARE\EVBETOR GmbH\ZALDETOR\Settings")?.GetValue("CSPath", "").ToString();
+            this.path = System.IO.Path.Combine(csPath + "\\OfflineData\\");
             ReadAuthorizations();
             authorizationsGrid.ItemsSource = authorizations;
         }

@@ -20,6 +20,9 @@ namespace ZALDETOR.TrayIconMenu.Helpers
         public NumericUpDown()
         {
             InitializeComponent();
+            // The scroll bar steps through the same range, one at a time.
+            scrollbar.Minimum = Min;
+            scrollbar.Maximum = Max;
         }
 
         #region Events
@@ -58,7 +61,7 @@ namespace ZALDETOR.TrayIconMenu.Helpers
 
         public static readonly DependencyProperty ValueProperty =
         DependencyProperty.Register("Value", typeof(int), typeof(NumericUpDown),
-            new PropertyMetadata(0));
+            new PropertyMetadata(0, (d, e) => ((NumericUpDown)d).OnPropertyChanged(d, e)));
 
         public int Max
         {
@@ -91,6 +94,9 @@ namespace ZALDETOR.TrayIconMenu.Helpers
         {
             if(e.Property.Name == "Value")
             {
+                // A Value set in code shows in the text box and the scroll bar too.
+                valueTxtbx.Text = Value.ToString();
+                scrollbar.Value = Value;
                 RaiseValueChangedEvent();
             }            
         }

@@ -18,6 +18,7 @@ using Colors = System.Windows.Media.Colors;
 using Size = System.Drawing.Size;
 using Point = System.Drawing.Point;
 using Application = System.Windows.Forms.Application;
+using MessageBox = System.Windows.MessageBox;
 
 namespace ZALDETOR.TrayIconMenu.Windows
 {
@@ -50,6 +51,11 @@ namespace ZALDETOR.TrayIconMenu.Windows
             set { SetValue(InactiveReadersProperty, value); }
         }
         private List<string> readers;
+
+        /// <summary>
+        /// The link to the service that "Aktualisieren" asks for the reader lists.
+        /// </summary>
+        public IServiceCommunication ServiceCommunication { get; set; }
 
         /// <summary>
         /// Takes the caller's Settings by ref and edits that same object, so saved values are
@@ -244,6 +250,19 @@ namespace ZALDETOR.TrayIconMenu.Windows
         {
             // SelectedIndex is -1 when the selection is cleared, which throws on the list lookup.
             SelectedConfiguration = settings.Configurations[confList.SelectedIndex];
+        }
+
+        [ExcludeFromCodeCoverage]
+
+        private void refreshReader_Click(object sender, RoutedEventArgs e)
+        {
+            // Asks the service again and shows the lists it has sent so far.
+            readers = ServiceCommunication.Readers;
+            InactiveReaders = ServiceCommunication.InactiveReaders;
+            cardReaderInCombo.ItemsSource = readers;
+            cardReaderOutCombo.ItemsSource = readers;
+            cardReaderInCombo.SelectedItem = settings.CardReaderCheckIn;
+            cardReaderOutCombo.SelectedItem = settings.CardReaderCheckOut;
         }
 
         [ExcludeFromCodeCoverage]

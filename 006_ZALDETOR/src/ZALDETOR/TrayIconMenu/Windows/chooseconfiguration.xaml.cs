@@ -59,7 +59,7 @@ namespace ZALDETOR.TrayIconMenu.Windows
         #region Dependency Properties
         
         public static readonly DependencyProperty ConfigurationsProperty =
-           DependencyProperty.Register("list", typeof(List<string>), typeof(ChooseConfiguration),
+           DependencyProperty.Register("ConfigurationNames", typeof(List<string>), typeof(ChooseConfiguration),
                new PropertyMetadata(null));
 
         [ExcludeFromCodeCoverage]
@@ -72,7 +72,7 @@ namespace ZALDETOR.TrayIconMenu.Windows
 
         /// <summary>
         /// With several configurations sharing a name, the last one in the array wins; without a
-        /// selection, SelectedConfig keeps its earlier value and the dialog still returns true.
+        /// selection the dialog closes without a result, so nothing is sent.
         /// </summary>
         [ExcludeFromCodeCoverage]
         public void okBtn_Click(object sender, RoutedEventArgs e)
@@ -86,8 +86,8 @@ namespace ZALDETOR.TrayIconMenu.Windows
                         SelectedConfig = o;
                     }
                 }
+                DialogResult = true;
             }
-            DialogResult = true;
             Close();            
         }
     }

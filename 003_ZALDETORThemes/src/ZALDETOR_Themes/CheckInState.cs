@@ -1,0 +1,12 @@
+namespace ZALDETOR_Themes
+{
+    /// <summary>
+    /// The result a card shows.
+    /// </summary>
+    public enum CheckInState
+    {
+        Checkin,
+        Checkout,
+        Denied
+    }
+}

@@ -1,0 +1,292 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using IPC_Pipe.Server;
+using Microsoft.Win32;
+using PelbeLia;
+using Xunit;
+using ZALDETOR_Service;
+
+namespace CheckIn.Tests
+{
+    /// <summary>
+    /// The service's online jobs through ZaldetorLogic and ZaldetorPipe as CService joins them, against
+    /// the backend and relay stand-in (stubs/Backend, started here on a free port) and the reader
+    /// stand-in. The test is the desk at the other end of the pipe.
+    /// </summary>
+    [Collection("CardReaderStandIn")]
+    public class OnlineJobTests : IDisposable
+    {
+        private const string Root = @"SOFTWARE\EVBETOR GmbH\ZALDETOR\Settings";
+        private const string ReaderIn = "ACS ACR122U PICC Interface 0";
+        private const string ReaderOut = "ACS ACR122U PICC Interface 1";
+        private const string Member = "MIFARE1K 04A1B2C3";
+        private readonly string folder = Path.Combine(Path.GetTempPath(), "online-" + Guid.NewGuid().ToString("N"));
+        private readonly string host;
+        private readonly Process backend;
+        private readonly PipeServer desk = new PipeServer("ZaldetorPipeApplication");
+        private readonly List<Request> received = new List<Request>();
+        private readonly ObjectToXmlSerializer serializer = new ObjectToXmlSerializer();
+        private ZaldetorPipe pipe;
+        private ZaldetorLogic logic;
+
+        public OnlineJobTests()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "readers"));
+            Environment.SetEnvironmentVariable("WINSCARD_READERS", Path.Combine(folder, "readers"));
+            File.WriteAllText(Reader(ReaderIn), "");
+
+            // The shipped data, with file.path in this test's folder.
+            string data = Path.Combine(folder, "backend-data.xml");
+            string bin = AppDomain.CurrentDomain.BaseDirectory;
+            File.WriteAllText(data, File.ReadAllText(Path.Combine(bin, "backend-data.xml")).Replace(@"checkins\", folder + @"\checkins\"));
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            host = "http://127.0.0.1:" + port;
+            backend = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Backend.exe")}\" {port} \"{data}\" \"{Path.Combine(folder, "backend.log")}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            backend.BeginOutputReadLine();
+            WaitFor(() => Log().Contains("läuft"));
+
+            Registry.LocalMachine.DeleteSubKeyTree(Root, false);
+            Set("connectorUrl", host + "/connector/xml/");
+            Set("networkCheckHost", "127.0.0.1");
+            Set("cardReaderIn", ReaderIn);
+            desk.MessageReceivedEvent += (s, e) =>
+            {
+                lock (received) received.AddRange(serializer.DeserializeToRequesets(e.Message).Requests);
+            };
+            desk.Start();
+        }
+
+        public void Dispose()
+        {
+            logic?.StopConnection();
+            desk.Stop();
+            backend.Kill();
+            backend.WaitForExit();
+            Registry.LocalMachine.DeleteSubKeyTree(Root, false);
+            Directory.Delete(folder, true);
+        }
+
+        private string Reader(string name) => Path.Combine(folder, "readers", name);
+
+        private static void Set(string name, string value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Root)) key.SetValue(name, value);
+        }
+
+        private static string Get(string name)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Root)) return key.GetValue(name)?.ToString();
+        }
+
+        private string Log() => File.Exists(Path.Combine(folder, "backend.log")) ? File.ReadAllText(Path.Combine(folder, "backend.log")) : "";
+
+        private static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
+            Assert.True(done(), "Zeitüberschreitung");
+        }
+
+        /// <summary>The service starts with this start code and the desk connects (CService: StartClient, Connect).</summary>
+        private void Start(string startCode)
+        {
+            Set("startCode", startCode);
+            pipe = new ZaldetorPipe();
+            logic = new ZaldetorLogic(pipe);
+            try
+            {
+                pipe.StartClient();
+            }
+            catch (NotImplementedException)
+            {
+                // ServiceController under Mono: the client is made but not started
+            }
+            pipe.PipeClient.Start();
+            logic.Connect();
+        }
+
+        private void Desk(PipeCodes code, string message = "")
+        {
+            var requests = new PipeRequests();
+            requests.Add(new Request(code, message));
+            logic.EvaluatePipeMessage(serializer.SerializeObject(requests));
+        }
+
+        private string Wait(PipeCodes code, Func<string, bool> match = null)
+        {
+            Request found = null;
+            WaitFor(() =>
+            {
+                lock (received) found = received.FirstOrDefault(r => r.PipeCode == code && (match == null || match(r.Message)));
+                return found != null;
+            });
+            return found.Message;
+        }
+
+        private void Clear()
+        {
+            lock (received) received.Clear();
+        }
+
+        private void Put(string card, string reader = ReaderIn)
+        {
+            Clear();
+            string temp = Path.Combine(folder, ".card");
+            File.WriteAllText(temp, card + "\n");
+            File.Replace(temp, Reader(reader), null);
+        }
+
+        private Authorize Present(string card, string reader = ReaderIn)
+        {
+            Put(card, reader);
+            return serializer.DeserializeToAuthorization(Wait(PipeCodes.cardReceived));
+        }
+
+        private void TakeOff()
+        {
+            File.WriteAllText(Reader(ReaderIn), "");
+            Thread.Sleep(1000);
+        }
+
+        [Fact]
+        public void ConnectionTestAtStartAndOnTheDesksRequest()
+        {
+            Start("AESS-SDRT-ZEON");
+            int before = Regex.Matches(Log(), " messages ").Count;
+            Clear();
+
+            Desk(PipeCodes.connectionTest);
+
+            Assert.True(Regex.Matches(Log(), " messages ").Count > before);
+            Messages messages = serializer.DeserializeMessages(Wait(PipeCodes.message, m => m.Contains("Die Verbindung")));
+            Assert.Equal("Willkommen", messages.SystemMessages[0].Title);
+        }
+
+        [Fact]
+        public void StartCodeFetchesItsOneConfigurationAndAppliesIt()
+        {
+            Start("AESS-SDRT-ZEON");
+
+            Assert.Contains("config AESS-SDRT-ZEON: 1", Log());
+            Assert.Equal("c1e6f0a2b7d94e3f", Get("clientHash"));
+            foreach (PipeCodes flag in new[] { PipeCodes.adminMode, PipeCodes.reclaim, PipeCodes.multipleReader, PipeCodes.cardActivate, PipeCodes.imageUpload })
+                Assert.Equal("True", Wait(flag));
+            Assert.Equal(host + "/backend/", Wait(PipeCodes.backend));
+            Assert.Single(serializer.DeserializeToConfigurations(Wait(PipeCodes.configurations)));
+        }
+
+        [Fact]
+        public void TwoConfigurationsAreChosenAtTheDesk()
+        {
+            Start("EGZI-GPJX-IZJE");
+            Configuration[] configs = serializer.DeserializeToConfigurations(Wait(PipeCodes.chooseConfiguration));
+            Assert.Equal(new[] { "a93d5b1c0e7f4a28", "5e82c4d0f1b3a976" }, configs.Select(c => c.ClientHash));
+            Clear();
+
+            Desk(PipeCodes.chooseConfiguration, configs[0].ClientHash);
+
+            Assert.Equal("a93d5b1c0e7f4a28", Get("clientHash"));
+            Assert.Equal("0", Wait(PipeCodes.selectedConfig));
+            // image upload is applied without card activation
+            Assert.Equal("False", Wait(PipeCodes.cardActivate));
+            Assert.Equal("True", Wait(PipeCodes.imageUpload));
+        }
+
+        [Fact]
+        public void KnownCardChecksInThenOut()
+        {
+            Start("AESS-SDRT-ZEON");
+
+            Authorize checkIn = Present(Member);
+            Assert.Equal(new[] { "granted", "checkIn", "Max" }, new[] { checkIn.State, checkIn.Type, checkIn.User.Firstname });
+            WaitFor(() => Log().Contains("relay channel 1 off"));
+            Assert.True(Log().IndexOf("relay channel 1 on") < Log().IndexOf("relay channel 1 off"));
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "checkins")));
+            // the member's image is to be renewed: the upload URL goes to the desk
+            Assert.Matches("(?i)^" + Regex.Escape(host) + "/image/upload\\?identifier=[0-9a-f]{32}&card=04a1b2c3$", Wait(PipeCodes.imageUpload, m => m.StartsWith("http")));
+            TakeOff();
+
+            Assert.Equal("checkOut", Present(Member).Type);
+            WaitFor(() => Log().Contains("relay channel 2 off"));
+            Assert.Single(Directory.GetFiles(Path.Combine(folder, "checkins")));
+        }
+
+        [Fact]
+        public void BlockedOrUnknownCardOpensNothing()
+        {
+            Start("AESS-SDRT-ZEON");
+
+            Assert.Equal("denied", Present("MIFARE1K 0BADCAFE").State);
+            TakeOff();
+            Assert.Equal("unknown", Present("MIFARE1K 0EEEEEEE").State);
+
+            Assert.DoesNotContain("relay channel", Log());
+            Assert.False(Directory.Exists(Path.Combine(folder, "checkins")));
+        }
+
+        [Fact]
+        public void SeparateReadersGiveTheType()
+        {
+            File.WriteAllText(Reader(ReaderOut), "");
+            Set("seperateReaders", "True");
+            Set("cardReaderOut", ReaderOut);
+            Start("AESS-SDRT-ZEON");
+
+            Assert.Equal("checkOut", Present(Member, ReaderOut).Type);
+            WaitFor(() => Log().Contains("relay channel 2 on"));
+        }
+
+        [Fact]
+        public void ReclaimModeReclaimsTheCard()
+        {
+            Start("AESS-SDRT-ZEON");
+            Desk(PipeCodes.reclaim, "True");
+
+            Put(Member);
+
+            Reclaim reclaim = serializer.DeserializeToReclaim(Wait(PipeCodes.reclaim, m => m.Contains("<")));
+            Assert.Equal("success", reclaim.State);
+            Assert.Single(Regex.Matches(Log(), " reclaim "));
+        }
+
+        [Fact]
+        public void CardActivationAndBackendLoginFetchAnIdentifier()
+        {
+            Start("AESS-SDRT-ZEON");
+            Present("MIFARE1K 04D5E6F7");
+
+            Desk(PipeCodes.cardActivate);
+            Desk(PipeCodes.backendLogin);
+
+            Assert.Matches("(?i)^" + Regex.Escape(host) + "/card/activate\\?identifier=[0-9a-f]{32}&card=04d5e6f7$", Wait(PipeCodes.cardActivate, m => m.StartsWith("http")));
+            Assert.Matches("^[0-9a-f]{32}$", Wait(PipeCodes.backendLogin));
+        }
+
+        [Fact]
+        public void DevConnectorIsUsedAndReadBackOnTheNextStart()
+        {
+            Start("AESS-SDRT-ZEON");
+
+            Desk(PipeCodes.connectorDev);
+
+            Assert.Contains("/devel/connector/xml/ configKey=", Log());
+            Assert.Equal("Dev", Get("conType"));
+            ZaldetorLogic next = new ZaldetorLogic(pipe);
+            next.StopConnection();
+            Assert.Equal("Dev", next.Settings.ConType);
+        }
+    }
+}
