@@ -344,6 +344,10 @@ namespace ZALDETOR_Service
                 {
                     ConnectionTest();
                 }
+                else if (!OnlineMode)
+                {
+                    InitializeOffline();
+                }
 
                 Request request1 = new Request(PipeCodes.adminMode, AdminMode.ToString());
                 Request request2 = new Request(PipeCodes.reclaim, Reclaim.ToString());
@@ -1494,9 +1498,9 @@ namespace ZALDETOR_Service
 
                     if (_offlineLogger.CheckPackagesFromUser(packages))
                     {
-                        _offlineLogger.LastAuthorization.CheckedInStudio = studio;
-
                         bool checkIn = _offlineLogger.IsCheckIn(studio);
+
+                        _offlineLogger.LastAuthorization.CheckedInStudio = studio;
 
                         _offlineLogger.LastAuthorization.Authorize.State = "granted";
                         //Card Valid in this studio

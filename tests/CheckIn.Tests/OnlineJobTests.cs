@@ -45,20 +45,12 @@ namespace CheckIn.Tests
             // The shipped data, with file.path in this test's folder.
             string data = Path.Combine(folder, "backend-data.xml");
             string bin = AppDomain.CurrentDomain.BaseDirectory;
-            File.WriteAllText(data, File.ReadAllText(Path.Combine(bin, "backend-data.xml")).Replace(@"checkins\", folder + @"\checkins\"));
+            File.WriteAllText(data, File.ReadAllText(Path.Combine(bin, "backend-data.xml")).Replace(@"\tmp\belleto-checkins\", folder + @"\checkins\"));
             var free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             host = "http://127.0.0.1:" + port;
-            backend = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Backend.exe")}\" {port} \"{data}\" \"{Path.Combine(folder, "backend.log")}\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            });
-            backend.BeginOutputReadLine();
-            WaitFor(() => Log().Contains("läuft"));
-
             Registry.LocalMachine.DeleteSubKeyTree(Root, false);
             Set("connectorUrl", host + "/connector/xml/");
             Set("networkCheckHost", "127.0.0.1");
@@ -68,14 +60,30 @@ namespace CheckIn.Tests
                 lock (received) received.AddRange(serializer.DeserializeToRequesets(e.Message).Requests);
             };
             desk.Start();
+
+            backend = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Backend.exe")}\" {port} \"{data}\" \"{Path.Combine(folder, "backend.log")}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            });
+            backend.BeginOutputReadLine();
+            try
+            {
+                WaitFor(() => Log().Contains("läuft"));
+            }
+            catch
+            {
+                backend.Kill();
+                throw;
+            }
         }
 
         public void Dispose()
         {
-            logic?.StopConnection();
-            desk.Stop();
             backend.Kill();
             backend.WaitForExit();
+            logic?.StopConnection();
+            desk.Stop();
             Registry.LocalMachine.DeleteSubKeyTree(Root, false);
             Directory.Delete(folder, true);
         }

@@ -57,10 +57,16 @@ namespace ZALDETOR_Service.Logging
                 {
                     mtx.WaitOne();
 
-                    var xml = File.ReadAllText(path + DateTime.Now.ToString("MM/yyyy") + ".xml");
-                    this.authorizations = serializer.DeserializeAuthorizes(xml);
-
-                    mtx.ReleaseMutex();
+                    // released also when the month's file is not there yet, or the check-ins wait for it forever
+                    try
+                    {
+                        var xml = File.ReadAllText(path + DateTime.Now.ToString("MM/yyyy") + ".xml");
+                        this.authorizations = serializer.DeserializeAuthorizes(xml);
+                    }
+                    finally
+                    {
+                        mtx.ReleaseMutex();
+                    }
                 }
             }
             catch (Exception)
@@ -163,7 +169,7 @@ namespace ZALDETOR_Service.Logging
                     return true;
                 }
 
-                if ((LastAuthorization.LastCheckOut - LastAuthorization.LastCheckIn).Minutes < 5)
+                if ((LastAuthorization.LastCheckOut - LastAuthorization.LastCheckIn).TotalMinutes < 5)
                 {
                     return true;
                 }
@@ -337,6 +343,11 @@ namespace ZALDETOR_Service.Logging
                     bytes.Add(value);
                 }
 
+                // the record on the card starts with its length in two bytes (high byte first, the two
+                // included), which ReadBytesFromCardWithOverflow reads
+                int length = bytes.Count + 2;
+                bytes.InsertRange(0, new[] { (byte)(length / 256), (byte)(length % 256) });
+
                 var encryptedData = new byte[bytes.Count];
                 for (int i = 0; i < bytes.Count; i++)
                 {
@@ -356,6 +367,9 @@ namespace ZALDETOR_Service.Logging
             try
             {
                 string byteString = "";
+
+                // the record as read from the card: its length, the data, then the rest of the last block
+                data = data.Skip(2).Take(data[0] * 256 + data[1] - 2).ToArray();
 
                 // convert data to bit-string
                 for (int i = 0; i < data.Length; i++)
