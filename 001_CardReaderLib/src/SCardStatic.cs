@@ -16,35 +16,17 @@ namespace CardReaderLib
             UNAWARE = 0x00000000,
             IGNORE = 0x00000001,
             CHANGED = 0x00000002,
-            UNKNOWN = 0x00000004,
-            UNAVAILABLE = 0x00000008,
-            EMPTY = 0x00000010,
-            PRESENT = 0x00000020,
-            ATRMATCH = 0x00000040,
-            EXCLUSIVE = 0x00000080,
-            INUSE = 0x00000100,
-            MUTE = 0x00000200
+            INUSE = 0x00000100
         }
 
         public enum SCardErrorCode : uint
         {
             S_SUCCESS = 0x00000000,
-            E_CANCELLED = 0x80100002,
-            E_INVALID_HANDLE = 0x80100003,
-            E_INVALID_PARAMETER = 0x80100004,
-            E_INSUFFICIENT_BUFFER = 0x80100008,
-            E_UNKNOWN_READER = 0x80100009,
-            E_TIMEOUT = 0x8010000A,
-            E_NO_SMARTCARD = 0x8010000C,
-            E_READER_UNAVAILABLE = 0x80100017,
-            E_NODEVICE = 0x8010002E,
-            W_REMOVED_CARD = 0x80100069
+            E_NODEVICE = 0x8010002E
         }
 
         public enum SCardScope
         {
-            SCARD_SCOPE_USER = 0,
-            SCARD_SCOPE_TERMINAL = 1,
             SCARD_SCOPE_SYSTEM = 2
         }
 
@@ -141,16 +123,7 @@ namespace CardReaderLib
             switch (unchecked((uint)ReturnCode))
             {
                 case (uint)SCardErrorCode.S_SUCCESS: return "SCARD_S_SUCCESS: Kein Fehler.";
-                case (uint)SCardErrorCode.E_CANCELLED: return "SCARD_E_CANCELLED: Die Aktion wurde abgebrochen.";
-                case (uint)SCardErrorCode.E_INVALID_HANDLE: return "SCARD_E_INVALID_HANDLE: Ungültiges Handle.";
-                case (uint)SCardErrorCode.E_INVALID_PARAMETER: return "SCARD_E_INVALID_PARAMETER: Ungültiger Parameter.";
-                case (uint)SCardErrorCode.E_INSUFFICIENT_BUFFER: return "SCARD_E_INSUFFICIENT_BUFFER: Der Puffer ist zu klein.";
-                case (uint)SCardErrorCode.E_UNKNOWN_READER: return "SCARD_E_UNKNOWN_READER: Unbekannter Kartenleser.";
-                case (uint)SCardErrorCode.E_TIMEOUT: return "SCARD_E_TIMEOUT: Die Wartezeit ist abgelaufen.";
-                case (uint)SCardErrorCode.E_NO_SMARTCARD: return "SCARD_E_NO_SMARTCARD: Keine Karte im Leser.";
-                case (uint)SCardErrorCode.E_READER_UNAVAILABLE: return "SCARD_E_READER_UNAVAILABLE: Der Kartenleser ist nicht verfügbar.";
                 case (uint)SCardErrorCode.E_NODEVICE: return "SCARD_E_NO_READERS_AVAILABLE: Kein Kartenleser verfügbar.";
-                case (uint)SCardErrorCode.W_REMOVED_CARD: return "SCARD_W_REMOVED_CARD: Die Karte wurde entfernt.";
                 default: return "Fehlercode 0x" + ReturnCode.ToString("X8");
             }
         }

@@ -19,16 +19,11 @@ namespace CefSharp
         public bool IsLoading { get; }
     }
 
-    public interface ICookieManager
-    {
-        bool DeleteCookies(string url, string name, object callback);
-    }
-
     /// <summary>
     /// The browser's cookies are those of the system's internet session, which ending the
     /// session drops.
     /// </summary>
-    internal class CookieManager : ICookieManager
+    public class CookieManager
     {
         private const int INTERNET_OPTION_END_BROWSER_SESSION = 42;
 
@@ -41,21 +36,13 @@ namespace CefSharp
         }
     }
 
-    /// <summary>
-    /// Initialize once per process, as Chromium allows: a second call throws.
-    /// </summary>
     public static class Cef
     {
-        private static bool initialized;
-
+        /// <summary>
+        /// WPF's WebBrowser needs no process-wide setup.
+        /// </summary>
         public static bool Initialize(Wpf.CefSettings settings)
         {
-            if (initialized)
-            {
-                throw new InvalidOperationException("Cef.Initialize can only be called once per process.");
-            }
-
-            initialized = true;
             return true;
         }
 
@@ -66,7 +53,7 @@ namespace CefSharp
         {
         }
 
-        public static ICookieManager GetGlobalCookieManager()
+        public static CookieManager GetGlobalCookieManager()
         {
             return new CookieManager();
         }

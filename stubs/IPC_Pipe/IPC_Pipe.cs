@@ -95,8 +95,6 @@ namespace IPC_Pipe.Server
 
         public void Start()
         {
-            if (IsStarted)
-                return;
             _stopping = false;
             _stream = CreateStream();
             _thread = new Thread(Listen) { IsBackground = true, Name = "PipeServer " + _name };
@@ -199,8 +197,6 @@ namespace IPC_Pipe.Client
         {
             lock (_lock)
             {
-                if (IsStarted)
-                    return;
                 try
                 {
                     _stream = new NamedPipeClientStream(".", _name, PipeDirection.Out);
@@ -230,8 +226,6 @@ namespace IPC_Pipe.Client
         {
             lock (_lock)
             {
-                if (!IsStarted)
-                    throw new InvalidOperationException("PipeClient " + _name + " is not started.");
                 try
                 {
                     PipeFrame.Write(_stream, message);

@@ -5,7 +5,7 @@
  * and ISO wrapped (90 INS 00 00 [Lc data] 00 -> data 91 status); a longer answer or a longer
  * write goes on in AF frames. PICC and applications with their keys and key settings, standard,
  * backup, value and record files, transactions (commit/abort), legacy DES/2K3DES authentication
- * and ChangeKey (DES from libcrypto), AES authentication. Files are read and written in plain
+ * and ChangeKey (DES from libcrypto). Files are read and written in plain
  * communication mode (no MAC, no encipherment).
  *
  * The card's state follows the header line of its card file, one entity a line, bytes in hex:
@@ -19,7 +19,6 @@
  * A card file with the header only is a new card: key settings 0F, one DES key, all zero.
  */
 #define OPENSSL_SUPPRESS_DEPRECATED
-#include <openssl/aes.h>
 #include <openssl/des.h>
 #include <openssl/rand.h>
 #include <stdio.h>
@@ -65,10 +64,10 @@ static int dirty;
 static struct
 {
     char path[1024];
-    int fresh, app, authkey, aes;
-    unsigned char sel[3], skey[16], iv[16];
+    int fresh, app, authkey;
+    unsigned char sel[3], skey[16];
     int pending, akey, wins, wfile, woff, wlen;
-    unsigned char rnd[16];
+    unsigned char rnd[8];
     unsigned char ans[8192], win[8192];
     int winlen;
     int anslen, frames[256], nframes, frame;
@@ -155,23 +154,11 @@ static void des(const unsigned char key[16], const unsigned char in[8], unsigned
     DES_ecb3_encrypt((const_DES_cblock *)in, (DES_cblock *)out, &s1, &s2, &s1, enc ? DES_ENCRYPT : DES_DECRYPT);
 }
 
-static void aes(const unsigned char key[16], unsigned char iv[16], const unsigned char *in, unsigned char *out, int n, int enc)
-{
-    AES_KEY k;
-    if (enc)
-        AES_set_encrypt_key(key, 128, &k);
-    else
-        AES_set_decrypt_key(key, 128, &k);
-    AES_cbc_encrypt(in, out, n, &k, iv, enc ? AES_ENCRYPT : AES_DECRYPT);
-}
-
 static void rotate(unsigned char *out, const unsigned char *in, int n)
 {
     memcpy(out, in + 1, n - 1);
     out[n - 1] = in[0];
 }
-
-static int is_aes(const dapp *a) { return (a->nk & 0xC0) == 0x80; }
 
 /* ---- the card file ---- */
 
@@ -417,31 +404,19 @@ static int read_out(const unsigned char *p, int total, int off, int len)
 
 /* ---- commands ---- */
 
-static int authenticate(int aes_auth, const unsigned char *d, int n)
+static int authenticate(const unsigned char *d, int n)
 {
     dapp *a = &apps[S.app];
-    unsigned char c[16], iv[16] = { 0 };
+    unsigned char c[8];
     S.authkey = -1;
     if (n != 1)
         return ST_LENGTH;
     if (d[0] >= (a->nk & 15))
         return ST_NO_SUCH_KEY;
-    if (aes_auth != is_aes(a))
-        return ST_AUTHENTICATION;
     S.akey = d[0];
-    S.aes = aes_auth;
-    RAND_bytes(S.rnd, 16);
-    if (aes_auth)
-    {
-        aes(a->keys[d[0]], iv, S.rnd, c, 16, 1);
-        memcpy(S.iv, c, 16);
-        put(c, 16);
-    }
-    else
-    {
-        des(a->keys[d[0]], S.rnd, c, 1);
-        put(c, 8);
-    }
+    RAND_bytes(S.rnd, 8);
+    des(a->keys[d[0]], S.rnd, c, 1);
+    put(c, 8);
     S.pending = P_AUTH;
     return ST_MORE;
 }
@@ -450,44 +425,31 @@ static int authenticate(int aes_auth, const unsigned char *d, int n)
 static int authenticate_more(const unsigned char *d, int n)
 {
     const unsigned char *key = apps[S.app].keys[S.akey];
-    unsigned char p[32], rot[16], c[16];
-    int i, bs = S.aes ? 16 : 8;
-    if (n != 2 * bs)
+    unsigned char p[16], rot[8], c[8];
+    int i;
+    if (n != 16)
         return ST_LENGTH;
-    if (S.aes)
-    {
-        unsigned char iv[16];
-        memcpy(iv, d + 16, 16);
-        aes(key, S.iv, d, p, 32, 0);
-        memcpy(S.iv, iv, 16);
-    }
-    else
-    {
-        /* legacy: the reader deciphers what it sends, so the card enciphers to read it */
-        des(key, d, p, 1);
-        des(key, d + 8, p + 8, 1);
-        for (i = 0; i < 8; i++)
-            p[8 + i] ^= d[i];
-    }
-    rotate(rot, S.rnd, bs);
-    if (memcmp(p + bs, rot, bs) != 0)
+    /* legacy: the reader deciphers what it sends, so the card enciphers to read it */
+    des(key, d, p, 1);
+    des(key, d + 8, p + 8, 1);
+    for (i = 0; i < 8; i++)
+        p[8 + i] ^= d[i];
+    rotate(rot, S.rnd, 8);
+    if (memcmp(p + 8, rot, 8) != 0)
         return ST_AUTHENTICATION;
     S.authkey = S.akey;
     memcpy(S.skey, p, 4);
     memcpy(S.skey + 4, S.rnd, 4);
-    if (S.aes || memcmp(key, key + 8, 8) != 0)
+    if (memcmp(key, key + 8, 8) != 0)
     {
-        memcpy(S.skey + 8, p + bs - 4, 4);
-        memcpy(S.skey + 12, S.rnd + bs - 4, 4);
+        memcpy(S.skey + 8, p + 4, 4);
+        memcpy(S.skey + 12, S.rnd + 4, 4);
     }
     else
         memcpy(S.skey + 8, S.skey, 8);
-    rotate(rot, p, bs);
-    if (S.aes)
-        aes(key, S.iv, rot, c, 16, 1);
-    else
-        des(key, rot, c, 1);
-    put(c, bs);
+    rotate(rot, p, 8);
+    des(key, rot, c, 1);
+    put(c, 8);
     return ST_OK;
 }
 
@@ -514,8 +476,6 @@ static int change_key(const unsigned char *d, int n)
         return ST_PERMISSION;
     else if (S.authkey != (ck == 0xE ? no : ck))
         return ST_AUTHENTICATION;
-    if (S.aes)
-        return ST_INTEGRITY; /* an AES session takes no legacy cryptogram */
     /* the reader deciphers in CBC send mode; the card enciphers each block and XORs the one before */
     for (i = 0; i < 24; i += 8)
     {
@@ -752,8 +712,7 @@ static int command(int ins, const unsigned char *d, int n)
     switch (ins)
     {
         case 0x0A:
-        case 0xAA:
-            return authenticate(ins == 0xAA, d, n);
+            return authenticate(d, n);
         case 0xC4:
             return change_key(d, n);
         case 0x45: /* GetKeySettings */
@@ -766,7 +725,7 @@ static int command(int ins, const unsigned char *d, int n)
             if ((d[0] & 0x3F) >= (a->nk & 15))
                 return ST_NO_SUCH_KEY;
             for (st = 0, i = 0; i < 8; i++)
-                st = st << 1 | (is_aes(a) ? 0 : a->keys[d[0] & 0x3F][i] & 1);
+                st = st << 1 | (a->keys[d[0] & 0x3F][i] & 1);
             put_le(st, 1);
             return ST_OK;
         case 0x5A: /* SelectApplication */

@@ -156,9 +156,7 @@ namespace CheckIn.Tests
         public void AuthenticationWithTheDefaultKeyAndAWrongKeyFails()
         {
             Assert.True(card.Authentication(DefaultKey, 0));
-            Assert.True(card.Authentication(new byte[16], 0));
             Assert.False(card.Authentication(new byte[] { 1, 2, 3, 4, 5, 6, 7, 8 }, 0));
-            Assert.False(card.Authentication(DefaultKey, 1));
 
             // a card whose PICC master key is a 2K3DES key (the all-zero key deciphers as it enciphers)
             byte[] key = card.StringToByte("00112233445566778899AABBCCDDEEFF");

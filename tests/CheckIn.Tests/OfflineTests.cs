@@ -4,8 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using IPC_Pipe.Server;
-using Microsoft.Win32;
 using PelbeLia;
 using Xunit;
 using ZALDETOR_Service;
@@ -19,51 +17,27 @@ namespace CheckIn.Tests
     /// reader stand-in; the test is the desk at the other end of the pipe. Then OfflineLogger's rules.
     /// </summary>
     [Collection("CardReaderStandIn")]
-    public class OfflineTests : IDisposable
+    public class OfflineTests : ServiceJobTest
     {
-        private const string Root = @"SOFTWARE\EVBETOR GmbH\ZALDETOR\Settings";
-        private const string ReaderIn = "ACS ACR122U PICC Interface 0";
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "offline-" + Guid.NewGuid().ToString("N"));
-        private readonly PipeServer desk = new PipeServer("ZaldetorPipeApplication");
-        private readonly List<Request> received = new List<Request>();
-        private readonly ObjectToXmlSerializer serializer = new ObjectToXmlSerializer();
         private readonly OfflineLogger offline;
-        private ZaldetorLogic logic;
 
         public OfflineTests()
         {
             // the record and the OfflineData file name use the German date format
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-            Directory.CreateDirectory(Path.Combine(folder, "readers"));
-            Environment.SetEnvironmentVariable("WINSCARD_READERS", Path.Combine(folder, "readers"));
-            File.WriteAllText(Reader(), "");
-            Registry.LocalMachine.DeleteSubKeyTree(Root, false);
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Root))
-            {
-                key.SetValue("CSPath", folder);
-                key.SetValue("networkCheckHost", "198.51.100.1");
-                key.SetValue("cardReaderIn", ReaderIn);
-                key.SetValue("studio", "12");
-                key.SetValue("studioPackages", "3;5");
-            }
+            Set("CSPath", folder);
+            Set("networkCheckHost", "198.51.100.1");
+            Set("cardReaderIn", ReaderIn);
+            Set("studio", "12");
+            Set("studioPackages", "3;5");
             offline = new OfflineLogger();
-            desk.MessageReceivedEvent += (s, e) =>
-            {
-                lock (received) received.AddRange(serializer.DeserializeToRequesets(e.Message).Requests);
-            };
-            desk.Start();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            logic?.StopConnection();
-            desk.Stop();
-            Registry.LocalMachine.DeleteSubKeyTree(Root, false);
             CultureInfo.DefaultThreadCurrentCulture = null;
-            Directory.Delete(folder, true);
+            base.Dispose();
         }
-
-        private string Reader() => Path.Combine(folder, "readers", ReaderIn);
 
         /// <summary>The record as WriteOfflineDataToCard builds it.</summary>
         private static string Record(string packages, DateTime expire, string studio, DateTime lastCheckIn, DateTime lastCheckOut)
@@ -84,27 +58,6 @@ namespace CheckIn.Tests
             return string.Join("\n", lines);
         }
 
-        private Authorize Present(string card)
-        {
-            lock (received) received.Clear();
-            string temp = Path.Combine(folder, ".card");
-            File.WriteAllText(temp, card + "\n");
-            File.Replace(temp, Reader(), null);
-            return serializer.DeserializeToAuthorization(Wait(PipeCodes.cardReceived));
-        }
-
-        private string Wait(PipeCodes code)
-        {
-            Request found = null;
-            for (int i = 0; i < 200 && found == null; i++)
-            {
-                Thread.Sleep(50);
-                lock (received) found = received.FirstOrDefault(r => r.PipeCode == code);
-            }
-            Assert.True(found != null, "Keine Nachricht " + code);
-            return found.Message;
-        }
-
         private List<OfflineAuthorization> OfflineData()
         {
             return serializer.DeserializeAuthorizes(File.ReadAllText(Path.Combine(folder, "OfflineData", DateTime.Now.ToString("MM/yyyy") + ".xml")));
@@ -115,18 +68,7 @@ namespace CheckIn.Tests
         {
             // the member came from studio 7, checked in there an hour ago
             byte[] record = offline.EncryptOfflineData(Record("1;3", DateTime.Now.AddYears(1), "7", DateTime.Now.AddHours(-1), default(DateTime)));
-            var pipe = new ZaldetorPipe();
-            logic = new ZaldetorLogic(pipe);
-            try
-            {
-                pipe.StartClient();
-            }
-            catch (NotImplementedException)
-            {
-                // ServiceController under Mono: the client is made but not started
-            }
-            pipe.PipeClient.Start();
-            logic.Connect();
+            Start();
             Assert.Equal("Keine bestehende Internetverbindung.", Wait(PipeCodes.networkConnection));
 
             Authorize checkIn = Present(Card(record));
@@ -134,8 +76,8 @@ namespace CheckIn.Tests
             Assert.Equal(new[] { "granted", "checkIn", "Anna" }, new[] { checkIn.State, checkIn.Type, checkIn.User.Firstname });
             Assert.Equal("checkIn", OfflineData().Single().Authorize.Type);
             // the card now says: checked in here just now
-            string card = File.ReadAllText(Reader());
-            File.WriteAllText(Reader(), "");
+            string card = File.ReadAllText(Reader(ReaderIn));
+            File.WriteAllText(Reader(ReaderIn), "");
             Thread.Sleep(1000);
 
             Authorize checkOut = Present(card);

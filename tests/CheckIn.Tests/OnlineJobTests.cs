@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -7,8 +6,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
-using IPC_Pipe.Server;
-using Microsoft.Win32;
 using PelbeLia;
 using Xunit;
 using ZALDETOR_Service;
@@ -21,27 +18,14 @@ namespace CheckIn.Tests
     /// stand-in. The test is the desk at the other end of the pipe.
     /// </summary>
     [Collection("CardReaderStandIn")]
-    public class OnlineJobTests : IDisposable
+    public class OnlineJobTests : ServiceJobTest
     {
-        private const string Root = @"SOFTWARE\EVBETOR GmbH\ZALDETOR\Settings";
-        private const string ReaderIn = "ACS ACR122U PICC Interface 0";
-        private const string ReaderOut = "ACS ACR122U PICC Interface 1";
         private const string Member = "MIFARE1K 04A1B2C3";
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "online-" + Guid.NewGuid().ToString("N"));
         private readonly string host;
         private readonly Process backend;
-        private readonly PipeServer desk = new PipeServer("ZaldetorPipeApplication");
-        private readonly List<Request> received = new List<Request>();
-        private readonly ObjectToXmlSerializer serializer = new ObjectToXmlSerializer();
-        private ZaldetorPipe pipe;
-        private ZaldetorLogic logic;
 
         public OnlineJobTests()
         {
-            Directory.CreateDirectory(Path.Combine(folder, "readers"));
-            Environment.SetEnvironmentVariable("WINSCARD_READERS", Path.Combine(folder, "readers"));
-            File.WriteAllText(Reader(ReaderIn), "");
-
             // The shipped data, with file.path in this test's folder.
             string data = Path.Combine(folder, "backend-data.xml");
             string bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -51,15 +35,9 @@ namespace CheckIn.Tests
             int port = ((IPEndPoint)free.LocalEndpoint).Port;
             free.Stop();
             host = "http://127.0.0.1:" + port;
-            Registry.LocalMachine.DeleteSubKeyTree(Root, false);
             Set("connectorUrl", host + "/connector/xml/");
             Set("networkCheckHost", "127.0.0.1");
             Set("cardReaderIn", ReaderIn);
-            desk.MessageReceivedEvent += (s, e) =>
-            {
-                lock (received) received.AddRange(serializer.DeserializeToRequesets(e.Message).Requests);
-            };
-            desk.Start();
 
             backend = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "Backend.exe")}\" {port} \"{data}\" \"{Path.Combine(folder, "backend.log")}\"")
             {
@@ -78,52 +56,20 @@ namespace CheckIn.Tests
             }
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
             backend.Kill();
             backend.WaitForExit();
-            logic?.StopConnection();
-            desk.Stop();
-            Registry.LocalMachine.DeleteSubKeyTree(Root, false);
-            Directory.Delete(folder, true);
-        }
-
-        private string Reader(string name) => Path.Combine(folder, "readers", name);
-
-        private static void Set(string name, string value)
-        {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Root)) key.SetValue(name, value);
-        }
-
-        private static string Get(string name)
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Root)) return key.GetValue(name)?.ToString();
+            base.Dispose();
         }
 
         private string Log() => File.Exists(Path.Combine(folder, "backend.log")) ? File.ReadAllText(Path.Combine(folder, "backend.log")) : "";
 
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
-            Assert.True(done(), "Zeitüberschreitung");
-        }
-
-        /// <summary>The service starts with this start code and the desk connects (CService: StartClient, Connect).</summary>
+        /// <summary>The service starts with this start code and the desk connects.</summary>
         private void Start(string startCode)
         {
             Set("startCode", startCode);
-            pipe = new ZaldetorPipe();
-            logic = new ZaldetorLogic(pipe);
-            try
-            {
-                pipe.StartClient();
-            }
-            catch (NotImplementedException)
-            {
-                // ServiceController under Mono: the client is made but not started
-            }
-            pipe.PipeClient.Start();
-            logic.Connect();
+            Start();
         }
 
         private void Desk(PipeCodes code, string message = "")
@@ -131,36 +77,6 @@ namespace CheckIn.Tests
             var requests = new PipeRequests();
             requests.Add(new Request(code, message));
             logic.EvaluatePipeMessage(serializer.SerializeObject(requests));
-        }
-
-        private string Wait(PipeCodes code, Func<string, bool> match = null)
-        {
-            Request found = null;
-            WaitFor(() =>
-            {
-                lock (received) found = received.FirstOrDefault(r => r.PipeCode == code && (match == null || match(r.Message)));
-                return found != null;
-            });
-            return found.Message;
-        }
-
-        private void Clear()
-        {
-            lock (received) received.Clear();
-        }
-
-        private void Put(string card, string reader = ReaderIn)
-        {
-            Clear();
-            string temp = Path.Combine(folder, ".card");
-            File.WriteAllText(temp, card + "\n");
-            File.Replace(temp, Reader(reader), null);
-        }
-
-        private Authorize Present(string card, string reader = ReaderIn)
-        {
-            Put(card, reader);
-            return serializer.DeserializeToAuthorization(Wait(PipeCodes.cardReceived));
         }
 
         private void TakeOff()

@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using IPC_Pipe.Client;
+using IPC_Pipe.Server;
 using Microsoft.Win32;
 using PelbeLia;
 using Xunit;
@@ -14,29 +16,125 @@ using ZALDETOR_Service;
 namespace CheckIn.Tests
 {
     /// <summary>
+    /// What the service's job tests share: the reader stand-in's folder (stubs/winscard), the
+    /// service's settings in the registry, and the desk at the other end of the pipe, which keeps
+    /// every request the service sends it.
+    /// </summary>
+    public abstract class ServiceJobTest : IDisposable
+    {
+        protected const string Root = @"SOFTWARE\EVBETOR GmbH\ZALDETOR\Settings";
+        protected const string ReaderIn = "ACS ACR122U PICC Interface 0";
+        protected const string ReaderOut = "ACS ACR122U PICC Interface 1";
+        protected readonly string folder = Path.Combine(Path.GetTempPath(), "service-" + Guid.NewGuid().ToString("N"));
+        protected readonly ObjectToXmlSerializer serializer = new ObjectToXmlSerializer();
+        private readonly PipeServer desk = new PipeServer("ZaldetorPipeApplication");
+        private readonly List<Request> received = new List<Request>();
+        protected ZaldetorPipe pipe;
+        protected ZaldetorLogic logic;
+
+        protected ServiceJobTest()
+        {
+            Directory.CreateDirectory(Path.Combine(folder, "readers"));
+            Environment.SetEnvironmentVariable("WINSCARD_READERS", Path.Combine(folder, "readers"));
+            File.WriteAllText(Reader(ReaderIn), "");
+            Registry.LocalMachine.DeleteSubKeyTree(Root, false);
+            desk.MessageReceivedEvent += (s, e) =>
+            {
+                lock (received) received.AddRange(serializer.DeserializeToRequesets(e.Message).Requests);
+            };
+            desk.Start();
+        }
+
+        public virtual void Dispose()
+        {
+            logic?.StopConnection();
+            desk.Stop();
+            Registry.LocalMachine.DeleteSubKeyTree(Root, false);
+            Directory.Delete(folder, true);
+        }
+
+        protected string Reader(string name) => Path.Combine(folder, "readers", name);
+
+        protected static void Set(string name, string value)
+        {
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Root)) key.SetValue(name, value);
+        }
+
+        protected static string Get(string name)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Root)) return key.GetValue(name)?.ToString();
+        }
+
+        protected static void WaitFor(Func<bool> done)
+        {
+            for (int i = 0; i < 200 && !done(); i++) Thread.Sleep(50);
+            Assert.True(done(), "Zeitüberschreitung");
+        }
+
+        /// <summary>The service starts and the desk connects (CService: StartClient, Connect).</summary>
+        protected void Start()
+        {
+            pipe = new ZaldetorPipe();
+            logic = new ZaldetorLogic(pipe);
+            try
+            {
+                pipe.StartClient();
+            }
+            catch (NotImplementedException)
+            {
+                // ServiceController under Mono: the client is made but not started
+            }
+            pipe.PipeClient.Start();
+            logic.Connect();
+        }
+
+        protected string Wait(PipeCodes code, Func<string, bool> match = null)
+        {
+            Request found = null;
+            WaitFor(() =>
+            {
+                lock (received) found = received.FirstOrDefault(r => r.PipeCode == code && (match == null || match(r.Message)));
+                return found != null;
+            });
+            return found.Message;
+        }
+
+        protected void Clear()
+        {
+            lock (received) received.Clear();
+        }
+
+        protected void Put(string card, string reader = ReaderIn)
+        {
+            Clear();
+            string temp = Path.Combine(folder, ".card");
+            File.WriteAllText(temp, card + "\n");
+            File.Replace(temp, Reader(reader), null);
+        }
+
+        protected Authorize Present(string card, string reader = ReaderIn)
+        {
+            Put(card, reader);
+            return serializer.DeserializeToAuthorization(Wait(PipeCodes.cardReceived));
+        }
+    }
+
+    /// <summary>
     /// The check-in service's pipe jobs: CService is built as mono-service builds it, and a client
-    /// sends a PipeRequests to "ZaldetorPipeService" as the desk application does. The card reader
-    /// is the stand-in (stubs/winscard); the connector is a listener in this test that only
-    /// records what the service posts to it.
+    /// sends a PipeRequests to "ZaldetorPipeService" as the desk application does. The connector
+    /// is a listener in this test that only records what the service posts to it.
     /// </summary>
     [Collection("CardReaderStandIn")]
-    public class ServiceTests : IDisposable
+    public class ServiceTests : ServiceJobTest
     {
-        private const string Root = @"SOFTWARE\EVBETOR GmbH\ZALDETOR\Settings";
-        private const string ReaderIn = "ACS ACR122U PICC Interface 0";
-        private const string ReaderOut = "ACS ACR122U PICC Interface 1";
-        private readonly string folder = Path.Combine(Path.GetTempPath(), "winscard-" + Guid.NewGuid().ToString("N"));
         private readonly HttpListener connector = new HttpListener();
         private readonly BlockingCollection<string> posted = new BlockingCollection<string>();
         private readonly CService service;
-        private PipeClient desk;
+        private PipeClient client;
 
         public ServiceTests()
         {
-            Directory.CreateDirectory(folder);
-            Environment.SetEnvironmentVariable("WINSCARD_READERS", folder);
-            File.WriteAllText(Path.Combine(folder, ReaderIn), "");
-            File.WriteAllText(Path.Combine(folder, ReaderOut), "");
+            File.WriteAllText(Reader(ReaderOut), "");
 
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
@@ -46,26 +144,18 @@ namespace CheckIn.Tests
             connector.Start();
             new Thread(Answer) { IsBackground = true }.Start();
 
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Root))
-            {
-                key.SetValue("connectorUrl", url);
-                key.SetValue("networkCheckHost", "127.0.0.1");
-                foreach (string name in new[] { "startCode", "clientHash", "cardReaderIn", "cardReaderOut", "prxurl", "prxport", "prxuser", "prxpw" })
-                    key.SetValue(name, "");
-                key.SetValue("seperateReaders", "false");
-                key.SetValue("useproxy", "false");
-                key.SetValue("multipleReaderAllowed", "false");
-            }
+            Set("connectorUrl", url);
+            Set("networkCheckHost", "127.0.0.1");
 
             service = new CService();
         }
 
-        public void Dispose()
+        public override void Dispose()
         {
-            desk?.Stop();
+            client?.Stop();
             service.Stop();
             connector.Close();
-            Directory.Delete(folder, true);
+            base.Dispose();
         }
 
         private void Answer()
@@ -90,25 +180,12 @@ namespace CheckIn.Tests
 
         private void SendFromDesk(PipeCodes code, string message)
         {
-            desk = new PipeClient("ZaldetorPipeService");
-            desk.Start();
-            Assert.True(desk.IsStarted);
+            client = new PipeClient("ZaldetorPipeService");
+            client.Start();
+            Assert.True(client.IsStarted);
             var requests = new PipeRequests();
             requests.Add(new Request(code, message));
-            desk.SendMessage(new ObjectToXmlSerializer().SerializeObject(requests));
-        }
-
-        private static string Stored(string name)
-        {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Root))
-                return key.GetValue(name)?.ToString();
-        }
-
-        private static void WaitFor(Func<bool> done)
-        {
-            for (int i = 0; i < 100 && !done(); i++)
-                Thread.Sleep(100);
-            Assert.True(done(), "Der Dienst hat die Nachricht nicht ausgeführt.");
+            client.SendMessage(serializer.SerializeObject(requests));
         }
 
         private string WaitForPost(string part)
@@ -125,23 +202,22 @@ namespace CheckIn.Tests
         [Fact]
         public void SettingsFromTheDeskLandInTheRegistry()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(Root, true))
-                key.SetValue("startCode", "START-1");
+            Set("startCode", "START-1");
             var settings = new Settings
             {
                 CardReaderCheckIn = ReaderIn, CardReaderCheckOut = ReaderOut, SeperateReaders = true,
                 UseProxy = true, ProxyUrl = "127.0.0.1", ProxyPort = "3128", ProxyUserName = "proxy", ProxyPassword = "geheim"
             };
 
-            SendFromDesk(PipeCodes.settingsChanged, new ObjectToXmlSerializer().SerializeObject(settings));
+            SendFromDesk(PipeCodes.settingsChanged, serializer.SerializeObject(settings));
 
-            WaitFor(() => Stored("prxurl") == "127.0.0.1");
-            Assert.Equal(ReaderIn, Stored("cardReaderIn"));
-            Assert.Equal(ReaderOut, Stored("cardReaderOut"));
-            Assert.Equal("3128", Stored("prxport"));
-            Assert.Equal("proxy", Stored("prxuser"));
-            Assert.Equal(new RegistrySetter().CryptString("geheim"), Stored("prxpw"));
-            Assert.NotEqual("geheim", Stored("prxpw"));
+            WaitFor(() => Get("prxurl") == "127.0.0.1");
+            Assert.Equal(ReaderIn, Get("cardReaderIn"));
+            Assert.Equal(ReaderOut, Get("cardReaderOut"));
+            Assert.Equal("3128", Get("prxport"));
+            Assert.Equal("proxy", Get("prxuser"));
+            Assert.Equal(new RegistrySetter().CryptString("geheim"), Get("prxpw"));
+            Assert.NotEqual("geheim", Get("prxpw"));
 
             // As the service reads them back on its next start.
             Settings read = new RegistrySetter().GetValuesFromRegistry();
@@ -155,9 +231,9 @@ namespace CheckIn.Tests
         public void SelectedReaderIsStoredAndItsCardsReachTheService()
         {
             SendFromDesk(PipeCodes.selectReader, ReaderIn);
-            WaitFor(() => Stored("cardReaderIn") == ReaderIn);
+            WaitFor(() => Get("cardReaderIn") == ReaderIn);
 
-            File.WriteAllText(Path.Combine(folder, ReaderIn), "MIFARE1K 04A1B2C3\n");
+            File.WriteAllText(Reader(ReaderIn), "MIFARE1K 04A1B2C3\n");
 
             string authorize = WaitForPost("<authorize");
             Assert.Contains("04a1b2c3", authorize);
@@ -170,7 +246,7 @@ namespace CheckIn.Tests
 
             string config = WaitForPost("START-42");
             Assert.Contains("<config", config);
-            Assert.Equal("START-42", Stored("startCode"));
+            Assert.Equal("START-42", Get("startCode"));
         }
     }
 }

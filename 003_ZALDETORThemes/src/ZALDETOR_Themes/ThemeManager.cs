@@ -34,15 +34,8 @@ namespace ZALDETOR_Themes
         {
             if (cardWindow == null)
             {
-                CardWindow window = new CardWindow();
-                window.Closed += (sender, e) =>
-                {
-                    if (cardWindow == window)
-                    {
-                        cardWindow = null;
-                    }
-                };
-                cardWindow = window;
+                cardWindow = new CardWindow();
+                cardWindow.Closed += (sender, e) => cardWindow = null;
             }
 
             cardWindow.Countdown = countdown;

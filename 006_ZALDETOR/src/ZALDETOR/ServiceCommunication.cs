@@ -75,7 +75,7 @@ namespace ZALDETOR
 
         /// <summary>
         /// The getter only asks the service for the reader list and returns the list it has now.
-        /// The fresh list comes later as SAVE_CARD_READER_LIST.
+        /// The fresh list comes later as readerList.
         /// </summary>
         public List<string> Readers
         {
@@ -96,7 +96,7 @@ namespace ZALDETOR
         }
 
         /// <summary>
-        /// Works like Readers: the reply arrives as INACTIVE_CARD_READER and replaces the list
+        /// Works like Readers: the reply arrives as inactiveReader and replaces the list
         /// later.
         /// </summary>
         public List<string> InactiveReaders
@@ -302,7 +302,7 @@ namespace ZALDETOR
                             //Code 14
                             Configuration[] cs = serializer.DeserializeToConfigurations(r.Message);
                             // This replaces the configuration list without showing a dialog;
-                            // SELECT_CONFIGURATION is the code that asks the user.
+                            // chooseConfiguration is the code that asks the user.
                             settings.Configurations = cs;
                             break;
                         case PipeCodes.selectedConfig:

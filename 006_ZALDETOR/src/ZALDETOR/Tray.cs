@@ -211,7 +211,7 @@ namespace ZALDETOR
             {
                 registrySetter.Settings = current;
                 registrySetter.SaveSettingsInRegistry();
-                serviceCommunication.SendMessage(PipeCodes.settingsChanged, (object)current);
+                serviceCommunication.SendMessage(PipeCodes.settingsChanged, current);
 
                 if (chosen != null && Array.IndexOf(current.Configurations, chosen) != current.SelectedConfig)
                 {
