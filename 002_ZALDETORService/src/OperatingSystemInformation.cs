@@ -54,7 +54,7 @@ namespace ZALDETOR_Service
         public string GetArchitecture()
         {
             return Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE",
-                EnvironmentVariableTarget.Machine).ToLower();
+                EnvironmentVariableTarget.Machine)?.ToLower() ?? "";
         }
     }
 }

@@ -33,6 +33,7 @@ namespace ZALDETOR_Service
         private string configKey = "";
 
         private string conType = "Live";
+        private int selectedConfig = 0;
 
         private string cardActivationUrl = "";
         private string imageUploadUrl = "";
@@ -181,6 +182,15 @@ namespace ZALDETOR_Service
         {
             get { return conType; }
             set { conType = value; }
+        }
+
+        /// <summary>
+        /// Index of the chosen configuration among those of the start code.
+        /// </summary>
+        public virtual int SelectedConfig
+        {
+            get { return selectedConfig; }
+            set { selectedConfig = value; }
         }
 
         public virtual string Studio

@@ -77,7 +77,7 @@ namespace ZALDETOR_Service
                 EventLogger.WriteLogLevel = EventLogger.LogLevel.Debug;
                 Pipe = pipe;
                 Http.Url = ConnectorUrl;
-                ConnectorLive = ConnectorUrl;
+                ConnectorLive = Settings.ConType == "Live" ? ConnectorUrl : Settings.ConnectorUrl;
               
                 CardReaderManagerIn = new CardReaderLib.CardReaderManager();
                 CardReaderManagerOut = new CardReaderLib.CardReaderManager();
@@ -540,7 +540,11 @@ namespace ZALDETOR_Service
         {
             List<string> data = Serializer.DeserializeToStringList(message);
             if (data == null)
+            {
+                Pipe.SendMessage(PipeCodes.readerList, AllowedReader);
+                Pipe.SendMessage(PipeCodes.inactiveReader, NotAllowedReader);
                 return;
+            }
 
             CardReaderManagerIn = new CardReaderManager();
             foreach (string item in data)
@@ -1194,6 +1198,7 @@ namespace ZALDETOR_Service
                     Configuration configuration = zaldetor.Config[i];
                     if (configuration.ClientHash == clientHash)
                     {
+                        Settings.SelectedConfig = i;
                         Pipe.SendMessage(PipeCodes.selectedConfig, i.ToString());
                         selectedConfiguration = configuration;
                         break;
@@ -1480,12 +1485,12 @@ namespace ZALDETOR_Service
                     }
                     else
                     {
-                        EvaluateZaldetorAuthorization(zaldetor);
+                        EvaluateZaldetorAuthorization(reader, zaldetor);
                     }
                 }
                 else //OFFLINE MODE
                 {
-                    byte[] encryptedBytes = CardReaderIn.MifareClassic.ReadBytesFromCardWithOverflow(1, KeyType.KeyA, _key);
+                    byte[] encryptedBytes = reader.MifareClassic.ReadBytesFromCardWithOverflow(1, KeyType.KeyA, _key);
                     string decryptedJson = _offlineLogger.DecryptOfflineData(encryptedBytes);
 
                     //LAST AUTHORIZATION FROM CARD
@@ -1512,7 +1517,7 @@ namespace ZALDETOR_Service
                                 _offlineLogger.LastAuthorization.Authorize.Type = "checkIn";
                                 _offlineLogger.LastAuthorization.LastCheckIn = DateTime.Now;
                                 _offlineLogger.GetNewID();
-                                WriteOfflineDataToCard(_offlineLogger.LastAuthorization);
+                                WriteOfflineDataToCard(reader, _offlineLogger.LastAuthorization);
                             }
                             else
                             {
@@ -1526,7 +1531,7 @@ namespace ZALDETOR_Service
                             _offlineLogger.LastAuthorization.Authorize.Type = "checkOut";
                             _offlineLogger.LastAuthorization.LastCheckOut = DateTime.Now;
                             _offlineLogger.GetCurrentID();
-                            WriteOfflineDataToCard(_offlineLogger.LastAuthorization);
+                            WriteOfflineDataToCard(reader, _offlineLogger.LastAuthorization);
                             if (!_offlineLogger.IsCheckinValid())
                             {
                                 _offlineLogger.LastAuthorization.Authorize.Message += " Die Einbuchung war kürzer als 5 Minuten und wird daher nicht gewertet.";
@@ -1554,7 +1559,7 @@ namespace ZALDETOR_Service
             }
         }
 
-        private bool WriteOfflineDataToCard(OfflineAuthorization authorization)
+        private bool WriteOfflineDataToCard(CardReader reader, OfflineAuthorization authorization)
         {
             string package = "";
             for (int i = 0; i < authorization.Packages.Length; i++)
@@ -1579,16 +1584,16 @@ namespace ZALDETOR_Service
 
             byte[] encryptedBytes = _offlineLogger.EncryptOfflineData(dataString);
 
-            bool success = CardReaderIn.MifareClassic.WriteToCardWithOverflow(encryptedBytes, 1, KeyType.KeyA, _key);
+            bool success = reader.MifareClassic.WriteToCardWithOverflow(encryptedBytes, 1, KeyType.KeyA, _key);
             return success;
         }
 
-        private void EvaluateZaldetorAuthorization(Zaldetor zaldetor)
+        private void EvaluateZaldetorAuthorization(CardReader reader, Zaldetor zaldetor)
         {
             if (zaldetor.Authorize.Reapeated == null && zaldetor.Authorize.User != null)
             {
-                if (zaldetor.Authorize.State != "unknown") WriteOfflineData(zaldetor.Authorize);
-                CheckImageUpload(zaldetor.Authorize.User);
+                if (zaldetor.Authorize.State != "unknown") WriteOfflineData(reader, zaldetor.Authorize);
+                CheckImageUpload(reader, zaldetor.Authorize.User);
                 SetCheckInOut(zaldetor);
             }
         }
@@ -1624,7 +1629,7 @@ namespace ZALDETOR_Service
             }
         }
 
-        private void WriteOfflineData(Authorize authorize)
+        private void WriteOfflineData(CardReader reader, Authorize authorize)
         {
             OfflineAuthorization authorization = new OfflineAuthorization();
 
@@ -1638,10 +1643,10 @@ namespace ZALDETOR_Service
             authorization.CheckedInStudio = Settings.Studio;
             authorization.LastCheckIn = DateTime.Now;
 
-            WriteOfflineDataToCard(authorization);
+            WriteOfflineDataToCard(reader, authorization);
         }
 
-        private void CheckImageUpload(User user)
+        private void CheckImageUpload(CardReader reader, User user)
         {
             try
             {
@@ -1649,7 +1654,7 @@ namespace ZALDETOR_Service
                 {
                     if (Settings.ImageUpload)
                     {
-                        string cardUid = CardReaderIn.Card.CardUid;
+                        string cardUid = reader.Card.CardUid;
                         if (!string.IsNullOrEmpty(cardUid))
                         {
                             string url = Settings.ImageUploadUrl;

@@ -230,7 +230,7 @@ namespace Backend
                 Firstname = (string)card.Attribute("firstname"),
                 Lastname = (string)card.Attribute("lastname"),
                 Company = new Company { name = (string)card.Attribute("company") },
-                Image = new Image { Renew = (string)card.Attribute("renew") ?? "false" }
+                Image = new Image { Renew = (string)card.Attribute("renew") ?? "false", Data = (string)card.Attribute("photo") }
             };
         }
 

@@ -81,6 +81,7 @@ namespace IPC_Pipe.Server
         private Thread _thread;
         private NamedPipeServerStream _stream;
         private volatile bool _stopping;
+        private readonly object _lock = new object();
 
         public PipeServer(string name)
         {
@@ -104,15 +105,18 @@ namespace IPC_Pipe.Server
 
         public void Stop()
         {
-            _stopping = true;
             IsStarted = false;
-            try
+            lock (_lock)
             {
-                _stream?.Dispose();
-            }
-            catch (Exception)
-            {
-                // the listening thread ends on its own
+                _stopping = true;
+                try
+                {
+                    _stream?.Dispose();
+                }
+                catch (Exception)
+                {
+                    // the listening thread ends on its own
+                }
             }
         }
 
@@ -127,7 +131,14 @@ namespace IPC_Pipe.Server
             {
                 try
                 {
-                    NamedPipeServerStream stream = _stream ?? (_stream = CreateStream());
+                    NamedPipeServerStream stream;
+                    // a stream made after Stop would hold the name for good
+                    lock (_lock)
+                    {
+                        if (_stopping)
+                            break;
+                        stream = _stream ?? (_stream = CreateStream());
+                    }
                     stream.WaitForConnection();
                     Raise(ClientConnectedEvent, new ClientConnectedEventArgs());
 

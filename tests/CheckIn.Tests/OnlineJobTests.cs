@@ -1,3 +1,4 @@
+extern alias desk;
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -6,6 +7,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
+using System.Xml.Serialization;
 using PelbeLia;
 using Xunit;
 using ZALDETOR_Service;
@@ -89,12 +91,14 @@ namespace CheckIn.Tests
         public void ConnectionTestAtStartAndOnTheDesksRequest()
         {
             Start("AESS-SDRT-ZEON");
-            int before = Regex.Matches(Log(), " messages ").Count;
+            int before = Regex.Matches(Log(), " test success messages ").Count;
+            Assert.True(before > 0);
             Clear();
 
             Desk(PipeCodes.connectionTest);
 
-            Assert.True(Regex.Matches(Log(), " messages ").Count > before);
+            Assert.True(Regex.Matches(Log(), " test success messages ").Count > before);
+            Assert.Equal("Belleto Studio Mitte", serializer.DeserializeToConnectionTest(Wait(PipeCodes.connectionTest)).Partner.Name);
             Messages messages = serializer.DeserializeMessages(Wait(PipeCodes.message, m => m.Contains("Die Verbindung")));
             Assert.Equal("Willkommen", messages.SystemMessages[0].Title);
         }
@@ -130,12 +134,28 @@ namespace CheckIn.Tests
         }
 
         [Fact]
+        public void ChosenConfigurationStaysSelectedInTheDesksSettingsOnConnect()
+        {
+            Start("EGZI-GPJX-IZJE");
+            Desk(PipeCodes.chooseConfiguration, "5e82c4d0f1b3a976");
+            Clear();
+
+            logic.Connect();
+
+            // as the desk reads the service's settings (ServiceCommunication.SetSettingsFromService)
+            var settings = (desk::ZALDETOR.Settings)new XmlSerializer(typeof(desk::ZALDETOR.Settings)).Deserialize(new StringReader(Wait(PipeCodes.settingsChanged)));
+            Assert.Equal(1, settings.SelectedConfig);
+        }
+
+        [Fact]
         public void KnownCardChecksInThenOut()
         {
             Start("AESS-SDRT-ZEON");
 
             Authorize checkIn = Present(Member);
             Assert.Equal(new[] { "granted", "checkIn", "Max" }, new[] { checkIn.State, checkIn.Type, checkIn.User.Firstname });
+            // the desk's card window shows the member's photo
+            Assert.NotEmpty(Convert.FromBase64String(checkIn.User.Image.Data));
             WaitFor(() => Log().Contains("relay channel 1 off"));
             Assert.True(Log().IndexOf("relay channel 1 on") < Log().IndexOf("relay channel 1 off"));
             Assert.Single(Directory.GetFiles(Path.Combine(folder, "checkins")));
@@ -171,6 +191,22 @@ namespace CheckIn.Tests
 
             Assert.Equal("checkOut", Present(Member, ReaderOut).Type);
             WaitFor(() => Log().Contains("relay channel 2 on"));
+            // the member's record is written to the card on the check-out reader, and the upload link is its
+            Assert.NotEqual(new string('0', 32), File.ReadAllLines(Reader(ReaderOut))[1 + 1]);
+            Assert.EndsWith("&card=04a1b2c3", Wait(PipeCodes.imageUpload, m => m.StartsWith("http")));
+        }
+
+        [Fact]
+        public void DesksEmptyReaderRequestIsAnsweredWithBothLists()
+        {
+            Start("AESS-SDRT-ZEON");
+            Clear();
+
+            Desk(PipeCodes.availableReader);
+
+            // the stand-in reader is not among the configuration's readers (its serial number differs)
+            Assert.Empty(serializer.DeserializeToStringList(Wait(PipeCodes.readerList)));
+            Assert.Equal(new[] { ReaderIn }, serializer.DeserializeToStringList(Wait(PipeCodes.inactiveReader)));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+extern alias desk;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -180,8 +181,11 @@ namespace CheckIn.Tests
 
         private void SendFromDesk(PipeCodes code, string message)
         {
-            client = new PipeClient("ZaldetorPipeService");
-            client.Start();
+            if (client == null)
+            {
+                client = new PipeClient("ZaldetorPipeService");
+                client.Start();
+            }
             Assert.True(client.IsStarted);
             var requests = new PipeRequests();
             requests.Add(new Request(code, message));
@@ -219,12 +223,27 @@ namespace CheckIn.Tests
             Assert.Equal(new RegistrySetter().CryptString("geheim"), Get("prxpw"));
             Assert.NotEqual("geheim", Get("prxpw"));
 
-            // As the service reads them back on its next start.
+            // As the service reads them back on its next start, its defaults written on the first.
+            new RegistrySetter().SetDefaultValuesToRegistry();
             Settings read = new RegistrySetter().GetValuesFromRegistry();
             Assert.True(read.SeperateReaders);
             Assert.True(read.UseProxy);
             Assert.Equal("geheim", read.ProxyPassword);
             Assert.False(read.MultipleReaderAllowed);
+        }
+
+        [Fact]
+        public void SavingTheDesksSettingsDuringAReclaimRunKeepsReclaiming()
+        {
+            // the reclaim window is open, then the desk's settings are saved
+            var settings = new desk::ZALDETOR.Settings { CardReaderCheckIn = ReaderIn, ReclaimMode = true };
+            SendFromDesk(PipeCodes.reclaim, "true");
+            SendFromDesk(PipeCodes.settingsChanged, serializer.SerializeObject(settings));
+            WaitFor(() => Get("cardReaderIn") == ReaderIn);
+
+            File.WriteAllText(Reader(ReaderIn), "MIFARE1K 04A1B2C3\n");
+
+            Assert.Contains("04a1b2c3", WaitForPost("<reclaim"));
         }
 
         [Fact]

@@ -57,7 +57,7 @@ namespace ZALDETOR_Service.Logging
                 {
                     mtx.WaitOne();
 
-                    // released also when the month's file is not there yet, or the check-ins wait for it forever
+                    // Released also when the month's file does not exist yet.
                     try
                     {
                         var xml = File.ReadAllText(path + DateTime.Now.ToString("MM/yyyy") + ".xml");
@@ -343,8 +343,8 @@ namespace ZALDETOR_Service.Logging
                     bytes.Add(value);
                 }
 
-                // the record on the card starts with its length in two bytes (high byte first, the two
-                // included), which ReadBytesFromCardWithOverflow reads
+                // The record starts with its length in two bytes, high byte first and the two
+                // included, as ReadBytesFromCardWithOverflow reads it.
                 int length = bytes.Count + 2;
                 bytes.InsertRange(0, new[] { (byte)(length / 256), (byte)(length % 256) });
 
@@ -368,7 +368,7 @@ namespace ZALDETOR_Service.Logging
             {
                 string byteString = "";
 
-                // the record as read from the card: its length, the data, then the rest of the last block
+                // Only the record's data, without its length and the rest of the last block.
                 data = data.Skip(2).Take(data[0] * 256 + data[1] - 2).ToArray();
 
                 // convert data to bit-string

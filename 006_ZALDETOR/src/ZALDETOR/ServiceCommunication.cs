@@ -359,10 +359,12 @@ namespace ZALDETOR
                         case PipeCodes.readerList:
                             //Code 15 schreibt die CardReader in den Setting
                             readers = serializer.DeserializeToStringList(r.Message);
+                            notifyIcon.SetReaders(readers, inactiveReaders);
                             break;
                         case PipeCodes.inactiveReader:
                             //Code 30: inaktive Kartenleser
                             inactiveReaders = serializer.DeserializeToStringList(r.Message).Distinct().ToList();
+                            notifyIcon.SetReaders(readers, inactiveReaders);
                             break;
                         case PipeCodes.settingsChanged:
                             //Code 6: holt sich vom Service die Einstellungen
@@ -568,7 +570,7 @@ namespace ZALDETOR
 
         /// <summary>
         /// "true" and "false" in any letter case set the reclaim flag. Any other message is a
-        /// reclaim result to show.
+        /// reclaim result to show; "failed" (the service did not reach the server) shows as a failed row.
         /// </summary>
         private void SetReclaim(string message)
         {
@@ -583,7 +585,11 @@ namespace ZALDETOR
             else
             {
                 //evaluate Reclaim and show message
-                Reclaim reclaim = serializer.DeserializeToReclaim(message);
+                Reclaim reclaim = serializer.DeserializeToReclaim(message) ?? new Reclaim
+                {
+                    State = "failed",
+                    Message = "Der Server ist nicht erreichbar. Die Karte wurde nicht deregistriert."
+                };
                 notifyIcon.SetReclaimedCard(reclaim);
             }
         }

@@ -31,6 +31,7 @@ namespace ZALDETOR
 
         private bool adminMode = false;
         private bool reclaim = false;
+        private bool reclaimMode = false;
         private bool multipleReaderAllowed = false;
         private bool cardActivationAllowed = false;
         private bool imageUploadAllowed = false;
@@ -153,6 +154,15 @@ namespace ZALDETOR
         {
             get { return reclaim; }
             set { reclaim = value; }
+        }
+
+        /// <summary>
+        /// Whether the service reclaims the cards presented now: set while the reclaim window is open.
+        /// </summary>
+        public bool ReclaimMode
+        {
+            get { return reclaimMode; }
+            set { reclaimMode = value; }
         }
 
         public bool MultipleReaderAllowed

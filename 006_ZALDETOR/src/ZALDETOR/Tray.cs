@@ -1,5 +1,6 @@
 using PelbeLia;
 using System;
+using System.Collections.Generic;
 using System.Windows.Forms;
 using ZALDETOR.Browser;
 using ZALDETOR.TrayIcon.Windows;
@@ -165,6 +166,14 @@ namespace ZALDETOR
             offlineCheckins?.Refresh();
         }
 
+        /// <summary>
+        /// The service's reader lists have arrived: an open settings window shows them.
+        /// </summary>
+        public void SetReaders(List<string> readers, List<string> inactiveReaders)
+        {
+            settingsWnd?.ShowReaders(readers, inactiveReaders);
+        }
+
         public void SetReclaimedCard(Reclaim reclaim)
         {
             reclaimWnd?.ReclaimedCard(reclaim);
@@ -176,6 +185,7 @@ namespace ZALDETOR
         public void StopReclaim()
         {
             reclaimWnd = null;
+            settings.ReclaimMode = false;
             serviceCommunication.SendMessage(PipeCodes.reclaim, "false");
         }
 
@@ -239,6 +249,7 @@ namespace ZALDETOR
             if (reclaimWnd == null)
             {
                 reclaimWnd = new ReclaimWnd(this);
+                settings.ReclaimMode = true;
                 serviceCommunication.SendMessage(PipeCodes.reclaim, "true");
             }
             reclaimWnd.Show();

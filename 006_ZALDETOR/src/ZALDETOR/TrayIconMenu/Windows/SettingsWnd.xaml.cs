@@ -256,9 +256,18 @@ namespace ZALDETOR.TrayIconMenu.Windows
 
         private void refreshReader_Click(object sender, RoutedEventArgs e)
         {
-            // Asks the service again and shows the lists it has sent so far.
-            readers = ServiceCommunication.Readers;
-            InactiveReaders = ServiceCommunication.InactiveReaders;
+            // Asks the service again and shows the lists it has sent so far; the fresh ones come
+            // through ShowReaders when they arrive.
+            ShowReaders(ServiceCommunication.Readers, ServiceCommunication.InactiveReaders);
+        }
+
+        /// <summary>
+        /// Shows the reader lists with the stored readers selected again.
+        /// </summary>
+        public void ShowReaders(List<string> readers, List<string> inactiveReaders)
+        {
+            this.readers = readers;
+            InactiveReaders = inactiveReaders;
             cardReaderInCombo.ItemsSource = readers;
             cardReaderOutCombo.ItemsSource = readers;
             cardReaderInCombo.SelectedItem = settings.CardReaderCheckIn;
