@@ -134,7 +134,7 @@ namespace CardReaderLib
                     reader.DevicesInfo = usbDeviceInfo;
                 }
                 SetUsbInfoToSpecificReader();
-
+                RetrieveHardwareInformation();
             }
             catch (Exception ex)
             {

@@ -1,21 +1,23 @@
 /*
- * Stand-in for a MIFARE DESFire EV1 card (4 kB) on the stand-in PC/SC reader: winscard.c calls
+ * Stand-in for a MIFARE DESFire EV2 card (4 kB) on the stand-in PC/SC reader: winscard.c calls
  * desfire_reset on SCardConnect and desfire_transmit for every SCardTransmit to a DESFire card
  * (all but FF CA). It answers as the card does, in both framings: native (INS data -> status data)
  * and ISO wrapped (90 INS 00 00 [Lc data] 00 -> data 91 status); a longer answer or a longer
  * write goes on in AF frames. PICC and applications with their keys and key settings, standard,
- * backup, value and record files, transactions (commit/abort), legacy DES/2K3DES authentication
- * and ChangeKey (DES from libcrypto). Files are read and written in plain
- * communication mode (no MAC, no encipherment).
+ * backup, value and record files, transactions (commit/abort), legacy DES/2K3DES authentication,
+ * ChangeKey, ChangeKeySettings and SetConfiguration option 00 (DES from libcrypto). Files are read
+ * and written, and their settings changed, in plain communication mode (no MAC, no encipherment).
  *
  * The card's state follows the header line of its card file, one entity a line, bytes in hex:
- *   picc KS NK                      PICC master key settings and key count
+ *   picc KS NK CONF                 PICC master key settings, key count, configuration byte
+ *                                   (SetConfiguration option 00; bit 0: FormatPICC disabled)
  *   app AID KS NK FID NAME          AID as sent (LSB first); ISO FID and DF name, or -
  *   key AID NO KEY                  the 16 key bytes (AID 000000: the PICC master key)
  *   file AID NO TYPE COMM ACCESS SIZE MAXREC NREC LOWER UPPER VALUE LCFLAG LCVALUE MVALUE TDEBIT
  *        TLC PEND DATA MIRROR       TYPE 0 standard, 1 backup, 2 value, 3 linear, 4 cyclic record;
  *                                   the numbers in decimal; MVALUE, PEND and MIRROR the changes
- *                                   not yet committed; DATA, MIRROR hex or -
+ *                                   not yet committed (PEND 2: a record file cleared); DATA,
+ *                                   MIRROR hex or -
  * A card file with the header only is a new card: key settings 0F, one DES key, all zero.
  */
 #define OPENSSL_SUPPRESS_DEPRECATED
@@ -57,6 +59,7 @@ typedef struct
 
 static dapp apps[MAX_APPS + 1];  /* [0]: the PICC level */
 static char header[512];
+static int config;
 static unsigned char uid[7];
 static int dirty;
 
@@ -196,6 +199,7 @@ static void load(const char *path)
     memset(apps, 0, sizeof apps);
     memset(uid, 0, sizeof uid);
     header[0] = 0;
+    config = 0;
     apps[0].used = 1;
     apps[0].ks = 0x0F;
     apps[0].nk = 0x01;
@@ -218,6 +222,7 @@ static void load(const char *path)
         {
             apps[0].ks = (int)strtol(t[1], NULL, 16);
             apps[0].nk = (int)strtol(t[2], NULL, 16);
+            config = n > 3 ? (int)strtol(t[3], NULL, 16) : 0;
             continue;
         }
         if (unhex(t[1], aid, 3) != 3)
@@ -269,7 +274,7 @@ static void save(const char *path)
     snprintf(tmp, sizeof tmp, "%.*s.%s.tmp", slash ? (int)(slash - path + 1) : 0, path, slash ? slash + 1 : path);
     if ((f = fopen(tmp, "w")) == NULL)
         return;
-    fprintf(f, "%s\npicc %02X %02X\n", header, apps[0].ks, apps[0].nk);
+    fprintf(f, "%s\npicc %02X %02X %02X\n", header, apps[0].ks, apps[0].nk, config);
     for (i = 0; i <= MAX_APPS; i++)
     {
         dapp *a = &apps[i];
@@ -342,6 +347,8 @@ static void commit_transaction(dapp *a)
                 f->lcvalue = 0;
             f->value = f->mvalue;
         }
+        else if (f->type >= F_LINEAR && f->pend == 2) /* ClearRecordFile */
+            f->nrec = 0;
         else if (f->type >= F_LINEAR && f->pend)
         {
             if (f->type == F_CYCLIC && f->nrec == f->maxrec - 1)
@@ -453,6 +460,32 @@ static int authenticate_more(const unsigned char *d, int n)
     return ST_OK;
 }
 
+/* the reader deciphers in CBC send mode; the card enciphers each block and XORs the one before */
+static void unwrap(const unsigned char *d, unsigned char *p, int n)
+{
+    int i, j;
+    for (i = 0; i < n; i += 8)
+    {
+        des(S.skey, d + i, p + i, 1);
+        for (j = 0; i > 0 && j < 8; j++)
+            p[i + j] ^= d[i - 8 + j];
+    }
+}
+
+/* 54 and 5C option 00: one byte and its CRC, enciphered in 8 bytes */
+static int unwrap_byte(const unsigned char *d, int n, int *out)
+{
+    unsigned char p[8];
+    if (n != 8)
+        return ST_LENGTH;
+    unwrap(d, p, 8);
+    if (crc_a(p, 1) != (unsigned)(p[1] | p[2] << 8))
+        return ST_INTEGRITY;
+    *out = p[0];
+    dirty = 1;
+    return ST_OK;
+}
+
 static int change_key(const unsigned char *d, int n)
 {
     dapp *a = &apps[S.app];
@@ -476,14 +509,7 @@ static int change_key(const unsigned char *d, int n)
         return ST_PERMISSION;
     else if (S.authkey != (ck == 0xE ? no : ck))
         return ST_AUTHENTICATION;
-    /* the reader deciphers in CBC send mode; the card enciphers each block and XORs the one before */
-    for (i = 0; i < 24; i += 8)
-    {
-        int j;
-        des(S.skey, d + 1 + i, p + i, 1);
-        for (j = 0; i > 0 && j < 8; j++)
-            p[i + j] ^= d[1 + i - 8 + j];
-    }
+    unwrap(d + 1, p, 24);
     if (crc_a(p, 16) != (unsigned)(p[16] | p[17] << 8))
         return ST_INTEGRITY;
     for (i = 0; i < 16; i++)
@@ -661,6 +687,8 @@ static int write_first(int ins, const unsigned char *d, int n)
         return ST_BOUNDARY;
     if (ins == 0x3B && f->type == F_LINEAR && !f->pend && f->nrec == f->maxrec)
         return ST_BOUNDARY;
+    if (ins == 0x3B && f->pend == 2)
+        return ST_PERMISSION;
     if (n - 7 > S.wlen)
         return ST_LENGTH;
     S.wins = ins;
@@ -706,7 +734,7 @@ static int command(int ins, const unsigned char *d, int n)
     dapp *a = &apps[S.app];
     dfile *f;
     int i, st;
-    static const unsigned char hw[] = { 0x04, 0x01, 0x01, 0x01, 0x00, 0x18, 0x05 };
+    static const unsigned char hw[] = { 0x04, 0x01, 0x01, 0x12, 0x00, 0x18, 0x05 };
     static const unsigned char sw[] = { 0x04, 0x01, 0x01, 0x01, 0x04, 0x18, 0x05 };
     static const unsigned char batch[] = { 0xBA, 0x34, 0x41, 0x29, 0x50, 0x31, 0x14 };
     switch (ins)
@@ -715,6 +743,14 @@ static int command(int ins, const unsigned char *d, int n)
             return authenticate(d, n);
         case 0xC4:
             return change_key(d, n);
+        case 0x54: /* ChangeKeySettings: master key authentication, and the settings allow it */
+            if (S.authkey != 0)
+                return ST_AUTHENTICATION;
+            return (a->ks & 8) ? unwrap_byte(d, n, &a->ks) : ST_PERMISSION;
+        case 0x5C: /* SetConfiguration option 00, with the PICC master key */
+            if (S.app != 0 || S.authkey != 0)
+                return ST_AUTHENTICATION;
+            return n < 1 || d[0] != 0 ? ST_PARAMETER : unwrap_byte(d + 1, n - 1, &config);
         case 0x45: /* GetKeySettings */
             put_le(a->ks, 1);
             put_le(a->nk & 0xCF, 1);
@@ -776,6 +812,8 @@ static int command(int ins, const unsigned char *d, int n)
         case 0xFC: /* FormatPICC */
             if (S.app != 0 || S.authkey != 0)
                 return ST_AUTHENTICATION;
+            if (config & 1)
+                return ST_PERMISSION;
             for (i = 1; i <= MAX_APPS; i++)
             {
                 int j;
@@ -823,6 +861,21 @@ static int command(int ins, const unsigned char *d, int n)
         case 0xC1:
         case 0xC0:
             return create_file(ins, d, n);
+        case 0x5F: /* ChangeFileSettings, in plain: only with the change right free */
+            if ((st = file_for(d, n, 4, 31, &f)) != ST_OK)
+                return st;
+            if ((f->access & 15) != 0xE)
+                return (f->access & 15) == 0xF ? ST_PERMISSION : ST_AUTHENTICATION;
+            f->comm = d[1];
+            f->access = d[2] | d[3] << 8;
+            dirty = 1;
+            return ST_OK;
+        case 0xEB: /* ClearRecordFile: empty once committed */
+            if ((st = file_for(d, n, 1, 24, &f)) != ST_OK || (st = access_ok(f, R_RW)) != ST_OK)
+                return st;
+            f->pend = 2;
+            dirty = 1;
+            return ST_OK;
         case 0xDF: /* DeleteFile */
             if ((st = file_for(d, n, 1, 31, &f)) != ST_OK || (st = master_ok(a, 4)) != ST_OK)
                 return st;

@@ -175,6 +175,7 @@ namespace CheckIn.Tests
 
             string[] sector = card.ReadSectorFromCard(33, KeyType.KeyA, DefaultKey, 1);
             Assert.Equal(16, sector.Length);
+            Assert.Equal(33, card.GetSectorIndexFromBlock(146));
             Assert.Equal("Zeile 14", sector[14].TrimEnd('\0'));
             Assert.Equal("Block 131", card.ReadBlockFromCard(131, KeyType.KeyA, DefaultKey).TrimEnd('\0'));
             // the overflow write stops before block 0x3F on every block, here before block 64
@@ -192,7 +193,8 @@ namespace CheckIn.Tests
 
             Assert.True(card.ChangeCardKey(DefaultKey, KeyType.KeyA, 1, newKeyA, new byte[] { 0xFF, 0x07, 0x80 }, newKeyB));
             Assert.Throws<ReaderException>(() => card.WriteToCard("x", 5, KeyType.KeyA, DefaultKey));
-            Assert.Equal(new byte[] { 0x63, 0x00 }, card.ReadBlockAsByte(5, KeyType.KeyA, DefaultKey));
+            Assert.StartsWith("Failed to read block.", card.ReadBlockFromCard(5, KeyType.KeyA, DefaultKey));
+            Assert.Null(card.ReadBytesFromCardWithOverflow(5, KeyType.KeyA, DefaultKey));
             Assert.Equal("geheim", card.ReadBlockFromCard(5, KeyType.KeyB, newKeyB).TrimEnd('\0'));
 
             Assert.True(card.ResetSector(1, KeyType.KeyA, newKeyA));
@@ -248,6 +250,9 @@ namespace CheckIn.Tests
                 {
                     driver.SetValue("DriverVersion", "4.2.8." + i);
                     driver.SetValue("ProviderName", "Anbieter " + i);
+                    driver.SetValue("DriverDesc", names[i] + " Reader");
+                    driver.SetValue("DriverDate", "1-15-2020");
+                    driver.SetValue("MatchingDeviceId", devices[i]);
                 }
             }
             Plug();
@@ -261,6 +266,7 @@ namespace CheckIn.Tests
             Assert.Equal("ACS ACR122U", info.ConfiguredName);
             Assert.Equal("4.2.8.0", info.DriverVersion);
             Assert.Equal(ReaderName, info.SCardFriendlyName);
+            Assert.Equal("ACR122U Reader", manager.GetReaderList[0].HardwareInformation.DriverName);
             Assert.Equal("D10C", manager.GetDevicesInfo[1].Pid);
         }
     }

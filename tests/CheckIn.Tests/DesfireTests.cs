@@ -10,7 +10,7 @@ using Xunit;
 namespace CheckIn.Tests
 {
     /// <summary>
-    /// MifareDesfire's jobs against a DESFire EV1 card on the reader stand-in (stubs/winscard):
+    /// MifareDesfire's jobs against a DESFire EV2 card on the reader stand-in (stubs/winscard):
     /// the card file "DESFIRE uid" is a new card with the all-zero DES PICC master key.
     /// </summary>
     [Collection("CardReaderStandIn")]
@@ -63,9 +63,9 @@ namespace CheckIn.Tests
         {
             card.GetVersion();
 
-            Assert.Equal("01.00", card.HardwareVersion);
+            Assert.Equal("12.00", card.HardwareVersion);
             Assert.Equal("01.04", card.SoftwareVersion);
-            Assert.Equal(MifareDesfire.DesfireType.EV1, card.TypeOfDesfire);
+            Assert.Equal(MifareDesfire.DesfireType.EV2, card.TypeOfDesfire);
             Assert.Equal(4096, card.Size);
             Assert.Equal("0f01", card.GetKeySettings());
             Assert.Equal("00", card.GetKeyVersion(0));
@@ -85,7 +85,7 @@ namespace CheckIn.Tests
             Assert.Equal("56 34 12", ids[20]);
             Assert.Equal("Belleto", card.GetApplicationsInformation().Single(a => a.DesfireId == "12 34 56").DFName);
             Assert.EndsWith("56341200e242656c6c65746f", card.GetDFNames());
-            Assert.True(card.FreeMemory());
+            Assert.Equal(4096 - 21 * 32, card.FreeMemory());
 
             Assert.True(card.SelectApplication(AppId));
             Assert.False(card.SelectApplication(new byte[] { 0x65, 0x43, 0x21 }));
@@ -102,6 +102,8 @@ namespace CheckIn.Tests
             Assert.True(card.CreateBackupDataFile(2, 0x00, 0xEE, 0xEE, 32));
             Assert.Equal("00 00 64", card.GetFileSettings(1).FileSize);
             Assert.Equal("0102", card.GetFileIDs());
+            // GetFileIds selects the application it lists
+            Assert.True(card.SelectPiccApplication());
             Assert.Equal(new[] { "01", "02" }, card.GetFileIds(AppId).Select(f => f.ID));
 
             // 47 bytes in the first frame, the other 47 in one AF frame
@@ -114,7 +116,10 @@ namespace CheckIn.Tests
             Assert.True(card.CommitTransaction());
             Assert.Equal(Hex("Sicherung"), card.ReadData(2, 0, 9, true));
 
+            Assert.True(card.ChangeFileSettings(1, 0x00, 0xE0, 0x0E));
+            Assert.Equal("e0 0e", card.GetFileSettings(1).AccessBits);
             Assert.True(card.DeleteFile(1));
+            Assert.False(card.DeleteFile(1));
             Assert.Equal("02", card.GetFileIDs());
         }
 
@@ -122,7 +127,8 @@ namespace CheckIn.Tests
         public void ValueFileCreditedAndDebitedThenCommitted()
         {
             SelectNewApplication();
-            Assert.True(card.CreateValueFile(3, 0x00, 0xEE, 0xEE, 0, 1000, 10, 0x01));
+            Assert.True(card.CreateValueFile(3, 0x00, 0xEE, 0xE0, 0, 1000, 10, 0x01));
+            Assert.Equal("ee e0", card.GetFileSettings(3).AccessBits);
 
             Assert.True(card.Credit(3, 100));
             Assert.True(card.Debit(3, 30));
@@ -150,6 +156,10 @@ namespace CheckIn.Tests
             Assert.True(card.CommitTransaction());
 
             Assert.Equal(Hex(text.PadRight(100, '\0')), card.ReadRecord(4, 0, 1, true));
+
+            Assert.True(card.ClearRecordFile(4));
+            Assert.True(card.CommitTransaction());
+            Assert.Equal("null", card.ReadRecord(4, 0, 1, true));
         }
 
         [Fact]
@@ -165,9 +175,34 @@ namespace CheckIn.Tests
             Assert.True(card.Authentication(key, 0));
 
             SelectNewApplication();
-            Assert.True(card.SelectPiccApplication());
             Assert.True(card.FormatPicc(key));
             Assert.Null(card.GetApplicationsIDs());
+        }
+
+        [Fact]
+        public void ChangedKeysAuthenticateAndKeySettingsHold()
+        {
+            const string zero = "00000000000000000000000000000000", key0 = "00112233445566778899AABBCCDDEEFF", key1 = "0123456789ABCDEF0123456789ABCDEF";
+            Assert.True(card.CreateApplication(AppId, 0x0F, 0x22, new byte[] { 0x00, 0xE1 }, null));
+            Assert.True(card.SelectApplication(AppId));
+            Assert.True(card.Authentication(DefaultKey, 0));
+            Assert.True(card.ChangeKey(0, zero, key0, true));
+            Assert.False(card.Authentication(DefaultKey, 0));
+
+            // a 2K3DES session changes a DES key, then freezes the keys
+            Assert.True(card.Authentication(card.StringToByte(key0), 0));
+            Assert.True(card.ChangeKey(1, zero, key1));
+            Assert.True(card.ChangeKeySettings(0xFF));
+            Assert.False(card.ChangeKey(1, key1, zero));
+            Assert.True(card.Authentication(card.StringToByte(key1), 1));
+        }
+
+        [Fact]
+        public void FormatDisabledByTheConfigurationIsRefused()
+        {
+            Assert.True(card.Authentication(DefaultKey, 0));
+            Assert.True(card.SetConfiguration(0x00, new byte[] { 0x01 }));
+            Assert.False(card.FormatPicc(DefaultKey));
         }
     }
 }

@@ -184,8 +184,8 @@ namespace CardReaderLib.Cards
         /// <returns>The string retrived from the block</returns>
         public string ReadBlockFromCard(byte block, KeyType keyType, byte[] key)
         {
-            // Errors come back as text starting with "Failed to read block." instead of an
-            // exception, so the return type does not tell them apart from card data.
+            // A failed read comes back as text starting with "Failed to read block." instead of an
+            // exception.
             try
             {
                 // try reading the block and save the string in output
@@ -490,9 +490,13 @@ namespace CardReaderLib.Cards
         public string ReadBlockAsString(byte block, KeyType keyType, byte[] key)
         {
             // Each byte becomes the char with the same code. TrimEnd removes only trailing
-            // whitespace, so callers cut the result to 16 to drop what follows the block data.
+            // whitespace, so callers cut the result to 16 to drop what follows the block data. A
+            // failed read throws ReaderException.
             string output = "";
-            this.ReadBlock(block,keyType,key);
+            if (!this.ReadBlock(block, keyType, key))
+            {
+                throw new ReaderException("Read from card failed.");
+            }
             for (int i = 0; i <= this.RecvLen - 1; i++)
             {
                 output += Convert.ToChar(this.RecvBuff[i]).ToString();
@@ -508,9 +512,12 @@ namespace CardReaderLib.Cards
         /// <returns>The string retrived from the block</returns>
         public byte[] ReadBlockAsByte(byte block, KeyType keyType, byte[] key)
         {
-            // The array has RecvLen entries, the response as received. For a successful read that
-            // is 16 data bytes followed by SW1 SW2.
-            this.ReadBlock(block, keyType, key);
+            // The array has RecvLen entries, the response as received: 16 data bytes followed by
+            // SW1 SW2. A failed read throws ReaderException.
+            if (!this.ReadBlock(block, keyType, key))
+            {
+                throw new ReaderException("Read from card failed.");
+            }
             byte[] output;
             output = new byte[this.RecvLen];
             for (int i = 0; i <= this.RecvLen - 1; i++)
@@ -691,8 +698,7 @@ namespace CardReaderLib.Cards
         private bool ReadBlock(byte block ,  KeyType keyType, byte[] key)
         {
             // Connects on first use. Every failure, including an exception, is reported as false
-            // and nothing is thrown. Callers that ignore the result go on to read RecvBuff and
-            // RecvLen as they stand.
+            // and nothing is thrown.
             try
             {
                 if (this.connectedToCard == false)

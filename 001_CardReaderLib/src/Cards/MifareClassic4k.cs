@@ -98,6 +98,18 @@ namespace CardReaderLib.Cards
             return (byte)(blockBreak + (sector - sectorBreak) * memoryBlocks[1] + block);
         }
 
+        /// <summary>
+        /// Block 127 is in sector 31; block 146 is in sector 32 + 18 / 16 = 33.
+        /// </summary>
+        public override byte GetSectorIndexFromBlock(byte block)
+        {
+            if (block < blockBreak)
+            {
+                return (byte)(block / memoryBlocks[0]);
+            }
+            return (byte)(sectorBreak + (block - blockBreak) / memoryBlocks[1]);
+        }
+
         public override byte GetBlockSizeOfSector(byte sector)
         {
             if (sector < sectorBreak)

@@ -15,6 +15,7 @@ namespace CardReaderLib.Cards
         private string returnState = "";
         private byte[] RndB_enc = null;
         private byte[] sessionKey = null;
+        private byte[] authenticatedKey = null;
         private byte[] initVector;
 
         public enum DesfireType
@@ -160,11 +161,11 @@ namespace CardReaderLib.Cards
 
             return state;
         }
-        public bool ChangeKeySettings()
+        public bool ChangeKeySettings(byte keySettings)
         {
-            byte[] b = new byte[] { 0x90, 0x54 };
+            byte[] b = new byte[] { keySettings };
 
-            return true;
+            return TransmitEnciphered(0x54, new byte[0], AddToArray(AddToArray(b, CRC16.ComputeChecksumBytes(b)), new byte[5]));
         }
         public string GetKeySettings()
         {
@@ -175,15 +176,18 @@ namespace CardReaderLib.Cards
 
             return state;
         }
-        public bool SetConfiguration()
+        public bool SetConfiguration(byte option, byte[] data)
         {
-            return true;
+            byte[] c = AddToArray(data, CRC16.ComputeChecksumBytes(data));
+            return TransmitEnciphered(0x5c, new byte[] { option }, AddToArray(c, new byte[(8 - c.Length % 8) % 8]));
         }
-        public bool FreeMemory()
+        public int FreeMemory()
         {
             byte[] b = new byte[] { 0x90, 0x6e, 0x00, 0x00, 0x00 };
             CopyToSendBuff(b);
-            return TransmitToCard();
+            if (TransmitToCard())
+                return RecvBuff[0] | RecvBuff[1] << 8 | RecvBuff[2] << 16;
+            return 0;
         }
         public string GetDFNames()
         {
@@ -405,6 +409,7 @@ namespace CardReaderLib.Cards
         {
             bool res = false;
             string _RecvBuff = "";
+            authenticatedKey = null;
 
             if (aes)
                 _RecvBuff = GetRandomB(0xaa, keyno);
@@ -429,6 +434,8 @@ namespace CardReaderLib.Cards
             {
                 res = Authentication_DES(key, keyno);
             }
+            if (res)
+                authenticatedKey = key;
             return res;
         }
 
@@ -734,13 +741,6 @@ namespace CardReaderLib.Cards
         /// <returns></returns>
         public bool ChangeKey(byte keyNo, string oldKey, string newKey, bool samekey = false)
         {
-            if (RndB_enc == null)
-            {
-                return false;
-            }
-
-
-
             byte[] xor = null;
             if (samekey)
             {
@@ -756,8 +756,21 @@ namespace CardReaderLib.Cards
             {
                 return false;
             }
+            return TransmitEnciphered(0xc4, new byte[] { keyNo }, xor);
+        }
+
+        /// <summary>
+        /// Sends 90 INS 00 00 Lc, the plain bytes and the data deciphered with the session key in
+        /// legacy send mode, DES or 3DES as the session was authenticated.
+        /// </summary>
+        private bool TransmitEnciphered(byte ins, byte[] plain, byte[] xor)
+        {
+            if (authenticatedKey == null)
+            {
+                return false;
+            }
             byte[] decryptionKeys = null;
-            bool isTripleDES = IsTypeOfTripleDES(GetByteArrayFromString(oldKey, 2));
+            bool isTripleDES = authenticatedKey.Length > 8 && IsTypeOfTripleDES(authenticatedKey);
             if (isTripleDES)
             {
                 byte[] iv = StringToByte("00 00 00 00 00 00 00 00");
@@ -772,7 +785,7 @@ namespace CardReaderLib.Cards
                 {
                     return false;
                 }
-                decryptionKeys = ct.TransformFinalBlock(xor, 0, xor.Length);
+                decryptionKeys = DecipherInSendMode(ct, xor);
             }
             else
             {
@@ -798,29 +811,45 @@ namespace CardReaderLib.Cards
                 {
                     return false;
                 }
-                decryptionKeys = ct.TransformFinalBlock(xor, 0, xor.Length);
+                decryptionKeys = DecipherInSendMode(ct, xor);
             }
             if (decryptionKeys == null)
             {
                 return false;
             }
 
-            byte[] Rc4Param = new byte[decryptionKeys.Length + 7];
+            byte[] Rc4Param = new byte[decryptionKeys.Length + plain.Length + 6];
             Rc4Param[0] = 0x90;
-            Rc4Param[1] = 0xc4;
+            Rc4Param[1] = ins;
             Rc4Param[2] = 0x00;
             Rc4Param[3] = 0x00;
-            Rc4Param[4] = (byte)(decryptionKeys.Length + 1);
-            Rc4Param[5] = keyNo;
+            Rc4Param[4] = (byte)(decryptionKeys.Length + plain.Length);
+            plain.CopyTo(Rc4Param, 5);
             for (int i = 0; i < decryptionKeys.Length; i++)
             {
-                Rc4Param[i + 6] = decryptionKeys[i];
+                Rc4Param[i + 5 + plain.Length] = decryptionKeys[i];
             }
-            Rc4Param[decryptionKeys.Length + 6] = 0x00;
+            Rc4Param[Rc4Param.Length - 1] = 0x00;
             CopyToSendBuff(Rc4Param);
             bool res = TransmitToCard();
             string state = BitConverter.ToString(RecvBuff, 0, 2).Replace("-", " ").ToLower();
             return res;
+        }
+
+        /// <summary>
+        /// Legacy send mode, as Authentication_DES does by hand: each block is XORed with the block
+        /// deciphered before it, then deciphered alone (y1 = D(x1), yi = D(xi XOR yi-1)).
+        /// </summary>
+        private byte[] DecipherInSendMode(ICryptoTransform ct, byte[] data)
+        {
+            byte[] result = new byte[data.Length];
+            byte[] previous = new byte[8];
+            for (int i = 0; i < data.Length; i += 8)
+            {
+                previous = ct.TransformFinalBlock(XorBlocks(data.Skip(i).Take(8).ToArray(), previous), 0, 8);
+                previous.CopyTo(result, i);
+            }
+            return result;
         }
 
         /// <summary>
@@ -1069,6 +1098,8 @@ namespace CardReaderLib.Cards
             try
             {
                 string state = "";
+                if (!SelectApplication(appId))
+                    return null;
                 byte[] b = new byte[] { 0x90, 0x6F, 0x00, 0x00, 0x00 };
                 CopyToSendBuff(b);
                 List<DesfireFile> fileids = new List<DesfireFile>();
@@ -1130,11 +1161,11 @@ namespace CardReaderLib.Cards
             }
             return null;
         }
-        public bool ChangeFileSettings()
+        public bool ChangeFileSettings(byte fileno, byte commSet, byte access1, byte access2)
         {
-            byte[] b = new byte[] { 0x90, 0x5f, 0x00, 0x00, 0x00 };
+            byte[] b = new byte[] { 0x90, 0x5f, 0x00, 0x00, 0x04, fileno, commSet, access2, access1, 0x00 };
             CopyToSendBuff(b);
-            return true;
+            return TransmitToCard();
         }
 
         public bool CreateStdDataFile(byte fileno, byte commSet, byte access1, byte access2, int filesize, bool backup = false)
@@ -1191,7 +1222,7 @@ namespace CardReaderLib.Cards
             string[] upword = SplitInGroups(HexConverter.ConvertIntToHex8(upperLimit), 2);
             string[] valword = SplitInGroups(HexConverter.ConvertIntToHex8(value), 2);
 
-            byte[] ValueParam = new byte[]	{0x90,	0xCC,	0x00,	0x00,	0x11,	fileno, comset, access1, access2,  // fileno,comset access
+            byte[] ValueParam = new byte[]	{0x90,	0xCC,	0x00,	0x00,	0x11,	fileno, comset, access2, access1,  // fileno,comset access
 												HexConverter.ConvertHexToByte(lowword[3]),
 												HexConverter.ConvertHexToByte(lowword[2]),      // Lower limit 
 												HexConverter.ConvertHexToByte(lowword[1]),
@@ -1263,7 +1294,7 @@ namespace CardReaderLib.Cards
             byte[] b = new byte[] { 0x90, 0xdf, 0x00, 0x00, 0x01, fileno, 0x00 };
             CopyToSendBuff(b);
             bool res = TransmitToCard();
-            return true;
+            return res;
         }
 
         /// <summary>
@@ -1590,10 +1621,11 @@ namespace CardReaderLib.Cards
                 throw new ReaderException("Fail Authentication");
         }
 
-        public bool ClearRecordFile()
+        public bool ClearRecordFile(byte fileno)
         {
-            byte[] b = new byte[] { 0x90, 0xeb };
-            return true;
+            byte[] b = new byte[] { 0x90, 0xeb, 0x00, 0x00, 0x01, fileno, 0x00 };
+            CopyToSendBuff(b);
+            return TransmitToCard();
         }
 
         /// <summary>
@@ -1870,7 +1902,7 @@ namespace CardReaderLib.Cards
         /// </summary>
         public bool FormatPicc(byte[] piccMasterKey)
         {
-            bool res = Authentication(piccMasterKey, 0x00, false);
+            bool res = SelectPiccApplication() && Authentication(piccMasterKey, 0x00, false);
             if (res)
             {
                 byte[] b = new byte[] { 0x90, 0xfc, 0x00, 0x00, 0x00 };
