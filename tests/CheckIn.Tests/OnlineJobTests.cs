@@ -191,7 +191,7 @@ namespace CheckIn.Tests
 
             Assert.Equal("checkOut", Present(Member, ReaderOut).Type);
             WaitFor(() => Log().Contains("relay channel 2 on"));
-            // the member's record is written to the card on the check-out reader, and the upload link is its
+            // the record is written to the card on the check-out reader, and the upload link names that card
             Assert.NotEqual(new string('0', 32), File.ReadAllLines(Reader(ReaderOut))[1 + 1]);
             Assert.EndsWith("&card=04a1b2c3", Wait(PipeCodes.imageUpload, m => m.StartsWith("http")));
         }

@@ -570,7 +570,8 @@ namespace ZALDETOR
 
         /// <summary>
         /// "true" and "false" in any letter case set the reclaim flag. Any other message is a
-        /// reclaim result to show; "failed" (the service did not reach the server) shows as a failed row.
+        /// reclaim result to show; "failed" (the service did not reach the server) shows as a
+        /// failed row.
         /// </summary>
         private void SetReclaim(string message)
         {

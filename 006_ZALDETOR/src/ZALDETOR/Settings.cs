@@ -157,7 +157,8 @@ namespace ZALDETOR
         }
 
         /// <summary>
-        /// Whether the service reclaims the cards presented now: set while the reclaim window is open.
+        /// Whether the service reclaims the cards presented now: set while the reclaim window is
+        /// open.
         /// </summary>
         public bool ReclaimMode
         {
