@@ -774,7 +774,9 @@ namespace ZALDETOR_Service
             try
             {
                 RegistrySetter.SetDefaultValuesToRegistry();
+                bool reclaimMode = Settings.ReclaimMode;
                 Settings = RegistrySetter.GetValuesFromRegistry();
+                Settings.ReclaimMode = reclaimMode;
                 SetProxy();
                 CheckStartCodeFromRegistry();
                 SetConnectionType();
@@ -1675,18 +1677,15 @@ namespace ZALDETOR_Service
         {
             zaldetor = SendRequestToServer(zaldetor);
 
-            if (zaldetor != null)
+            if (zaldetor == null || !Http.Result)
             {
-                if (!Http.Result)
-                {
-                    EventLogger.Log("Reclaim failed! ", EventLogger.LogLevel.Error,
-                        EventLogEntryType.Error);
-                    Pipe.SendMessage(PipeCodes.reclaim, "failed");
-                }
-                else
-                {
-                    if (zaldetor.Reclaim != null) Pipe.SendMessage(PipeCodes.reclaim, zaldetor.Reclaim);
-                }
+                EventLogger.Log("Reclaim failed! ", EventLogger.LogLevel.Error,
+                    EventLogEntryType.Error);
+                Pipe.SendMessage(PipeCodes.reclaim, "failed");
+            }
+            else
+            {
+                if (zaldetor.Reclaim != null) Pipe.SendMessage(PipeCodes.reclaim, zaldetor.Reclaim);
             }
         }
     }

@@ -60,7 +60,7 @@ namespace CheckIn.Tests
 
         public override void Dispose()
         {
-            backend.Kill();
+            if (!backend.HasExited) backend.Kill();
             backend.WaitForExit();
             base.Dispose();
         }
@@ -220,6 +220,33 @@ namespace CheckIn.Tests
             Reclaim reclaim = serializer.DeserializeToReclaim(Wait(PipeCodes.reclaim, m => m.Contains("<")));
             Assert.Equal("success", reclaim.State);
             Assert.Single(Regex.Matches(Log(), " reclaim "));
+        }
+
+        [Fact]
+        public void ReclaimWithTheServerUnreachableIsReportedFailed()
+        {
+            Start("AESS-SDRT-ZEON");
+            Desk(PipeCodes.reclaim, "True");
+            backend.Kill();
+            backend.WaitForExit();
+
+            Put(Member);
+
+            Wait(PipeCodes.reclaim, m => m == "failed");
+        }
+
+        [Fact]
+        public void ChoosingAConfigurationDuringAReclaimRunKeepsReclaiming()
+        {
+            Start("EGZI-GPJX-IZJE");
+            Desk(PipeCodes.reclaim, "True");
+
+            Desk(PipeCodes.chooseConfiguration, "5e82c4d0f1b3a976");
+            Put(Member);
+
+            Wait(PipeCodes.reclaim, m => m.Contains("<"));
+            Assert.Contains(" reclaim ", Log());
+            Assert.DoesNotContain(" authorize ", Log());
         }
 
         [Fact]
