@@ -69,14 +69,14 @@ namespace ZALDETOR_Service
             try {
                 folderDir = "";
                 // The last backslash-separated part is the file name; everything before it becomes
-                // the folder to create. With no backslash the folder is empty.
+                // the folder to create. With no backslash there is no folder to create.
                 String[] parts = formattedPath.Split('\\');
 
                 for(int i = 0; i < parts.Length - 1; i++) {
                     folderDir += parts[i] + @"\";
                 }
 
-                if(!Directory.Exists(folderDir)) {
+                if(folderDir != "" && !Directory.Exists(folderDir)) {
                     Directory.CreateDirectory(folderDir);
                 }
 
@@ -111,9 +111,8 @@ namespace ZALDETOR_Service
 
                     for(int i = 0; i < formattedPath.Length; i++) {
                         if(formattedPath[i] == '%') {
-                            // A trailing single "%" makes Substring throw; the method then returns
-                            // null and formattedPath keeps its partly replaced value.
-                            String setting = formattedPath.Substring(i, 2);
+                            // A trailing single "%" is replaced on its own.
+                            String setting = formattedPath.Substring(i, Math.Min(2, formattedPath.Length - i));
                             formattedPath = formattedPath.Replace(setting, "_");
                         }
                     }

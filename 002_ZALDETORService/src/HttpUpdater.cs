@@ -104,14 +104,16 @@ namespace ZALDETOR_Service
                 string logRequest = "REQUEST URL: " + _request.RequestUri?.ToString() + "\nREQUEST HEADER: " + _request.Headers?.ToString() + "\nREQUEST PROXY: " + _request.Proxy?.ToString() + "\nREQUEST CREDENTIALS: " + _request.Credentials?.ToString();
                 EventLog.WriteEntry("Belleto Check-In Service", logRequest, EventLogEntryType.Information, 1001);
                 
-                var dataStream = _request.GetRequestStream();
-                // Adds another handler on every call. Because it is attached after the request
-                // stream is opened, the first TLS handshake runs before it is in place.
-                ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
+                using (var dataStream = _request.GetRequestStream())
+                {
+                    // Sets the one handler. Because it is set after the request stream is opened,
+                    // the first TLS handshake runs before it is in place.
+                    ServicePointManager.ServerCertificateValidationCallback = ValidateRemoteCertificate;
 
-                byte[] bytes = Encoding.UTF8.GetBytes(req);
-                dataStream.Write(bytes, 0, bytes.Length);
-                dataStream.Close();
+                    byte[] bytes = Encoding.UTF8.GetBytes(req);
+                    dataStream.Write(bytes, 0, bytes.Length);
+                    dataStream.Close();
+                }
                 // True here means only that the body was written; the server's answer is read
                 // later by GetResponse.
                 _result = true;
@@ -163,6 +165,7 @@ namespace ZALDETOR_Service
             try
             {
                 if (_request.GetResponse() is HttpWebResponse response)
+                using (response)
                 {
                     if (response.StatusCode == HttpStatusCode.OK)
                     {

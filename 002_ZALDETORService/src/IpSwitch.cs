@@ -184,9 +184,8 @@ namespace ZALDETOR_Service
                         urlCommand = urlCommand + "&" + state;
 
                     hTTP.Url = urlCommand;
-                    // A failed request counts as success here; only a successful request followed
-                    // by no response body returns false.
-                    if (hTTP.Request(urlCommand, username, password) && hTTP.GetResponse() == null)
+                    // A failed request or a request with no response body returns false.
+                    if (!hTTP.Request(urlCommand, username, password) || hTTP.GetResponse() == null)
                     {
                         _eventLogger.Log("No response from relais. ", EventLogger.LogLevel.Error, EventLogEntryType.Error);
                         return false;
@@ -194,8 +193,9 @@ namespace ZALDETOR_Service
                     return true;
                 }
             }
-            catch
+            catch (Exception e)
             {
+                _eventLogger.Log("SendCommandToRelais: ", e, EventLogger.LogLevel.Error, EventLogEntryType.Error);
             }
             return false;
         }

@@ -253,6 +253,7 @@ namespace ZALDETOR_Service
         {
             try
             {
+                settingsKey?.Close();
                 settingsKey = Registry.LocalMachine.OpenSubKey(root, true);
                 if (settingsKey == null)
                     return false;

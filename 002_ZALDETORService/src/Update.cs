@@ -113,7 +113,7 @@ namespace ZALDETOR_Service
                 if (!AttachExitEventsToProcess(processes))
                 {
                     processes = Process.GetProcessesByName("Belleto Check-In");
-                    AttachExitEventsToProcess(processes);
+                    if (!AttachExitEventsToProcess(processes)) return false;
                 }
 
                 pipe.SendMessage(PipeCodes.terminate, "");
@@ -233,10 +233,12 @@ namespace ZALDETOR_Service
                         // ignored
                     }
 
+                    Thread.Sleep(200);
                     oSC.Refresh();
                     _eventLogger.Log("Stop running 3 ZALDETOR Updater", EventLogger.LogLevel.Debug,
                         EventLogEntryType.Information);
                 }
+                if (oSC.Status != ServiceControllerStatus.Stopped) return false;
             }
             catch (Exception e)
             {

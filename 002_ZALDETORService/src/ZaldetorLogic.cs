@@ -670,7 +670,7 @@ namespace ZALDETOR_Service
                 if (CardReaderManagerOut.SelectedCardReader != null)
                 {
                     
-                    CardReaderOut.StopCardListener();
+                    CardReaderManagerOut.SelectedCardReader.StopCardListener();
                     CardReaderOut = null;
                 }
                     

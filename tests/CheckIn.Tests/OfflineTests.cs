@@ -23,7 +23,7 @@ namespace CheckIn.Tests
 
         public OfflineTests()
         {
-            // the record and the OfflineData file name use the German date format
+            // the record uses the German date format
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             Set("CSPath", folder);
             Set("networkCheckHost", "198.51.100.1");
@@ -60,7 +60,7 @@ namespace CheckIn.Tests
 
         private List<OfflineAuthorization> OfflineData()
         {
-            return serializer.DeserializeAuthorizes(File.ReadAllText(Path.Combine(folder, "OfflineData", DateTime.Now.ToString("MM/yyyy") + ".xml")));
+            return serializer.DeserializeAuthorizes(File.ReadAllText(Path.Combine(folder, "OfflineData", DateTime.Now.ToString("MM.yyyy") + ".xml")));
         }
 
         [Fact]
@@ -101,6 +101,23 @@ namespace CheckIn.Tests
                 byte[] read = encoded.Concat(new byte[16 - encoded.Length % 16]).ToArray();
                 Assert.Equal(record, offline.DecryptOfflineData(read));
             }
+            // a character outside the set is left out
+            Assert.Equal(full.Replace("Anna", "Anas"), offline.DecryptOfflineData(offline.EncryptOfflineData(full.Replace("Anna", "Anaïs"))));
+        }
+
+        [Fact]
+        public void OfflineDataIsWrittenUnderACultureWithSlashes()
+        {
+            CultureInfo.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                offline.RefreshOfflineCheckins();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            }
+            Assert.Empty(OfflineData());
         }
 
         [Fact]

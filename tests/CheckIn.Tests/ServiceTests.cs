@@ -230,6 +230,14 @@ namespace CheckIn.Tests
             Assert.True(read.UseProxy);
             Assert.Equal("geheim", read.ProxyPassword);
             Assert.False(read.MultipleReaderAllowed);
+
+            // separate readers turned off, and saved once more
+            settings.SeperateReaders = false;
+            SendFromDesk(PipeCodes.settingsChanged, serializer.SerializeObject(settings));
+            WaitFor(() => Get("cardReaderOut") == "");
+            settings.ProxyUrl = "127.0.0.2";
+            SendFromDesk(PipeCodes.settingsChanged, serializer.SerializeObject(settings));
+            WaitFor(() => Get("prxurl") == "127.0.0.2");
         }
 
         [Fact]

@@ -24,7 +24,7 @@ namespace ZALDETOR_Service.Logging
 
             serializer.SerializeObject(lastAuthorization);
             path = Path.Combine(filepath + @"\OfflineData\");
-            string filename = @path + DateTime.Now.ToString("MM/yyyy") + ".xml";
+            string filename = @path + DateTime.Now.ToString("MM.yyyy") + ".xml";
             ReadAuthorizations();
             InitEncryption();
         }
@@ -60,7 +60,7 @@ namespace ZALDETOR_Service.Logging
                     // Released also when the month's file does not exist yet.
                     try
                     {
-                        var xml = File.ReadAllText(path + DateTime.Now.ToString("MM/yyyy") + ".xml");
+                        var xml = File.ReadAllText(path + DateTime.Now.ToString("MM.yyyy") + ".xml");
                         this.authorizations = serializer.DeserializeAuthorizes(xml);
                     }
                     finally
@@ -222,7 +222,7 @@ namespace ZALDETOR_Service.Logging
             {
                 mtx.WaitOne();
 
-                string completefilename = @path + DateTime.Now.ToString("MM/yyyy") + ".xml";
+                string completefilename = @path + DateTime.Now.ToString("MM.yyyy") + ".xml";
                 string data = serializer.SerializeObject(authorizations);
 
                 File.WriteAllText(completefilename, data);
@@ -289,6 +289,8 @@ namespace ZALDETOR_Service.Logging
                 char[] charArray = data.ToCharArray();
                 for (int i = 0; i < charArray.Length; i++)
                 {
+                    // Characters outside the set are left out.
+                    if (!charSet.ContainsKey(charArray[i])) continue;
                     var value = charSet[charArray[i]];
                     values.Add(value);
                 }

@@ -45,7 +45,7 @@ namespace ZALDETOR.TrayIcon.Windows
                     try
                     {
                         // read data
-                        var stringData = File.ReadAllText(path + DateTime.Now.ToString("MM/yyyy") + ".xml");
+                        var stringData = File.ReadAllText(path + DateTime.Now.ToString("MM.yyyy") + ".xml");
                         var result = serializer.DeserializeAuthorizes(stringData);
 
                         authorizations = new ObservableCollection<OfflineAuthorization>(result);
