@@ -63,7 +63,9 @@ namespace ZALDETOR_Service.Logging
             // windows event log listener
             var eventLogger = new EventLogTraceListener(new EventLogger());
 
-            // clear default listeners
+            // close and clear default listeners and those of an earlier Init
+            foreach (TraceListener listener in Trace.Listeners)
+                listener.Close();
             Trace.Listeners.Clear();
 
             //add listeners

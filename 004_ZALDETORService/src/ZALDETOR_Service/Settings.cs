@@ -158,7 +158,7 @@ namespace ZALDETOR_Service
         public virtual bool MultipleReaderAllowed
         {
             get { return multipleReaderAllowed; }
-            set { multipleReaderAllowed = true; }
+            set { multipleReaderAllowed = value; }
         }
 
         public virtual bool UseProxy

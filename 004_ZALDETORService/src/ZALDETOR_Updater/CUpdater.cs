@@ -99,7 +99,7 @@ namespace ZALDETOR_Updater
 
 
                     timeout--;
-
+                    Thread.Sleep(200);
                     service.Refresh();
                 }
 
@@ -191,10 +191,12 @@ namespace ZALDETOR_Updater
                         if (File.Exists(destFile))
                         {
                             var oldFileVersionInfo = FileVersionInfo.GetVersionInfo(destFile);
-                            var newFileVersion = new Version(clientVersionInfo.FileVersion);
-                            var oldFileVersion = new Version(oldFileVersionInfo.FileVersion);
+                            // Files without version info (config, data) count as 0.0, and such an
+                            // update file always replaces the old one
+                            var newFileVersion = new Version(clientVersionInfo.FileVersion ?? "0.0");
+                            var oldFileVersion = new Version(oldFileVersionInfo.FileVersion ?? "0.0");
 
-                            if (oldFileVersion < newFileVersion)
+                            if (oldFileVersion < newFileVersion || clientVersionInfo.FileVersion == null)
                             {
                                 File.Copy(s, destFile, true);
                             }

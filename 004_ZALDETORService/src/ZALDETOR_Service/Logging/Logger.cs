@@ -94,8 +94,10 @@ namespace ZALDETOR_Service.Logging
             EventLogger eventLog = new EventLogger();
             EventLogTraceListener eventLogTraceListener = new EventLogTraceListener(eventLog);
 
-            // Clearing first drops the default listener and any from an earlier Init, so each line
-            // goes only to the file and the event log.
+            // Closing and clearing first drops the default listener and any from an earlier Init,
+            // releasing its file, so each line goes only to the file and the event log.
+            foreach (TraceListener listener in Trace.Listeners)
+                listener.Close();
             Trace.Listeners.Clear();
             Trace.Listeners.Add(traceListener);
             Trace.Listeners.Add(eventLogTraceListener);

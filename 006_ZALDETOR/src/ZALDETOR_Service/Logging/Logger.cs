@@ -94,8 +94,8 @@ namespace ZALDETOR_Service.Logging
         }
 
         /// <summary>
-        /// Removes all existing Trace listeners and installs one file listener and one event log
-        /// listener. Logging before this call goes to whatever listeners were there before.
+        /// Closes and removes all existing Trace listeners and installs one file listener and one
+        /// event log listener. Logging before this call goes to whatever listeners were there before.
         /// </summary>
         public static void Init(string logFolderPath, string logFileSuffix = null)
         {
@@ -110,6 +110,8 @@ namespace ZALDETOR_Service.Logging
 
             var fileListener = new TextWriterTraceListener(logDateFile) { Name = "BelleToCheckInFileLogger", TraceOutputOptions = TraceOptions.DateTime | TraceOptions.ThreadId };
             var eventLogger = new EventLogTraceListener(new EventLogger());
+            foreach (TraceListener listener in Trace.Listeners)
+                listener.Close();
             Trace.Listeners.Clear();
             Trace.Listeners.Add(fileListener);
             Trace.Listeners.Add(eventLogger);
