@@ -226,7 +226,8 @@ namespace CardReaderLib
 
         protected bool ConnectToCard()
         {
-            return card.ConnectToCard();
+            connectedToCard = card.ConnectToCard();
+            return connectedToCard;
         }
 
         public bool EstablishContext()
@@ -510,8 +511,7 @@ namespace CardReaderLib
         private string GetReaderAttribute(uint code)
         {
             string attr = "";
-            // connectedToCard is never set in this class, so this branch only runs if a subclass
-            // sets it.
+            // connectedToCard is set by ConnectToCard, which runs before each insertion's lookup.
             if (connectedToCard)
             {
                 IntPtr hCard = (IntPtr)card.HCard;

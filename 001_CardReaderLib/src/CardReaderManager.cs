@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Xml;
 
@@ -500,6 +501,9 @@ namespace CardReaderLib
         /// <summary>
         /// Checks if Reader are removed and fires an event to inform the system
         /// </summary>
+        // The listener thread and callers both reach the reader list: the methods that change or
+        // read it lock the manager, one at a time, and GetReaderList hands out a copy.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void RemovedUnconnectedReader()
         {
             List<string> ReaderNameList = GetConnectedReaderNames();
@@ -539,6 +543,7 @@ namespace CardReaderLib
         /// <summary>
         /// Adds Readers to the cardReaders list if there are new connected
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void AddConnectedReader()
         {
             try
@@ -689,6 +694,7 @@ namespace CardReaderLib
         /// </summary>
         /// <param name="index"></param>
         /// <returns> ICardReader </returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public ICardReader SelectDevice(int index)
         {
             try
@@ -732,6 +738,7 @@ namespace CardReaderLib
         /// </summary>
         /// <param name="name"></param>
         /// <returns>ICardReader</returns>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public ICardReader SelectDevice(string name)
         {
             // The old reader is only released when it is marked connected.
@@ -772,14 +779,16 @@ namespace CardReaderLib
         /// </summary>
 		public virtual List<ICardReader> GetReaderList
         {
+            [MethodImpl(MethodImplOptions.Synchronized)]
             get
             {
                 try
                 {
                     // Each read of this property scans for newly attached readers first, so the
-                    // list can grow between reads. It never removes readers.
+                    // list can grow between reads. It never removes readers. The caller gets a
+                    // copy, which the listener thread does not change.
                     AddConnectedReader();
-                    return cardReaders;
+                    return cardReaders.ToList();
                 }
                 catch (Exception ex)
                 {
@@ -792,6 +801,7 @@ namespace CardReaderLib
         /// Adds an CardReader with corresponding ICardReader interface to the CardReaderManager
         /// </summary>
         /// <param name="reader"></param>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool AddReader(ICardReader reader)
         {
             try

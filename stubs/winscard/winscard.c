@@ -70,7 +70,7 @@ typedef struct
     card_info card;
     unsigned char keys[256][6];
     unsigned char keyloaded[256];
-    int authsector;
+    int authsector, authkey;
 } card_handle;
 
 void desfire_reset(void);
@@ -203,6 +203,25 @@ static int mifare_blocks(int type) { return type == CARD_4K ? 256 : 64; }
 static int sector_of(int block) { return block < 128 ? block / 4 : 32 + (block - 128) / 16; }
 static int trailer_of(int block) { return block < 128 ? (block | 3) : (block | 15); }
 
+/* The access condition C1 C2 C3 of a data block (as 0-7) from the access bytes of its trailer. */
+static int access_of(const unsigned char mem[256][16], int block)
+{
+    const unsigned char *t = mem[trailer_of(block)];
+    int group = block < 128 ? block % 4 : block % 16 / 5;
+    return (t[7] >> (4 + group) & 1) << 2 | (t[8] >> group & 1) << 1 | (t[8] >> (4 + group) & 1);
+}
+
+/* A data block may be read (write 0) or written (write 1) with the key authenticated, 0x60 A, 0x61 B. */
+static int block_access(const unsigned char mem[256][16], int block, int key, int write)
+{
+    int c = access_of(mem, block);
+    if (trailer_of(block) == block || c == 0)
+        return 1;
+    if (!write)
+        return c != 7 && (key == 0x61 || (c != 3 && c != 5));
+    return key == 0x61 && (c == 3 || c == 4 || c == 6);
+}
+
 /* Loads all blocks of a MIFARE card file; blocks the file does not hold are those of a new card. */
 static void mifare_load(const char *path, const card_info *card, unsigned char mem[256][16], char *header, size_t hsize)
 {
@@ -263,7 +282,8 @@ static void answer(unsigned char *resp, int *len, unsigned char sw1, unsigned ch
     resp[(*len)++] = sw2;
 }
 
-/* The reader's pseudo-APDUs for MIFARE Classic: load key, authenticate, read and write a block. */
+/* The reader's pseudo-APDUs for MIFARE Classic: load key, authenticate, read and write a block
+ * (data blocks as the access bits of their sector trailer allow the key authenticated). */
 static void mifare_command(card_handle *h, const unsigned char *cmd, int len, unsigned char *resp, int *rlen)
 {
     unsigned char mem[256][16];
@@ -286,6 +306,7 @@ static void mifare_command(card_handle *h, const unsigned char *cmd, int len, un
         if (h->keyloaded[cmd[9]] && memcmp(h->keys[cmd[9]], cardkey, 6) == 0)
         {
             h->authsector = sector_of(cmd[7]);
+            h->authkey = cmd[8];
             answer(resp, rlen, 0x90, 0x00);
         }
         else
@@ -293,7 +314,7 @@ static void mifare_command(card_handle *h, const unsigned char *cmd, int len, un
     }
     else if (len >= 5 && cmd[1] == 0xB0 && cmd[3] < nblocks)
     {
-        if (h->authsector != sector_of(cmd[3]))
+        if (h->authsector != sector_of(cmd[3]) || !block_access(mem, cmd[3], h->authkey, 0))
         {
             answer(resp, rlen, 0x63, 0x00);
             return;
@@ -307,7 +328,7 @@ static void mifare_command(card_handle *h, const unsigned char *cmd, int len, un
     else if (len >= 21 && cmd[1] == 0xD6 && cmd[3] < nblocks && cmd[4] == 16)
     {
         /* block 0 holds the manufacturer data and cannot be written */
-        if (h->authsector != sector_of(cmd[3]) || cmd[3] == 0)
+        if (h->authsector != sector_of(cmd[3]) || cmd[3] == 0 || !block_access(mem, cmd[3], h->authkey, 1))
         {
             answer(resp, rlen, 0x63, 0x00);
             return;
@@ -626,6 +647,14 @@ int32_t SCardGetAttrib(intptr_t hCard, uint32_t dwAttrId, unsigned char *pbAttr,
         snprintf(value, sizeof value, "%s", h->reader);
     else if (dwAttrId == 0x00010100)        /* SCARD_ATTR_VENDOR_NAME: first word of the name */
         snprintf(value, sizeof value, "%.*s", (int)strcspn(h->reader, " "), h->reader);
+    else if (dwAttrId == 0x00010103)        /* SCARD_ATTR_VENDOR_IFD_SERIAL_NO: the name's letters and digits */
+    {
+        int n = 0;
+        for (const char *c = h->reader; *c; c++)
+            if (isalnum((unsigned char)*c))
+                value[n++] = *c;
+        value[n] = 0;
+    }
     else
         return SCARD_E_UNSUPPORTED_FEATURE;
     len = (intptr_t)strlen(value) + 1;

@@ -104,8 +104,12 @@ namespace CheckIn.Tests
             Assert.Equal(ReaderName, connectedReader.Name);
             Assert.Single(manager.GetReaderList);
 
-            File.Delete(path);
-            Wait(removed);
+            // the list handed out stays whole while the listener takes the pulled reader out
+            foreach (ICardReader reader in manager.GetReaderList)
+            {
+                File.Delete(path);
+                Wait(removed);
+            }
             Assert.Equal(ReaderName, removedReader.Name);
             Assert.True(removedReader.ReaderIsRemoved);
         }
@@ -202,6 +206,22 @@ namespace CheckIn.Tests
         }
 
         [Fact]
+        public void SectorForKeyBOnlyRefusesReadsAndWritesWithKeyA()
+        {
+            MifareClassic card = SelectWithCard("MIFARE1K 04A1B2C3").MifareClassic;
+            byte[] keyB = { 7, 8, 9, 10, 11, 12 };
+            card.WriteToCard("Guthaben 20", 5, KeyType.KeyA, DefaultKey);
+            // access bits 0F 00 FF: the data blocks are read and written with key B only
+            Assert.True(card.ChangeCardKey(DefaultKey, KeyType.KeyA, 1, DefaultKey, new byte[] { 0x0F, 0x00, 0xFF }, keyB));
+
+            Assert.Throws<ReaderException>(() => card.WriteToCard("Guthaben 99", 5, KeyType.KeyA, DefaultKey));
+            Assert.False(card.WriteToCardWithOverflow(new byte[] { 0, 4, 1, 2 }, 5, KeyType.KeyA, DefaultKey));
+            Assert.StartsWith("Failed to read block.", card.ReadBlockFromCard(5, KeyType.KeyA, DefaultKey));
+            Assert.Null(card.ReadBytesFromCardWithOverflow(5, KeyType.KeyA, DefaultKey));
+            Assert.Equal("Guthaben 20", card.ReadBlockFromCard(5, KeyType.KeyB, keyB).TrimEnd('\0'));
+        }
+
+        [Fact]
         public void OfflineDataOverflowsAcrossSectorsAndIsReadBackByItsLength()
         {
             MifareClassic card = SelectWithCard("MIFARE1K 04A1B2C3").MifareClassic;
@@ -222,16 +242,17 @@ namespace CheckIn.Tests
         [Fact]
         public void UsbDetailsOfThePluggedReaderComeFromTheRegistry()
         {
-            // the host's record of the stand-in reader and of a second device, as Windows writes it
+            // the host's record of the stand-in readers and of another device, as Windows writes it; the
+            // third is known by the serial its reader reports, the letters and digits of its name
             RegistryKey hklm = Registry.LocalMachine;
-            string[] devices = { @"USB\VID_072F&PID_2200\SN0815", @"USB\VID_046A&PID_D10C\SN4711" };
+            string[] devices = { @"USB\VID_072F&PID_2200\SN0815", @"USB\VID_046A&PID_D10C\SN4711", @"USB\VID_04E6&PID_5790\IdentivuTrust3700FCLReader0" };
             using (RegistryKey enumKey = hklm.CreateSubKey(@"SYSTEM\CurrentControlSet\services\scfilter\Enum"))
             {
                 enumKey.SetValue("Count", devices.Length, RegistryValueKind.DWord);
                 for (int i = 0; i < devices.Length; i++)
                     enumKey.SetValue(i.ToString(), devices[i]);
             }
-            string[] names = { "ACR122U", "TC 12xx-CL" };
+            string[] names = { "ACR122U", "TC 12xx-CL", "uTrust 3700F" };
             for (int i = 0; i < devices.Length; i++)
             {
                 using (RegistryKey device = hklm.CreateSubKey(@"SYSTEM\CurrentControlSet\Enum\" + devices[i]))
@@ -243,7 +264,7 @@ namespace CheckIn.Tests
                 }
                 using (RegistryKey parameters = hklm.CreateSubKey(@"SYSTEM\CurrentControlSet\Enum\" + devices[i] + @"\Device Parameters"))
                 {
-                    parameters.SetValue("VendorName", i == 0 ? "ACS" : "Cherry");
+                    parameters.SetValue("VendorName", new[] { "ACS", "Cherry", "Identiv" }[i]);
                     parameters.SetValue("IfdType", names[i]);
                 }
                 using (RegistryKey driver = hklm.CreateSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{50dd5230-ba8a-11d1-bf5d-0000f805f530}\000" + i))
@@ -256,6 +277,7 @@ namespace CheckIn.Tests
                 }
             }
             Plug();
+            Plug("Identiv uTrust 3700 F CL Reader 0");
 
             manager = new CardReaderManager();
 
@@ -268,6 +290,16 @@ namespace CheckIn.Tests
             Assert.Equal(ReaderName, info.SCardFriendlyName);
             Assert.Equal("ACR122U Reader", manager.GetReaderList[0].HardwareInformation.DriverName);
             Assert.Equal("D10C", manager.GetDevicesInfo[1].Pid);
+
+            // no device name matches the second reader: its card brings the reader's own serial
+            ICardReader identiv = manager.SelectDevice(1);
+            var inserted = new ManualResetEventSlim();
+            identiv.CardInserted += (s, e) => inserted.Set();
+            Present("MIFARE1K 04A1B2C3", "Identiv uTrust 3700 F CL Reader 0");
+            Wait(inserted);
+            Assert.Equal("IdentivuTrust3700FCLReader0", identiv.DeviceInfo.SerialNumber);
+            Assert.Equal("5790", identiv.DeviceInfo.Pid);
+            Assert.Equal("Identiv", identiv.DeviceInfo.Vendor);
         }
     }
 }

@@ -104,6 +104,7 @@ namespace CheckIn.Tests
             Assert.Equal("0102", card.GetFileIDs());
             // GetFileIds selects the application it lists
             Assert.True(card.SelectPiccApplication());
+            Assert.Equal("permission denied!", card.GetFileIDs());
             Assert.Equal(new[] { "01", "02" }, card.GetFileIds(AppId).Select(f => f.ID));
 
             // 47 bytes in the first frame, the other 47 in one AF frame

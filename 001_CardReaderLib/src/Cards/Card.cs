@@ -106,6 +106,7 @@ namespace CardReaderLib.Cards
                 {
                     string Statusmsg = SCardStatic.GetScardErrMsg(AnswerCode);
                     cardUID = "";
+                    throw new ReaderException("Reading the card UID failed. " + Statusmsg);
                 }
                 else
                 {

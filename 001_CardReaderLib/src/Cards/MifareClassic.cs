@@ -722,7 +722,7 @@ namespace CardReaderLib.Cards
                     this.RecvLen = (byte)(this.SendBuff[4] + 2); 		// Le + SW1 + SW2
 
                     string message;
-                    this.retCode = this.SendAPDUandDisplay(2, out message);
+                    this.retCode = this.SendAPDUandDisplay(0, out message);
                     if (this.retCode == -200)
                     {
                         return false;
@@ -774,7 +774,7 @@ namespace CardReaderLib.Cards
                 this.RecvLen = 0x02;
 
                 string message;
-                this.retCode = this.SendAPDUandDisplay(2, out message);
+                this.retCode = this.SendAPDUandDisplay(0, out message);
                 if (this.retCode != 0)
                 {
                     throw new ReaderException("Write to card failed. " + message);
@@ -806,7 +806,7 @@ namespace CardReaderLib.Cards
                 this.RecvLen = 0x02;
 
                 string message;
-                this.retCode = this.SendAPDUandDisplay(2, out message);
+                this.retCode = this.SendAPDUandDisplay(0, out message);
                 if (this.retCode != 0)
                 {
                     throw new ReaderException("Write to card failed. " + message);
@@ -847,8 +847,8 @@ namespace CardReaderLib.Cards
             }
 
             // Only a transport failure returns here. The status word is checked below only for
-            // reqType 0. Reads and writes pass 2, so a non-9000 answer from the card still returns
-            // 0 for them.
+            // reqType 0, which reads and writes pass, so a non-9000 answer from the card returns
+            // -202 for them.
             this.retCode = sCard.SCardTransmit(this.hCard, ref this.pioSendRequest, ref this.SendBuff[0], this.SendLen,
                                                ref this.pioSendRequest, ref this.RecvBuff[0], ref this.RecvLen);
             

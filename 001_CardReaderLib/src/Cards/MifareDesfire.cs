@@ -1130,7 +1130,7 @@ namespace CardReaderLib.Cards
             CopyToSendBuff(b);
             bool res = TransmitToCard();
             string state = BitConverter.ToString(RecvBuff.Take(RecvLen - 2).ToArray()).Replace("-", string.Empty).ToLower();
-            if (state == "91 9d")
+            if (RecvLen == 2 && RecvBuff[1] == ST_PERMISSION_DENIED)
                 return "permission denied!";
             return state;
         }
