@@ -17,6 +17,8 @@ namespace ZALDETOR_Service
         {
             OsVersion = Environment.OSVersion;
             version = OsVersion.Version;
+            // Nothing reads the key, so its handle is not kept.
+            registryKey?.Close();
         }
 
         public string GetOsName()

@@ -78,16 +78,18 @@ namespace ZALDETOR_Service
 
         public virtual void StartClient()
         {
-            // A new client replaces any earlier one on every call without stopping it first.
+            // A new client replaces any earlier one on every call, which is stopped first.
+            PipeClient?.Stop();
             PipeClient = new PipeClient(_pipeClientName);
 
-            System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController("Belleto Check-In Service", System.Environment.MachineName);
-
-            // The client is only started while the check-in service is not stopped, looked up by
-            // its service name on this machine.
-            if (sc.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
+            using (System.ServiceProcess.ServiceController sc = new System.ServiceProcess.ServiceController("Belleto Check-In Service", System.Environment.MachineName))
             {
-                PipeClient.Start();
+                // The client is only started while the check-in service is not stopped, looked up
+                // by its service name on this machine.
+                if (sc.Status != System.ServiceProcess.ServiceControllerStatus.Stopped)
+                {
+                    PipeClient.Start();
+                }
             }
         }
 
@@ -99,16 +101,15 @@ namespace ZALDETOR_Service
         public bool ClientIsStarted => PipeClient != null && PipeClient.IsStarted;
 
         /// <summary>
-        /// Returns true once the request is handed on, even if the client is not started and
-        /// nothing is actually sent.
+        /// Returns false when the client is missing or not started, or the send fails; nothing
+        /// is sent then.
         /// </summary>
         public virtual bool SendMessage(PipeCodes code, string message = "")
         {
             if (PipeClient == null) return false;
 
             var req = new Request(code, message) {PipeCode = code, Message = message};
-            SendMessage(req);
-            return true;
+            return SendMessage(req);
         }
 
         public virtual bool SendMessage(PipeCodes code, object obj)
@@ -119,8 +120,7 @@ namespace ZALDETOR_Service
                                           PipeCode = code,
                                           Message = _serializer.SerializeObject(obj)
                                       };
-            SendMessage(req);
-            return true;
+            return SendMessage(req);
         }
 
         /// <summary>

@@ -230,6 +230,14 @@ namespace CheckIn.Tests
             Assert.True(read.UseProxy);
             Assert.Equal("geheim", read.ProxyPassword);
             Assert.False(read.MultipleReaderAllowed);
+
+            // The desk keeps its own part under HKCU and reads it back on its next start.
+            var deskSettings = new desk::ZALDETOR.Settings { SeperateReaders = true };
+            new desk::ZALDETOR.RegistrySetter { Settings = deskSettings }.SaveSettingsInRegistry();
+            var restarted = new desk::ZALDETOR.RegistrySetter();
+            restarted.SetRegistryValues();
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Examplesoft\ZALDETOR\Settings", false);
+            Assert.True(restarted.Settings.SeperateReaders);
         }
 
         [Fact]

@@ -79,11 +79,12 @@ namespace ZALDETOR
         /// </summary>
         private void InitRegistryToSettings()
         {
+            RegistryKey read = null;
             try
             {
-                if (Registry.CurrentUser.OpenSubKey(registryRoot, true) != null)
+                read = Registry.CurrentUser.OpenSubKey(registryRoot, true);
+                if (read != null)
                 {
-                    RegistryKey read = Registry.CurrentUser.OpenSubKey(registryRoot, true);
                     string theme = read.GetValue("soundTheme").ToString();
                     // Enum.Parse takes either the name or the number, so both "1" and "Classic"
                     // load.
@@ -95,6 +96,7 @@ namespace ZALDETOR
                     settings.TimeoutWindow = Convert.ToInt32(read.GetValue("timeout").ToString());
                     settings.CardReaderCheckIn = read.GetValue("cardReaderIn").ToString();
                     settings.CardReaderCheckOut = read.GetValue("cardReaderOut").ToString();
+                    settings.SeperateReaders = Convert.ToBoolean(read.GetValue("seperateReaders").ToString());
 
                     var top = read.GetValue("dlgy").ToString();
                     var left = read.GetValue("dlgx").ToString();
@@ -124,12 +126,14 @@ namespace ZALDETOR
                             settings.WindowLeft = 0;
                         }
                     }
-
-                    read.Close();
                 }
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                read?.Close();
             }
         }
 
@@ -141,6 +145,7 @@ namespace ZALDETOR
         {
             CreateKeyIfNotExits("cardReaderIn", "");
             CreateKeyIfNotExits("cardReaderOut", "");
+            CreateKeyIfNotExits("seperateReaders", "false");
             CreateKeyIfNotExits("soundTheme", "1");
             CreateKeyIfNotExits("displayTheme", "0");
             // The timeout default is stored as an integer, while the other defaults are strings.
@@ -155,13 +160,15 @@ namespace ZALDETOR
         /// </summary>
         private void CreateKeyIfNotExits(string keyname, object value)
         {
+            RegistryKey rk = null;
             try
             {
-                RegistryKey rk = Registry.CurrentUser.OpenSubKey(registryRoot, true);
+                rk = Registry.CurrentUser.OpenSubKey(registryRoot, true);
                 // A key with no values is opened again through CreateSubKey, because OpenSubKey
                 // may return null.
                 if (rk == null || rk.ValueCount==0)
                 {
+                    rk?.Close();
                     rk = Registry.CurrentUser.CreateSubKey(registryRoot);
                 }
 
@@ -181,11 +188,13 @@ namespace ZALDETOR
                 {
                     rk.SetValue(keyname, value);
                 }
-
-                rk.Close();
             }
             catch (Exception)
             {
+            }
+            finally
+            {
+                rk?.Close();
             }
         }
     }

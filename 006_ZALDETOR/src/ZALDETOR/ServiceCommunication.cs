@@ -248,8 +248,8 @@ namespace ZALDETOR
         }
 
         /// <summary>
-        /// One message can hold several requests, and they run in order. An exception stops the
-        /// rest of the batch and is dropped.
+        /// One message can hold several requests, and they run in order. A request that throws is
+        /// logged and the rest of the batch still runs; a message that cannot be read is logged.
         /// </summary>
         private void ReceivedMessage(string message)
         {
@@ -262,141 +262,148 @@ namespace ZALDETOR
 
                 foreach (Request r in receivedMessage.Requests)
                 {
-                    switch (r.PipeCode)
+                    try
                     {
-                        case PipeCodes.startCodeMissing:
-                            //Code 2
-                            ShowMissingStartCode();
-                            break;
-                        case PipeCodes.connectionTest:
-                            //Code 3
-                            ShowConnectionTest(r.Message);
-                            break;
-                        case PipeCodes.selectReader:
-                            //Code 4
-                            ShowSelectCardReader(r.Message);
-                            break;
-                        case PipeCodes.networkConnection:
-                            //Code 20
-                            if (r.Message == "error")
-                            {
-                                notifyIcon.ShowTip(200, "Verbindungsfehler",
-                                   "Verbindung zum Server konnte nicht hergestellt werden. Überprüfen sie ihre Interneteinstellungen oder wenden sie sich an den Administrator.",
-                                   System.Windows.Forms.ToolTipIcon.Error);
-                            }
-                            break;
-                        case PipeCodes.cardReceived:
-                            //Code 5
-                            CardInserted(r.Message);
-                            break;
-                        case PipeCodes.chooseConfiguration:
-                            //Code 7
-                            Configuration[] conf = serializer.DeserializeToConfigurations(r.Message);
-                            SetConfiguration(conf);
-                            break;
-                        case PipeCodes.message:
-                            //Code 0;
-                            SetMessages(r.Message);
-                            break;
-                        case PipeCodes.configurations:
-                            //Code 14
-                            Configuration[] cs = serializer.DeserializeToConfigurations(r.Message);
-                            // This replaces the configuration list without showing a dialog;
-                            // chooseConfiguration is the code that asks the user.
-                            settings.Configurations = cs;
-                            break;
-                        case PipeCodes.selectedConfig:
-                            //Code 19: 
-                            try
-                            {
-                                // A message that is not a number leaves SelectedConfig unchanged.
-                                int index = Convert.ToInt32(r.Message);
-                                settings.SelectedConfig = index;
-                            }
-                            catch
-                            {
+                        switch (r.PipeCode)
+                        {
+                            case PipeCodes.startCodeMissing:
+                                //Code 2
+                                ShowMissingStartCode();
+                                break;
+                            case PipeCodes.connectionTest:
+                                //Code 3
+                                ShowConnectionTest(r.Message);
+                                break;
+                            case PipeCodes.selectReader:
+                                //Code 4
+                                ShowSelectCardReader(r.Message);
+                                break;
+                            case PipeCodes.networkConnection:
+                                //Code 20
+                                if (r.Message == "error")
+                                {
+                                    notifyIcon.ShowTip(200, "Verbindungsfehler",
+                                       "Verbindung zum Server konnte nicht hergestellt werden. Überprüfen sie ihre Interneteinstellungen oder wenden sie sich an den Administrator.",
+                                       System.Windows.Forms.ToolTipIcon.Error);
+                                }
+                                break;
+                            case PipeCodes.cardReceived:
+                                //Code 5
+                                CardInserted(r.Message);
+                                break;
+                            case PipeCodes.chooseConfiguration:
+                                //Code 7
+                                Configuration[] conf = serializer.DeserializeToConfigurations(r.Message);
+                                SetConfiguration(conf);
+                                break;
+                            case PipeCodes.message:
+                                //Code 0;
+                                SetMessages(r.Message);
+                                break;
+                            case PipeCodes.configurations:
+                                //Code 14
+                                Configuration[] cs = serializer.DeserializeToConfigurations(r.Message);
+                                // This replaces the configuration list without showing a dialog;
+                                // chooseConfiguration is the code that asks the user.
+                                settings.Configurations = cs;
+                                break;
+                            case PipeCodes.selectedConfig:
+                                //Code 19: 
+                                try
+                                {
+                                    // A message that is not a number leaves SelectedConfig unchanged.
+                                    int index = Convert.ToInt32(r.Message);
+                                    settings.SelectedConfig = index;
+                                }
+                                catch
+                                {
 
-                            }
-                            break;
-                        case PipeCodes.adminMode:
-                            //Code 9: 
-                            if (r.Message.ToLower() == "true")
-                            {
-                                settings.AdminMode = true;
-                            }
-                            else
-                            {
-                                settings.AdminMode = false;
-                            }
-                            break;
-                        case PipeCodes.reclaim:
-                            //Code 10
-                            SetReclaim(r.Message);
-                            break;
-                        case PipeCodes.connectorLive:
-                            //Code 21
-                            TrayIcon.SetConnUrl("Live");
-                            break;
-                        case PipeCodes.connectorDev:
-                            //Code 22
-                            TrayIcon.SetConnUrl("Dev");
-                            break;
-                        case PipeCodes.connectorBeta:
-                            //Code 23
-                            TrayIcon.SetConnUrl("Beta");
-                            break;
-                        case PipeCodes.multipleReader:
-                            //Code 13
-                            if (r.Message.ToLower() == "true")
-                            {
-                                settings.MultipleReaderAllowed = true;
-                            }
-                            else
-                            {
-                                settings.MultipleReaderAllowed = false;
-                            }
-                            break;
-                        case PipeCodes.readerList:
-                            //Code 15 schreibt die CardReader in den Setting
-                            readers = serializer.DeserializeToStringList(r.Message);
-                            notifyIcon.SetReaders(readers, inactiveReaders);
-                            break;
-                        case PipeCodes.inactiveReader:
-                            //Code 30: inaktive Kartenleser
-                            inactiveReaders = serializer.DeserializeToStringList(r.Message).Distinct().ToList();
-                            notifyIcon.SetReaders(readers, inactiveReaders);
-                            break;
-                        case PipeCodes.settingsChanged:
-                            //Code 6: holt sich vom Service die Einstellungen
-                            SetSettingsFromService(r.Message);
-                            break;
-                        case PipeCodes.cardActivate:
-                            ActivateCard(r.Message);
-                            break;
-                        case PipeCodes.imageUpload:
-                            ImageUpload(r.Message);
-                            break;
-                        case PipeCodes.terminate:
-                            this.TrayIcon.ExitProgram();
-                            break;
-                        case PipeCodes.backend:
-                            // Backend auswählen
-                            this.TrayIcon.Backend = r.Message;
-                            break;
-                        case PipeCodes.backendLogin:
-                            // Backend öffnen
-                            this.TrayIcon.OpenBackend(r.Message);
-                            break;
-                        case PipeCodes.autoLoginUrl:
-                            // Autologin URL
-                            this.TrayIcon.AutoLoginUrl = r.Message;
-                            break;
+                                }
+                                break;
+                            case PipeCodes.adminMode:
+                                //Code 9: 
+                                if (r.Message.ToLower() == "true")
+                                {
+                                    settings.AdminMode = true;
+                                }
+                                else
+                                {
+                                    settings.AdminMode = false;
+                                }
+                                break;
+                            case PipeCodes.reclaim:
+                                //Code 10
+                                SetReclaim(r.Message);
+                                break;
+                            case PipeCodes.connectorLive:
+                                //Code 21
+                                TrayIcon.SetConnUrl("Live");
+                                break;
+                            case PipeCodes.connectorDev:
+                                //Code 22
+                                TrayIcon.SetConnUrl("Dev");
+                                break;
+                            case PipeCodes.connectorBeta:
+                                //Code 23
+                                TrayIcon.SetConnUrl("Beta");
+                                break;
+                            case PipeCodes.multipleReader:
+                                //Code 13
+                                if (r.Message.ToLower() == "true")
+                                {
+                                    settings.MultipleReaderAllowed = true;
+                                }
+                                else
+                                {
+                                    settings.MultipleReaderAllowed = false;
+                                }
+                                break;
+                            case PipeCodes.readerList:
+                                //Code 15 schreibt die CardReader in den Setting
+                                readers = serializer.DeserializeToStringList(r.Message);
+                                notifyIcon.SetReaders(readers, inactiveReaders);
+                                break;
+                            case PipeCodes.inactiveReader:
+                                //Code 30: inaktive Kartenleser
+                                inactiveReaders = serializer.DeserializeToStringList(r.Message).Distinct().ToList();
+                                notifyIcon.SetReaders(readers, inactiveReaders);
+                                break;
+                            case PipeCodes.settingsChanged:
+                                //Code 6: holt sich vom Service die Einstellungen
+                                SetSettingsFromService(r.Message);
+                                break;
+                            case PipeCodes.cardActivate:
+                                ActivateCard(r.Message);
+                                break;
+                            case PipeCodes.imageUpload:
+                                ImageUpload(r.Message);
+                                break;
+                            case PipeCodes.terminate:
+                                this.TrayIcon.ExitProgram();
+                                break;
+                            case PipeCodes.backend:
+                                // Backend auswählen
+                                this.TrayIcon.Backend = r.Message;
+                                break;
+                            case PipeCodes.backendLogin:
+                                // Backend öffnen
+                                this.TrayIcon.OpenBackend(r.Message);
+                                break;
+                            case PipeCodes.autoLoginUrl:
+                                // Autologin URL
+                                this.TrayIcon.AutoLoginUrl = r.Message;
+                                break;
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        ZALDETOR_Service.Logging.Logger.LogError(ZALDETOR_Service.Logging.TraceCode.PipeMessageError, $"{r.PipeCode}: {ex}");
                     }
                 }
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                ZALDETOR_Service.Logging.Logger.LogError(ZALDETOR_Service.Logging.TraceCode.PipeMessageError, ex.ToString());
             }
         }
 

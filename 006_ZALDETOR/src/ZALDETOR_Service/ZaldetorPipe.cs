@@ -99,15 +99,18 @@ namespace ZALDETOR_Service
         /// </summary>
         public virtual void StartClient()
         {
-            // The client is always created, so Stop and ClientIsStarted can see it. It is started
-            // only when the service is not stopped, and until then every send returns false.
-            // Reading Status throws if the service is not installed.
+            // The client is always created, so Stop and ClientIsStarted can see it; an earlier one
+            // is stopped first. It is started only when the service is not stopped, and until then
+            // every send returns false. Reading Status throws if the service is not installed.
+            PipeClient?.Stop();
             PipeClient = new IPC_Pipe.Client.PipeClient(_pipeClientName);
 
-            ServiceController offlineSvc = new ServiceController("Belleto Check-In Service", Environment.MachineName);
-            if (offlineSvc.Status != ServiceControllerStatus.Stopped)
+            using (ServiceController offlineSvc = new ServiceController("Belleto Check-In Service", Environment.MachineName))
             {
-                PipeClient.Start();
+                if (offlineSvc.Status != ServiceControllerStatus.Stopped)
+                {
+                    PipeClient.Start();
+                }
             }
         }
 
@@ -129,8 +132,8 @@ namespace ZALDETOR_Service
         /// <param name="message"></param>
         public virtual bool SendMessage(PipeCodes code, string message = "")
         {
-            // Returns false without sending when StartClient has not run. It returns true whenever
-            // a client exists, even if the list send returns false.
+            // Returns false without sending when StartClient has not run, and the list send's
+            // result otherwise.
             if(PipeClient == null)
             {
                 return false;
@@ -142,8 +145,7 @@ namespace ZALDETOR_Service
                 Message = message
             };
 
-            SendMessage(req);
-            return true;
+            return SendMessage(req);
         }
 
         /// <summary>
@@ -160,8 +162,7 @@ namespace ZALDETOR_Service
                     Message = objString
                 };
 
-                SendMessage(req);
-                return true;
+                return SendMessage(req);
             }
             return false;
         }

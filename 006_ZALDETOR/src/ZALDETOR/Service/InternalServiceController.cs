@@ -77,6 +77,7 @@ namespace ZALDETOR.Service
         {
             try
             {
+                sc.Dispose();
                 sc = new ServiceController(serviceName, machineName);
 
                 GetServiceControllerPermission(ServiceControllerPermissionAccess.Control, Environment.MachineName, "Belleto Check-In Service");
@@ -122,7 +123,7 @@ namespace ZALDETOR.Service
             }
             catch (Exception e)
             {
-                e.ToString();
+                ZALDETOR_Service.Logging.Logger.LogError(ZALDETOR_Service.Logging.TraceCode.ServiceStartedError, "StartService: " + e);
                 return false;
             }
         }

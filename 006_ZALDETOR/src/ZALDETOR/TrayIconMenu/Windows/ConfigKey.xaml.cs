@@ -51,7 +51,7 @@ namespace ZALDETOR.TrayIconMenu.Windows
                 return;
 
             if (!Regex.IsMatch( e.Key.ToString().ToUpper() , "^[A-Z]$" ) || configKeyTxt.Text.Length == 14) {
-                if (e.Key != Key.Left || e.Key != Key.Right)
+                if (e.Key != Key.Left && e.Key != Key.Right)
                     e.Handled = true;
             }
 

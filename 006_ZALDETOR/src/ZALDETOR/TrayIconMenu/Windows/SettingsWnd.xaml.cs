@@ -120,7 +120,8 @@ namespace ZALDETOR.TrayIconMenu.Windows
                 }
 
 
-                if (Konfiguration.IsEnabled)
+                // Until the service has sent its configurations there are none to list.
+                if (Konfiguration.IsEnabled && this.settings.Configurations != null)
                 {
                     var names = new List<string>();
 
@@ -187,10 +188,15 @@ namespace ZALDETOR.TrayIconMenu.Windows
             {
                 settings.TimeoutWindow = secondsUpDown.Value;
 
-                var sound = soundCombo.SelectedItem.ToString();
+                // With no sound theme selected (a stored theme outside the list) the stored one
+                // stays.
+                if (soundCombo.SelectedItem != null)
+                {
+                    var sound = soundCombo.SelectedItem.ToString();
 
-                settings.SoundTheme = (Settings.SoundThemeKey)Enum.Parse(
-                    typeof(Settings.SoundThemeKey), sound);
+                    settings.SoundTheme = (Settings.SoundThemeKey)Enum.Parse(
+                        typeof(Settings.SoundThemeKey), sound);
+                }
 
                 settings.ProxyUserName = proxyUserNametxtbx.Text;
 
@@ -387,6 +393,7 @@ namespace ZALDETOR.TrayIconMenu.Windows
                 subKey?.SetValue("clientHash", "");
 
                 subKey?.SetValue("firstUse", "true");
+                subKey?.Close();
 
                 success = true;
             }

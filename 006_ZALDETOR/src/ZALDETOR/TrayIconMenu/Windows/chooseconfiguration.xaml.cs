@@ -24,7 +24,8 @@ namespace ZALDETOR.TrayIconMenu.Windows
                 try
                 {
                     this.selectedConf = value;
-                    this.konfList.SelectedItem = value;
+                    // The list holds the configurations' names.
+                    this.konfList.SelectedItem = value?.Name;
                 }
                 catch { }
             }
