@@ -231,6 +231,14 @@ namespace CheckIn.Tests
             Assert.Equal("geheim", read.ProxyPassword);
             Assert.False(read.MultipleReaderAllowed);
 
+            // The desk keeps its own part under HKCU and reads it back on its next start.
+            var deskSettings = new desk::ZALDETOR.Settings { SeperateReaders = true };
+            new desk::ZALDETOR.RegistrySetter { Settings = deskSettings }.SaveSettingsInRegistry();
+            var restarted = new desk::ZALDETOR.RegistrySetter();
+            restarted.SetRegistryValues();
+            Registry.CurrentUser.DeleteSubKeyTree(@"Software\Examplesoft\ZALDETOR\Settings", false);
+            Assert.True(restarted.Settings.SeperateReaders);
+
             // separate readers turned off, and saved once more
             settings.SeperateReaders = false;
             SendFromDesk(PipeCodes.settingsChanged, serializer.SerializeObject(settings));

@@ -249,7 +249,7 @@ namespace ZALDETOR
 
         /// <summary>
         /// One message can hold several requests, and they run in order. An exception stops the
-        /// rest of the batch and is dropped.
+        /// rest of the batch and is logged.
         /// </summary>
         private void ReceivedMessage(string message)
         {
@@ -396,7 +396,7 @@ namespace ZALDETOR
             }
             catch (Exception ex)
             {
-                ex.ToString();
+                ZALDETOR_Service.Logging.Logger.LogError(ZALDETOR_Service.Logging.TraceCode.PipeMessageError, ex.ToString());
             }
         }
 
