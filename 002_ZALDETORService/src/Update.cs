@@ -387,7 +387,7 @@ namespace ZALDETOR_Service
                     var url = update.Download;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 |
                                                            SecurityProtocolType.Tls12;
-                    ServicePointManager.ServerCertificateValidationCallback += ValidateRemoteCertificate;
+                    ServicePointManager.ServerCertificateValidationCallback = ValidateRemoteCertificate;
                     client.Headers.Add(HttpRequestHeader.UserAgent, "Other");
                     client.Headers["Accept"] = "/";
                     client.Credentials = new NetworkCredential("<username>", "<password>");
