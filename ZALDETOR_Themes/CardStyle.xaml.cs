@@ -77,15 +77,15 @@ namespace ZALDETOR_Themes
                 switch (value)
                 {
                     case CheckInState.Checkin:
-                        this.topBorder.Style = this.topBorder.Style = this.Resources["styleCheckIn"] as System.Windows.Style;
+                        this.topBorder.Style = this.Resources["styleCheckIn"] as System.Windows.Style;
                         this.cardState.Content = "CHECK-IN";
                         break;
                     case CheckInState.Checkout:
-                        this.topBorder.Style = this.topBorder.Style = this.Resources["styleCheckOut"] as System.Windows.Style;
+                        this.topBorder.Style = this.Resources["styleCheckOut"] as System.Windows.Style;
                         this.cardState.Content = "CHECK-OUT";
                         break;
                     case CheckInState.Denied:
-                        this.topBorder.Style = this.topBorder.Style = this.Resources["styleDenied"] as System.Windows.Style;
+                        this.topBorder.Style = this.Resources["styleDenied"] as System.Windows.Style;
                         // This German label is the text shown on denied cards.
                         this.cardState.Content = "CHECK-IN GESPERRT";
                         break;
