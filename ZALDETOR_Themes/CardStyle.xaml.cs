@@ -58,11 +58,11 @@ namespace ZALDETOR_Themes
         {
             get
             {                
-                System.Windows.Style state = this.topBorder.Style;
+                System.Windows.Style style = this.topBorder.Style;
 
-                if (state == this.Resources["styleCheckIn"] as System.Windows.Style)
+                if (style == this.Resources["styleCheckIn"] as System.Windows.Style)
                     return CheckInState.Checkin;
-                else if (state == this.Resources["styleCheckOut"] as System.Windows.Style)
+                else if (style == this.Resources["styleCheckOut"] as System.Windows.Style)
                     return CheckInState.Checkout;
                 else
                 {                    
