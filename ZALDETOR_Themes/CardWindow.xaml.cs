@@ -173,7 +173,7 @@ namespace ZALDETOR_Themes
         {
             // Screen coordinates are used because the window itself moves. Window-relative
             // positions would shift with every step.
-            System.Windows.Point posviewline = this.PointToScreen(Mouse.GetPosition(this));
+            System.Windows.Point posnew = this.PointToScreen(Mouse.GetPosition(this));
 
             if (mouseDown)
             {
@@ -183,15 +183,15 @@ namespace ZALDETOR_Themes
                 {
                     if (Mouse.LeftButton == MouseButtonState.Pressed)
                     {
-                        double dx = posviewline.X - posold.X;
+                        double dx = posnew.X - posold.X;
                         this.Left += dx;
-                        double dy = posviewline.Y - posold.Y;
+                        double dy = posnew.Y - posold.Y;
                         this.Top += dy;
                         positionsChanged = true;
                     }
                 }
                 // Updated on every move, so each step applies only the delta since the last event.
-                posold = posviewline;
+                posold = posnew;
             }
         }
 
