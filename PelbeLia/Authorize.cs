@@ -23,11 +23,11 @@ namespace PelbeLia
         public virtual String Type { get; set; }
 
         /// <summary>
-        /// The XML attribute is "repeated"; only the C# property carries this spelling, so it can
-        /// be renamed without changing the wire format.
+        /// The XML attribute is "repeated"; the XML name is fixed here, so the C# property can be
+        /// renamed without changing the wire format.
         /// </summary>
         [XmlAttribute("repeated")]
-        public virtual String Reapeated { get; set; }
+        public virtual String Repeated { get; set; }
 
         [XmlElement("carduid")]
         public virtual String CardId { get; set; }

@@ -1592,7 +1592,7 @@ namespace ZALDETOR_Service
 
         private void EvaluateZaldetorAuthorization(CardReader reader, Zaldetor zaldetor)
         {
-            if (zaldetor.Authorize.Reapeated == null && zaldetor.Authorize.User != null)
+            if (zaldetor.Authorize.Repeated == null && zaldetor.Authorize.User != null)
             {
                 if (zaldetor.Authorize.State != "unknown") WriteOfflineData(reader, zaldetor.Authorize);
                 CheckImageUpload(reader, zaldetor.Authorize.User);

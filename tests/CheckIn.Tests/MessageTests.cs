@@ -40,7 +40,7 @@ namespace CheckIn.Tests
 
             Assert.Equal("granted", desk.State);
             Assert.Equal("checkIn", desk.Type);
-            Assert.Null(desk.Reapeated);
+            Assert.Null(desk.Repeated);
             Assert.Equal("77", desk.TransactionId);
             Assert.Equal("Erika", desk.User.Firstname);
             Assert.Equal("Studio Nord", desk.User.Company.name);
