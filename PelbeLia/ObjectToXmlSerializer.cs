@@ -109,7 +109,7 @@ namespace PelbeLia
             }
         }
 
-        public virtual PipeRequests DeserializeToRequesets(String sobj)
+        public virtual PipeRequests DeserializeToRequests(String sobj)
         {
             try
             {
@@ -130,7 +130,7 @@ namespace PelbeLia
             }
         }
 
-        public virtual ReaderPipeRequests DeserializeToReaderRequesets(String sobj)
+        public virtual ReaderPipeRequests DeserializeToReaderRequests(String sobj)
         {
             try
             {

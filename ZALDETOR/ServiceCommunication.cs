@@ -258,7 +258,7 @@ namespace ZALDETOR
 
             try
             {
-                PipeRequests receivedMessage = serializer.DeserializeToRequesets(message);
+                PipeRequests receivedMessage = serializer.DeserializeToRequests(message);
 
                 foreach (Request r in receivedMessage.Requests)
                 {

@@ -145,7 +145,7 @@ namespace ZALDETOR_Service
 
             try
             {
-                PipeRequests messages = Serializer.DeserializeToRequesets(message);
+                PipeRequests messages = Serializer.DeserializeToRequests(message);
 
                 foreach (Request request in messages.Requests)
                 {

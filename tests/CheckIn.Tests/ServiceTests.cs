@@ -41,7 +41,7 @@ namespace CheckIn.Tests
             Registry.LocalMachine.DeleteSubKeyTree(Root, false);
             desk.MessageReceivedEvent += (s, e) =>
             {
-                lock (received) received.AddRange(serializer.DeserializeToRequesets(e.Message).Requests);
+                lock (received) received.AddRange(serializer.DeserializeToRequests(e.Message).Requests);
             };
             desk.Start();
         }
