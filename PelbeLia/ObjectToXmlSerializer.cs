@@ -50,9 +50,7 @@ namespace PelbeLia
         {
             try
             {
-                XmlSerializer xmlSerializer;
-                Type t = obj.GetType();
-                xmlSerializer = new XmlSerializer(t);
+                var xmlSerializer = new XmlSerializer(obj.GetType());
                 using (var textWriter = new Utf8StringWriter())
                 {
                     xmlSerializer.Serialize(textWriter, obj);
@@ -64,7 +62,7 @@ namespace PelbeLia
             catch (Exception ex)
             {
                 var x = ex.Message;
-                return (String)("");
+                return "";
             }
         }
 
@@ -78,8 +76,7 @@ namespace PelbeLia
                 var ser = new XmlSerializer(typeof(Zaldetor));
                 byte[] result = Encoding.UTF8.GetBytes(xml ?? "");
                 var stream = new MemoryStream(result);
-                var deserialization = ser.Deserialize(stream);
-                var response = (Zaldetor)deserialization;
+                var response = (Zaldetor)ser.Deserialize(stream);
                 stream.Close();
                 return response;
             }
@@ -98,9 +95,7 @@ namespace PelbeLia
                 // Element names come from OfflineAuthorization's property names, and dates must be
                 // in xs:dateTime form.
                 var stream = new MemoryStream(Encoding.UTF8.GetBytes(xml ?? ""));
-                var deserialization = ser.Deserialize(stream);
-                var response = (List<OfflineAuthorization>)deserialization;
-                return response;
+                return (List<OfflineAuthorization>)ser.Deserialize(stream);
             }
             catch (Exception ex)
             {
