@@ -172,13 +172,13 @@ namespace ZALDETOR
                     rk = Registry.CurrentUser.CreateSubKey(registryRoot);
                 }
 
-                string[] rightKeyNames = rk.GetValueNames();
+                string[] valueNames = rk.GetValueNames();
 
                 bool exits = false;
 
-                for (int index = 0; index < rightKeyNames.Length; index++)
+                for (int index = 0; index < valueNames.Length; index++)
                 {
-                    if (rightKeyNames[index] == keyname)
+                    if (valueNames[index] == keyname)
                     {
                         exits = true;
                         break;

@@ -59,15 +59,15 @@ namespace ZALDETOR.TrayIconMenu.Windows
 
         #region Dependency Properties
         
-        public static readonly DependencyProperty ConfigurationsProperty =
+        public static readonly DependencyProperty ConfigurationNamesProperty =
            DependencyProperty.Register("ConfigurationNames", typeof(List<string>), typeof(ChooseConfiguration),
                new PropertyMetadata(null));
 
         [ExcludeFromCodeCoverage]
         public List<string> ConfigurationNames
        {
-            get { return (List<string>)GetValue(ConfigurationsProperty); }
-            set { SetValue(ConfigurationsProperty, value); }
+            get { return (List<string>)GetValue(ConfigurationNamesProperty); }
+            set { SetValue(ConfigurationNamesProperty, value); }
         }
         #endregion
 
