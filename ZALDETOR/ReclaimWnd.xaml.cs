@@ -115,7 +115,7 @@ namespace ZALDETOR
                 if (counter > 1)
                 {
                     int index = counter -2;
-                    customerGrid.ScrollIntoView((customerGrid.Items[index]));
+                    customerGrid.ScrollIntoView(customerGrid.Items[index]);
                 }
                     
                 return true;

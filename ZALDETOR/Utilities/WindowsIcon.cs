@@ -11,9 +11,7 @@ namespace ZALDETOR.Utilities
         /// </summary>
         public static BitmapSource GetSystemIcon(System.Drawing.Icon systemIcon)
         {
-            var result = Imaging.CreateBitmapSourceFromHIcon(systemIcon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
-
-            return result;
+            return Imaging.CreateBitmapSourceFromHIcon(systemIcon.Handle, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
         }
     }
 }
