@@ -349,22 +349,22 @@ namespace ZALDETOR_Service
                     InitializeOffline();
                 }
 
-                Request request1 = new Request(PipeCodes.adminMode, AdminMode.ToString());
-                Request request2 = new Request(PipeCodes.reclaim, Reclaim.ToString());
-                Request request4 = new Request(PipeCodes.cardActivate, Settings.CardActivation.ToString());
-                Request request5 = new Request(PipeCodes.imageUpload, Settings.ImageUpload.ToString());
-                Request request3;
+                Request adminModeRequest = new Request(PipeCodes.adminMode, AdminMode.ToString());
+                Request reclaimRequest = new Request(PipeCodes.reclaim, Reclaim.ToString());
+                Request cardActivateRequest = new Request(PipeCodes.cardActivate, Settings.CardActivation.ToString());
+                Request imageUploadRequest = new Request(PipeCodes.imageUpload, Settings.ImageUpload.ToString());
+                Request multipleReaderRequest;
                 if (Settings != null)
-                    request3 = new Request(PipeCodes.multipleReader, Settings.MultipleReaderAllowed.ToString());
+                    multipleReaderRequest = new Request(PipeCodes.multipleReader, Settings.MultipleReaderAllowed.ToString());
                 else
-                    request3 = new Request(PipeCodes.multipleReader, "false");
+                    multipleReaderRequest = new Request(PipeCodes.multipleReader, "false");
 
                 PipeRequests requests = new PipeRequests();
-                requests.Add(request1);
-                requests.Add(request2);
-                requests.Add(request3);
-                requests.Add(request4);
-                requests.Add(request5);
+                requests.Add(adminModeRequest);
+                requests.Add(reclaimRequest);
+                requests.Add(multipleReaderRequest);
+                requests.Add(cardActivateRequest);
+                requests.Add(imageUploadRequest);
                 Pipe.SendMessage(requests);
                 return true;
             }
