@@ -181,14 +181,14 @@ namespace ZALDETOR_Service
                             }
                             else
                             {
-                                Messages testFailedTitle = new Messages();
+                                Messages testFailedMessages = new Messages();
                                 Message testFailed = new Message
                                 {
                                     Title = "Verbindungstest Fehler",
                                     Description = "Fehler in der internen Serververbindung."
                                 };
-                                testFailedTitle.SystemMessages.Add(testFailed);
-                                Pipe.SendMessage(PipeCodes.message, testFailedTitle);
+                                testFailedMessages.SystemMessages.Add(testFailed);
+                                Pipe.SendMessage(PipeCodes.message, testFailedMessages);
                             }
                             break;
                         }
@@ -576,16 +576,16 @@ namespace ZALDETOR_Service
             try
             {
                 char[] urlArray = Settings.CardActivationUrl.ToArray();
-                int indexOfThirdSlash = 0;
+                int slashCount = 0;
                 int startIndex = 0;
                 for (int i = 0; i < urlArray.Length; i++)
                 {
                     if (urlArray[i] == '/')
                     {
-                        indexOfThirdSlash++;
+                        slashCount++;
                     }
 
-                    if (indexOfThirdSlash == 3)
+                    if (slashCount == 3)
                     {
                         startIndex = i;
                         break;
@@ -1111,22 +1111,22 @@ namespace ZALDETOR_Service
             {
                 zaldetor.Hash = selectedConfiguration.ClientHash;
                 var urls = selectedConfiguration.ServerUrl.Url;
-                string urlString = RegistrySetter.GetStringValueFromRegistry("connectorUrl");
-                string urlString2 = RegistrySetter.GetStringValueFromRegistry("backendUrl");
+                string registryConnectorUrl = RegistrySetter.GetStringValueFromRegistry("connectorUrl");
+                string registryBackendUrl = RegistrySetter.GetStringValueFromRegistry("backendUrl");
                 for (int i = 0; i < urls.Count; i++)
                 {
                     switch (urls[i].Name)
                     {
                         case "connector":
-                            if (!string.IsNullOrEmpty(urlString))
+                            if (!string.IsNullOrEmpty(registryConnectorUrl))
                             {
-                                if (urlString == Settings.ConnectorUrl)
+                                if (registryConnectorUrl == Settings.ConnectorUrl)
                                 {
                                     RegistrySetter.SetValueToRegistry("connectorUrl", "");
                                 }
                                 else
                                 {
-                                    Settings.ConnectorUrl = urlString;
+                                    Settings.ConnectorUrl = registryConnectorUrl;
                                 }
                             }
                             else
@@ -1426,10 +1426,10 @@ namespace ZALDETOR_Service
                         regkey.SetValue("cardReaderOut", readername);
                     }
                 }
-                ICardReader r = readerManager.SelectDevice(readername);
-                if (r != null)
+                ICardReader newReader = readerManager.SelectDevice(readername);
+                if (newReader != null)
                 {
-                    r.CardInserted += OnCardInserted;
+                    newReader.CardInserted += OnCardInserted;
                 }
                 
 
