@@ -161,14 +161,12 @@ namespace ZALDETOR_Service
                             break;
                         case PipeCodes.settingsChanged:
                         {
-                            string data = request.Message;
-                            SetChangingSettings(data);
+                            SetChangingSettings(request.Message);
                         }
                             break;
                         case PipeCodes.chooseConfiguration:
                         {
-                            string data = request.Message;
-                            SetChoosenConfig(data);
+                            SetChoosenConfig(request.Message);
                             InitZaldetorService();
                         }
                             break;
@@ -211,7 +209,6 @@ namespace ZALDETOR_Service
                         }
                         case PipeCodes.backend:
                         {
-                            string data = request.Message;
                             break;
                         }
                         case PipeCodes.reclaim:
@@ -874,8 +871,7 @@ namespace ZALDETOR_Service
             for (int i = 0; i < CardReaderManagerIn.GetReaderList.Count; i++)
             {
                 Reader reader = new Reader();
-                bool selected = CardReaderManagerIn.GetReaderList[i] == CardReaderManagerIn.SelectedCardReader;
-                reader.Selected = selected;
+                reader.Selected = CardReaderManagerIn.GetReaderList[i] == CardReaderManagerIn.SelectedCardReader;
                 ICardReader readerItem = CardReaderManagerIn.GetReaderList[i];
                 if (readerItem.DeviceInfo != null)
                 {
@@ -1397,7 +1393,6 @@ namespace ZALDETOR_Service
             }
             catch (Exception e)
             {
-                string x = e.Message;
                 EventLogger.Log("ConfigureIpSwitch: ", e, EventLogger.LogLevel.Error, EventLogEntryType.Error);
             }
         }
