@@ -24,7 +24,7 @@ namespace ZALDETOR_Service
         private ZaldetorPipe pipe;
         private bool isdownloading = false;
         private Thread t2;
-        private Thread t;
+        private Thread updateThread;
         private readonly HTTP http = new HTTP();
         private Zaldetor zaldetor = new Zaldetor();
         private string downloadPath = "";
@@ -35,7 +35,7 @@ namespace ZALDETOR_Service
         private readonly RegistrySetter updateRegistrySetter = new RegistrySetter();
         private string registryRoot = "SOFTWARE\\EVBETOR GmbH\\ZALDETOR\\Update";
         private readonly ObjectToXmlSerializer serializer = new ObjectToXmlSerializer();
-        private string casupdater = "Belleto Check-In Updater";
+        private string updaterServiceName = "Belleto Check-In Updater";
         public Update(ZaldetorPipe pipe, string url)
         {
             try
@@ -46,8 +46,8 @@ namespace ZALDETOR_Service
                 var settingsKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\\EVBETOR GmbH\\ZALDETOR\\Settings", true);
                 if (settingsKey != null && settingsKey.GetValue("CSPath") != null)
                     csPath = settingsKey.GetValue("CSPath").ToString();
-                t = new Thread(UpdateZaldetorThread); //Starting thread to enable also the task timer
-                t.Start();
+                updateThread = new Thread(UpdateZaldetorThread); //Starting thread to enable also the task timer
+                updateThread.Start();
             }
             catch (Exception e)
             {
@@ -82,13 +82,12 @@ namespace ZALDETOR_Service
             try
             {
                 if (isdownloading) return;
-                if (!ServiceExists(casupdater)) return;
+                if (!ServiceExists(updaterServiceName)) return;
                 if (!StopUpdater()) return;
                 GetZALDETORUpdatesFromServer();
                 if (zaldetor == null) return;
                 isdownloading = true;
-                var path = csPath;
-                downloadPath = path + "ZALDETORUpdate";
+                downloadPath = csPath + "ZALDETORUpdate";
                 if (!DownloadFilesIntoTemp())
                 {
                     isdownloading = false;
@@ -184,10 +183,10 @@ namespace ZALDETOR_Service
         {
             try
             {
-                if (t.ThreadState == System.Threading.ThreadState.Running)
+                if (updateThread.ThreadState == System.Threading.ThreadState.Running)
                 {
-                    t.Abort();
-                    t.Join();
+                    updateThread.Abort();
+                    updateThread.Join();
                 }
 
                 if (t2.ThreadState == System.Threading.ThreadState.Running)
@@ -206,9 +205,9 @@ namespace ZALDETOR_Service
         {
             try
             {
-                if (!ServiceExists(casupdater))
+                if (!ServiceExists(updaterServiceName))
                     return false;
-                var oSC = new ServiceController(casupdater, Environment.MachineName);
+                var oSC = new ServiceController(updaterServiceName, Environment.MachineName);
                 var scp = new ServiceControllerPermission(ServiceControllerPermissionAccess.Control,
                     Environment.MachineName, "Belleto Check-In Service");
                 scp.Assert();
@@ -277,7 +276,7 @@ namespace ZALDETOR_Service
         {
             try
             {
-                var oSC = new ServiceController(casupdater, Environment.MachineName);
+                var oSC = new ServiceController(updaterServiceName, Environment.MachineName);
                 var scp = new ServiceControllerPermission(ServiceControllerPermissionAccess.Control,
                     Environment.MachineName, "Belleto Check-In Service");
                 scp.Assert();
