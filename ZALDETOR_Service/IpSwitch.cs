@@ -35,7 +35,7 @@ namespace ZALDETOR_Service
 
         private string currentCommand = "";
 
-        private HTTP hTTP = new HTTP();
+        private HTTP http = new HTTP();
 
         private EventLogger _eventLogger = new EventLogger();
 
@@ -183,9 +183,9 @@ namespace ZALDETOR_Service
                     if(state != "")
                         urlCommand = urlCommand + "&" + state;
 
-                    hTTP.Url = urlCommand;
+                    http.Url = urlCommand;
                     // A failed request or a request with no response body returns false.
-                    if (!hTTP.Request(urlCommand, username, password) || hTTP.GetResponse() == null)
+                    if (!http.Request(urlCommand, username, password) || http.GetResponse() == null)
                     {
                         _eventLogger.Log("No response from relais. ", EventLogger.LogLevel.Error, EventLogEntryType.Error);
                         return false;
