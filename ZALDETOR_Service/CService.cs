@@ -22,7 +22,7 @@ namespace ZALDETOR_Service
         private Update updater;
         private EventLogger _eventLogger = new EventLogger();
         private ObjectToXmlSerializer serializer = new ObjectToXmlSerializer();
-        private object zaldetorAppName = "ZALDETOR";
+        private string zaldetorAppName = "ZALDETOR";
 
         public CService()
         {
