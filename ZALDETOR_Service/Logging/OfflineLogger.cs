@@ -24,7 +24,6 @@ namespace ZALDETOR_Service.Logging
 
             serializer.SerializeObject(lastAuthorization);
             path = Path.Combine(filepath + @"\OfflineData\");
-            string filename = @path + DateTime.Now.ToString("MM.yyyy") + ".xml";
             ReadAuthorizations();
             InitEncryption();
         }
@@ -114,11 +113,9 @@ namespace ZALDETOR_Service.Logging
                 string[] date = userdata[3].Split('.');
                 lastAuthorization.ExpireDate = new DateTime(Convert.ToInt32(date[1]) + 2000, Convert.ToInt32(date[0]), 1);
                 lastAuthorization.CheckedInStudio = userdata[4];
-                DateTime nLastCheckIn = default(DateTime);
-                nLastCheckIn = Convert.ToDateTime(userdata[5]);
-                DateTime lastCheckOut = default(DateTime);
-                lastCheckOut = Convert.ToDateTime(userdata[6]);
-                lastAuthorization.LastCheckIn = nLastCheckIn;
+                DateTime lastCheckIn = Convert.ToDateTime(userdata[5]);
+                DateTime lastCheckOut = Convert.ToDateTime(userdata[6]);
+                lastAuthorization.LastCheckIn = lastCheckIn;
                 lastAuthorization.LastCheckOut = lastCheckOut;
                 lastAuthorization.Authorize.Mode = "explicit";
                 lastAuthorization.Authorize.Message = "Dies ist ein offline gewerteter Check-In.";
@@ -161,10 +158,9 @@ namespace ZALDETOR_Service.Logging
         {
             try
             {
-                DateTime last8h;
-                last8h = DateTime.Now.AddHours(-10);
+                DateTime tenHoursAgo = DateTime.Now.AddHours(-10);
 
-                if (LastAuthorization.LastCheckIn < last8h)
+                if (LastAuthorization.LastCheckIn < tenHoursAgo)
                 {
                     return true;
                 }
