@@ -161,14 +161,12 @@ namespace ZALDETOR_Service
                             break;
                         case PipeCodes.settingsChanged:
                         {
-                            string data = request.Message;
-                            SetChangingSettings(data);
+                            SetChangingSettings(request.Message);
                         }
                             break;
                         case PipeCodes.chooseConfiguration:
                         {
-                            string data = request.Message;
-                            SetChoosenConfig(data);
+                            SetChoosenConfig(request.Message);
                             InitZaldetorService();
                         }
                             break;
@@ -181,14 +179,14 @@ namespace ZALDETOR_Service
                             }
                             else
                             {
-                                Messages testFailedTitle = new Messages();
+                                Messages testFailedMessages = new Messages();
                                 Message testFailed = new Message
                                 {
                                     Title = "Verbindungstest Fehler",
                                     Description = "Fehler in der internen Serververbindung."
                                 };
-                                testFailedTitle.SystemMessages.Add(testFailed);
-                                Pipe.SendMessage(PipeCodes.message, testFailedTitle);
+                                testFailedMessages.SystemMessages.Add(testFailed);
+                                Pipe.SendMessage(PipeCodes.message, testFailedMessages);
                             }
                             break;
                         }
@@ -211,7 +209,6 @@ namespace ZALDETOR_Service
                         }
                         case PipeCodes.backend:
                         {
-                            string data = request.Message;
                             break;
                         }
                         case PipeCodes.reclaim:
@@ -349,22 +346,22 @@ namespace ZALDETOR_Service
                     InitializeOffline();
                 }
 
-                Request request1 = new Request(PipeCodes.adminMode, AdminMode.ToString());
-                Request request2 = new Request(PipeCodes.reclaim, Reclaim.ToString());
-                Request request4 = new Request(PipeCodes.cardActivate, Settings.CardActivation.ToString());
-                Request request5 = new Request(PipeCodes.imageUpload, Settings.ImageUpload.ToString());
-                Request request3;
+                Request adminModeRequest = new Request(PipeCodes.adminMode, AdminMode.ToString());
+                Request reclaimRequest = new Request(PipeCodes.reclaim, Reclaim.ToString());
+                Request cardActivateRequest = new Request(PipeCodes.cardActivate, Settings.CardActivation.ToString());
+                Request imageUploadRequest = new Request(PipeCodes.imageUpload, Settings.ImageUpload.ToString());
+                Request multipleReaderRequest;
                 if (Settings != null)
-                    request3 = new Request(PipeCodes.multipleReader, Settings.MultipleReaderAllowed.ToString());
+                    multipleReaderRequest = new Request(PipeCodes.multipleReader, Settings.MultipleReaderAllowed.ToString());
                 else
-                    request3 = new Request(PipeCodes.multipleReader, "false");
+                    multipleReaderRequest = new Request(PipeCodes.multipleReader, "false");
 
                 PipeRequests requests = new PipeRequests();
-                requests.Add(request1);
-                requests.Add(request2);
-                requests.Add(request3);
-                requests.Add(request4);
-                requests.Add(request5);
+                requests.Add(adminModeRequest);
+                requests.Add(reclaimRequest);
+                requests.Add(multipleReaderRequest);
+                requests.Add(cardActivateRequest);
+                requests.Add(imageUploadRequest);
                 Pipe.SendMessage(requests);
                 return true;
             }
@@ -576,16 +573,16 @@ namespace ZALDETOR_Service
             try
             {
                 char[] urlArray = Settings.CardActivationUrl.ToArray();
-                int indexOfThirdSlash = 0;
+                int slashCount = 0;
                 int startIndex = 0;
                 for (int i = 0; i < urlArray.Length; i++)
                 {
                     if (urlArray[i] == '/')
                     {
-                        indexOfThirdSlash++;
+                        slashCount++;
                     }
 
-                    if (indexOfThirdSlash == 3)
+                    if (slashCount == 3)
                     {
                         startIndex = i;
                         break;
@@ -874,8 +871,7 @@ namespace ZALDETOR_Service
             for (int i = 0; i < CardReaderManagerIn.GetReaderList.Count; i++)
             {
                 Reader reader = new Reader();
-                bool selected = CardReaderManagerIn.GetReaderList[i] == CardReaderManagerIn.SelectedCardReader;
-                reader.Selected = selected;
+                reader.Selected = CardReaderManagerIn.GetReaderList[i] == CardReaderManagerIn.SelectedCardReader;
                 ICardReader readerItem = CardReaderManagerIn.GetReaderList[i];
                 if (readerItem.DeviceInfo != null)
                 {
@@ -1111,22 +1107,22 @@ namespace ZALDETOR_Service
             {
                 zaldetor.Hash = selectedConfiguration.ClientHash;
                 var urls = selectedConfiguration.ServerUrl.Url;
-                string urlString = RegistrySetter.GetStringValueFromRegistry("connectorUrl");
-                string urlString2 = RegistrySetter.GetStringValueFromRegistry("backendUrl");
+                string registryConnectorUrl = RegistrySetter.GetStringValueFromRegistry("connectorUrl");
+                string registryBackendUrl = RegistrySetter.GetStringValueFromRegistry("backendUrl");
                 for (int i = 0; i < urls.Count; i++)
                 {
                     switch (urls[i].Name)
                     {
                         case "connector":
-                            if (!string.IsNullOrEmpty(urlString))
+                            if (!string.IsNullOrEmpty(registryConnectorUrl))
                             {
-                                if (urlString == Settings.ConnectorUrl)
+                                if (registryConnectorUrl == Settings.ConnectorUrl)
                                 {
                                     RegistrySetter.SetValueToRegistry("connectorUrl", "");
                                 }
                                 else
                                 {
-                                    Settings.ConnectorUrl = urlString;
+                                    Settings.ConnectorUrl = registryConnectorUrl;
                                 }
                             }
                             else
@@ -1397,7 +1393,6 @@ namespace ZALDETOR_Service
             }
             catch (Exception e)
             {
-                string x = e.Message;
                 EventLogger.Log("ConfigureIpSwitch: ", e, EventLogger.LogLevel.Error, EventLogEntryType.Error);
             }
         }
@@ -1426,10 +1421,10 @@ namespace ZALDETOR_Service
                         regkey.SetValue("cardReaderOut", readername);
                     }
                 }
-                ICardReader r = readerManager.SelectDevice(readername);
-                if (r != null)
+                ICardReader newReader = readerManager.SelectDevice(readername);
+                if (newReader != null)
                 {
-                    r.CardInserted += OnCardInserted;
+                    newReader.CardInserted += OnCardInserted;
                 }
                 
 
