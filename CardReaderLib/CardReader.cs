@@ -247,7 +247,7 @@ namespace CardReaderLib
         private void CheckCardInsertedOrRemoved()
         {
             // The loop watches a single reader, so the state array always has one entry.
-            uint numberofUnwatchedReaders = 1;
+            uint numberOfReaders = 1;
             // Starting from "empty" means a card already present when listening starts is reported
             // as an insertion.
             states[0] = new SCardStatic.SCARD_READERSTATE
@@ -261,7 +261,7 @@ namespace CardReaderLib
             };
             // Wait at most 200 ms per status call so checkCardState is rechecked regularly.
             int timeout = 200;
-            uint ret = sCard.SCardGetStatusChange(card.hContext, timeout, states, numberofUnwatchedReaders);
+            uint ret = sCard.SCardGetStatusChange(card.hContext, timeout, states, numberOfReaders);
             while (checkCardState)
             {
                 try
@@ -270,7 +270,7 @@ namespace CardReaderLib
                     // further.
                     if (states[0].dwEventState == 0)
                     {
-                        ret = sCard.SCardGetStatusChange(card.hContext, timeout, states, numberofUnwatchedReaders);
+                        ret = sCard.SCardGetStatusChange(card.hContext, timeout, states, numberOfReaders);
                         var err = SCardStatic.GetScardErrMsg((int)ret);
                         if (ret == ErrNoReadersAvailable)
                         {
@@ -283,7 +283,7 @@ namespace CardReaderLib
                     if ((states[0].dwEventState & StateChanged) == StateChanged)
                     {
                         // Neues Event während noch nicht fertig mit Abarbeitung des letzten Events
-                        ret = sCard.SCardGetStatusChange(card.hContext, timeout, states, numberofUnwatchedReaders);
+                        ret = sCard.SCardGetStatusChange(card.hContext, timeout, states, numberOfReaders);
 
                         // Nachfolgendes Event abfangen
                         if (ret == ErrTimeout || ret == ErrCancelled)

@@ -610,9 +610,8 @@ namespace CardReaderLib
                 RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\Class\{50DD5230-BA8A-11D1-BF5D-0000F805F530}\", false);
                 if (key != null)
                 {
-                    foreach (string Value2 in key.GetSubKeyNames())
+                    foreach (string subKeyName in key.GetSubKeyNames())
                     {
-                        string subKeyName = Value2.ToString();
                         if (subKeyName != "Properties")
                         {
                             RegistryKey device = key.OpenSubKey(subKeyName);
@@ -1040,11 +1039,11 @@ namespace CardReaderLib
             string DeviceId = "";
             string Description = "";
             string Item = "";
-            string dest = "";
+            string manufacturer = "";
             string provider = "";
             string versionstring = "";
             string DriverName = "";
-            string MatchingDriverId = "";
+            string VendorName = "";
 
             RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\services\\scfilter\\Enum");
 			List<string> found_devs = new List<string>();
@@ -1072,13 +1071,13 @@ namespace CardReaderLib
 							// collection.
 							DeviceId = devids[2];
 							RegistryKey HardwareKey2 = Registry.LocalMachine.OpenSubKey(@"SYSTEM\\CurrentControlSet\\Enum\\" + Item, false);
-							string[] array2 = HardwareKey2.GetValue("HardwareID") as string[];
-							HardwareID = array2[0];
+							string[] hardwareIds = HardwareKey2.GetValue("HardwareID") as string[];
+							HardwareID = hardwareIds[0];
 							// Mfg and DeviceDesc may hold several parts separated by ';'. Only the
 							// text after the last ';' is kept.
 							string[] ven = HardwareKey2.GetValue("Mfg").ToString().Split(new Char[] { ';' });
 
-							dest = ven[ven.Length - 1];
+							manufacturer = ven[ven.Length - 1];
 							string[] names = HardwareKey2.GetValue("DeviceDesc").ToString().Split(new Char[] { ';' });
 							Description = names[names.Length - 1];
 							// The second segment of the Driver value names the subkey under the
@@ -1092,7 +1091,7 @@ namespace CardReaderLib
 								// reads the IfdType and VendorName values in Device Parameters to build the driver name
 								string[] values = ParamKey.GetValueNames();
 								string IfdType = "";
-								MatchingDriverId = "";
+								VendorName = "";
 								foreach (string str in values)
 								{
                                     if (str == "IfdType")
@@ -1101,14 +1100,14 @@ namespace CardReaderLib
                                     }									
 									if (str == "VendorName")
 									{
-										MatchingDriverId = ParamKey.GetValue("VendorName").ToString();
+										VendorName = ParamKey.GetValue("VendorName").ToString();
 									}
 								}
 								// The name is vendor plus interface type only when both are
 								// present. Otherwise it is the device description.
-								if(!string.IsNullOrEmpty(IfdType) && !string.IsNullOrEmpty(MatchingDriverId))
+								if(!string.IsNullOrEmpty(IfdType) && !string.IsNullOrEmpty(VendorName))
 								{ 
-									DriverName = MatchingDriverId + " " + IfdType;
+									DriverName = VendorName + " " + IfdType;
 								}
 								else
 								{
@@ -1127,7 +1126,7 @@ namespace CardReaderLib
 						// The strings declared outside the loop are only reset in some branches. A
 						// device whose keys are missing can therefore carry values left over from
 						// the previous device.
-						USBDeviceInfo Device = new USBDeviceInfo(found_dev, MatchingDriverId, DriverName, Item, Description, HardwareID, DeviceId, dest, versionstring, provider, displayedIdentifier);
+						USBDeviceInfo Device = new USBDeviceInfo(found_dev, VendorName, DriverName, Item, Description, HardwareID, DeviceId, manufacturer, versionstring, provider, displayedIdentifier);
 						devices.Add(Device);
 						
 					}

@@ -417,13 +417,13 @@ namespace CardReaderLib.Cards
         {
             try
             {
-                byte[] array2 = new byte[array.Length];
-                array2[0] = array[0] == 0 ? (byte)1 : (byte)0;
-                array2[1] = array[1] == 0 ? (byte)1 : (byte)0;
-                array2[2] = array[2] == 0 ? (byte)1 : (byte)0;
-                array2[3] = array[3] == 0 ? (byte)1 : (byte)0;
+                byte[] inverted = new byte[array.Length];
+                inverted[0] = array[0] == 0 ? (byte)1 : (byte)0;
+                inverted[1] = array[1] == 0 ? (byte)1 : (byte)0;
+                inverted[2] = array[2] == 0 ? (byte)1 : (byte)0;
+                inverted[3] = array[3] == 0 ? (byte)1 : (byte)0;
 
-                return array2;
+                return inverted;
             }
             catch (Exception e)
             {

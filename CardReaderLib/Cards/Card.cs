@@ -84,7 +84,7 @@ namespace CardReaderLib.Cards
         {
             if (connectedToCard)
             {
-                byte[] SendUIDBuff = new byte[256];
+                byte[] RecvUIDBuff = new byte[256];
 
                 SCardStatic.SCARD_IO_REQUEST sendPci = new SCardStatic.SCARD_IO_REQUEST();
 
@@ -94,13 +94,13 @@ namespace CardReaderLib.Cards
                 sendPci.cbPciLength = System.Runtime.InteropServices.Marshal.SizeOf(typeof(SCardStatic.SCARD_IO_REQUEST));
 
 
-                byte[] RecvPci = { 0xFF, 0xCA, 0x00, 0x00, 0x00 };
+                byte[] UIDCommand = { 0xFF, 0xCA, 0x00, 0x00, 0x00 };
                 // On input this is the size of the receive buffer; SCardTransmit sets it to the
                 // number of bytes received.
-                int LenG = SendUIDBuff.Length;
+                int RecvUIDLen = RecvUIDBuff.Length;
 
 
-                int AnswerCode = sCard.SCardTransmit(hCard, ref sendPci, ref RecvPci[0], RecvPci.Length, ref sendPci, ref SendUIDBuff[0], ref LenG);
+                int AnswerCode = sCard.SCardTransmit(hCard, ref sendPci, ref UIDCommand[0], UIDCommand.Length, ref sendPci, ref RecvUIDBuff[0], ref RecvUIDLen);
 
                 if (AnswerCode != SCardStatic.SCARD_S_SUCCESS)
                 {
@@ -110,7 +110,7 @@ namespace CardReaderLib.Cards
                 }
                 else
                 {
-                    cardUID = BitConverter.ToString(SendUIDBuff.Take(LenG - 2).ToArray()).Replace("-", string.Empty).ToLower();
+                    cardUID = BitConverter.ToString(RecvUIDBuff.Take(RecvUIDLen - 2).ToArray()).Replace("-", string.Empty).ToLower();
                 }
             }
             else

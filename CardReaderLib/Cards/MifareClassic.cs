@@ -400,7 +400,7 @@ namespace CardReaderLib.Cards
                 byte[] outData;
                 bool end = false;
 
-                int headerlength = 0;
+                int bytesRead = 0;
                 int length = 0;
                 do
                 {
@@ -412,20 +412,20 @@ namespace CardReaderLib.Cards
                         inBlock += 1;
                     byte[] temp = ReadBlockAsByte(inBlock, keyType, key);
                     // The two length bytes (high byte first) come from the first block read only.
-                    if (headerlength == 0)
+                    if (bytesRead == 0)
                     {
                         int byte1 = Convert.ToInt32(temp[0]);
                         int byte2 = Convert.ToInt32(temp[1]);
                         length = byte1 * 256 + byte2;
                     }
-                    headerlength += temp.Length - 2;
+                    bytesRead += temp.Length - 2;
 
                     for (int i = 0; i < temp.Length - 2; i++)
                     {
                         datalist.Add(temp[i]);
                     }
                     inBlock++;
-                    if (headerlength >= length)
+                    if (bytesRead >= length)
                     {
                         end = true;
                     }

@@ -763,13 +763,13 @@ namespace CardReaderLib.Cards
         /// Sends 90 INS 00 00 Lc, the plain bytes and the data deciphered with the session key in
         /// legacy send mode, DES or 3DES as the session was authenticated.
         /// </summary>
-        private bool TransmitEnciphered(byte ins, byte[] plain, byte[] xor)
+        private bool TransmitEnciphered(byte ins, byte[] plain, byte[] data)
         {
             if (authenticatedKey == null)
             {
                 return false;
             }
-            byte[] decryptionKeys = null;
+            byte[] deciphered = null;
             bool isTripleDES = authenticatedKey.Length > 8 && IsTypeOfTripleDES(authenticatedKey);
             if (isTripleDES)
             {
@@ -785,7 +785,7 @@ namespace CardReaderLib.Cards
                 {
                     return false;
                 }
-                decryptionKeys = DecipherInSendMode(ct, xor);
+                deciphered = DecipherInSendMode(ct, data);
             }
             else
             {
@@ -811,26 +811,26 @@ namespace CardReaderLib.Cards
                 {
                     return false;
                 }
-                decryptionKeys = DecipherInSendMode(ct, xor);
+                deciphered = DecipherInSendMode(ct, data);
             }
-            if (decryptionKeys == null)
+            if (deciphered == null)
             {
                 return false;
             }
 
-            byte[] Rc4Param = new byte[decryptionKeys.Length + plain.Length + 6];
-            Rc4Param[0] = 0x90;
-            Rc4Param[1] = ins;
-            Rc4Param[2] = 0x00;
-            Rc4Param[3] = 0x00;
-            Rc4Param[4] = (byte)(decryptionKeys.Length + plain.Length);
-            plain.CopyTo(Rc4Param, 5);
-            for (int i = 0; i < decryptionKeys.Length; i++)
+            byte[] command = new byte[deciphered.Length + plain.Length + 6];
+            command[0] = 0x90;
+            command[1] = ins;
+            command[2] = 0x00;
+            command[3] = 0x00;
+            command[4] = (byte)(deciphered.Length + plain.Length);
+            plain.CopyTo(command, 5);
+            for (int i = 0; i < deciphered.Length; i++)
             {
-                Rc4Param[i + 5 + plain.Length] = decryptionKeys[i];
+                command[i + 5 + plain.Length] = deciphered[i];
             }
-            Rc4Param[Rc4Param.Length - 1] = 0x00;
-            CopyToSendBuff(Rc4Param);
+            command[command.Length - 1] = 0x00;
+            CopyToSendBuff(command);
             bool res = TransmitToCard();
             string state = BitConverter.ToString(RecvBuff, 0, 2).Replace("-", " ").ToLower();
             return res;
