@@ -363,7 +363,7 @@ namespace CardReaderLib
                     {
                         retval = scard.SCardGetStatusChange(hContext, FirstRun_timeout, states, PnP_event);
                         errMsg = SCardStatic.GetScardErrMsg((int)retval);
-                        if (unchecked((uint)retval) == (uint)SCardStatic.SCardErrorCode.E_NODEVICE)
+                        if (retval == (uint)SCardStatic.SCardErrorCode.E_NODEVICE)
                         {
                             errMsg = "No connection to reader";
                         }
@@ -519,7 +519,7 @@ namespace CardReaderLib
                     uint status2 = scard.SCardGetStatusChange(hContext, 200, states2, 1);
                     // Only readers whose probe returns E_NODEVICE are treated as removed. Other
                     // errors keep the reader in the list.
-                    if (unchecked((uint)status2) == (uint)SCardStatic.SCardErrorCode.E_NODEVICE)
+                    if (status2 == (uint)SCardStatic.SCardErrorCode.E_NODEVICE)
                     {
                         removedReaders.Add(reader);
                     }
@@ -573,7 +573,7 @@ namespace CardReaderLib
                     uint status2 = scard.SCardGetStatusChange(hContext, 200, states2, 1);
                     // Only names that answer the probe with success are considered, so readers
                     // PC/SC lists but cannot query are skipped.
-                    if (unchecked((uint)status2) == (uint)SCardStatic.SCardErrorCode.S_SUCCESS)
+                    if (status2 == (uint)SCardStatic.SCardErrorCode.S_SUCCESS)
                     {
                         // Names already in cardReaders are skipped, so repeated calls never add a
                         // duplicate reader.

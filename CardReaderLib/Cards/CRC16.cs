@@ -52,8 +52,7 @@ namespace CardReaderLib.Cards
 
         public static byte[] ComputeChecksumBytes(byte[] bytes)
         {
-            byte[] data = compute(bytes);
-            return data;
+            return compute(bytes);
         }
 
         /// <summary>

@@ -81,8 +81,7 @@ namespace CardReaderLib.Cards
             else
             {
                 byte trailer = (byte)((sector - sectorBreak + 1 ) * memoryBlocks[1] - 1);
-                byte trailerPlus = (byte)(blockBreak + trailer);
-                return trailerPlus;
+                return (byte)(blockBreak + trailer);
             }
         }
 

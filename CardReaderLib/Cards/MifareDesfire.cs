@@ -218,8 +218,7 @@ namespace CardReaderLib.Cards
             this.SendBuff[8] = 0x00;
             this.SendLen = 9;
 
-            bool res = TransmitToCard();
-            return res;
+            return TransmitToCard();
         }
         private bool TransmitToCard()
         {
@@ -585,7 +584,7 @@ namespace CardReaderLib.Cards
                 byte[] RndAxorRndB = XorBlocks(encRndA, RndB_rot);
                 byte[] RndABRndB_enc = ct.TransformFinalBlock(RndAxorRndB, 0, RndAxorRndB.Length);
 
-                byte[] allparam = ((IEnumerable<byte>)encRndA).Concat(RndABRndB_enc).ToArray();
+                byte[] allparam = encRndA.Concat(RndABRndB_enc).ToArray();
                 byte[] sendparam = new byte[1 + allparam.Length];
                 sendparam[0] = 0xaf;
                 for (int i = 0; i < allparam.Length; i++)
@@ -657,7 +656,7 @@ namespace CardReaderLib.Cards
                 byte[] RndAxorRndB = XorBlocks(encRndA, RndB_rot);
                 byte[] RndABRndB_enc = ct.TransformFinalBlock(RndAxorRndB, 0, RndAxorRndB.Length);
 
-                byte[] allparam = ((IEnumerable<byte>)encRndA).Concat(RndABRndB_enc).ToArray();
+                byte[] allparam = encRndA.Concat(RndABRndB_enc).ToArray();
                 byte[] sendparam = new byte[1 + allparam.Length];
                 sendparam[0] = ST_ADDITIONAL_FRAME;
                 for (int i = 0; i < allparam.Length; i++)
@@ -867,8 +866,7 @@ namespace CardReaderLib.Cards
                 byte[] c2 = CRC16.ComputeChecksumBytes(b2);
                 byte[] c3 = AddToArray(b2, c2);
                 byte[] padd = new byte[6];
-                byte[] keyPlus = AddToArray(c3, padd);
-                return keyPlus;
+                return AddToArray(c3, padd);
             }
             catch
             {
@@ -900,8 +898,7 @@ namespace CardReaderLib.Cards
                 byte[] c3 = CRC16.ComputeChecksumBytes(b2);
                 byte[] c4 = AddToArray(c2, c3);
                 byte[] padd = new byte[4];
-                byte[] keyPlus = AddToArray(c4, padd);
-                return keyPlus;
+                return AddToArray(c4, padd);
             }
             catch
             {
@@ -1240,8 +1237,7 @@ namespace CardReaderLib.Cards
 											};
 
             CopyToSendBuff(ValueParam);
-            bool res = TransmitToCard();
-            return res;
+            return TransmitToCard();
         }
 
 
@@ -1293,8 +1289,7 @@ namespace CardReaderLib.Cards
         {
             byte[] b = new byte[] { 0x90, 0xdf, 0x00, 0x00, 0x01, fileno, 0x00 };
             CopyToSendBuff(b);
-            bool res = TransmitToCard();
-            return res;
+            return TransmitToCard();
         }
 
         /// <summary>
@@ -1316,8 +1311,7 @@ namespace CardReaderLib.Cards
                         state = state.Substring(0, state.Length - 5);
                         string[] sword = SplitInGroups(state, 2);
                         string sword2 = sword[3] + sword[2] + sword[1] + sword[0];
-                        int iresult = HexConverter.HexToInt(sword2);
-                        return iresult;
+                        return HexConverter.HexToInt(sword2);
                     }
                 }
                 return 0;
@@ -1350,8 +1344,7 @@ namespace CardReaderLib.Cards
                 }
                 byte[] Param = new byte[] { 0x90, 0x0c, 0x00, 0x00, 0x05, fileno, credit[3], credit[2], credit[1], credit[0], 0x00 };
                 CopyToSendBuff(Param);
-                bool res = TransmitToCard();
-                return res;
+                return TransmitToCard();
             }
             else
                 return false;
@@ -1380,8 +1373,7 @@ namespace CardReaderLib.Cards
                 byte[] Param = new byte[] { 0x90, 0xdc, 0x00, 0x00, 0x05, fileno, credit[3], credit[2], credit[1], credit[0], 0x00 };
 
                 CopyToSendBuff(Param);
-                bool res = TransmitToCard();
-                return res;
+                return TransmitToCard();
             }
             else
                 return false;
@@ -1409,8 +1401,7 @@ namespace CardReaderLib.Cards
                 }
                 byte[] Param = new byte[] { 0x90, 0x1c, 0x00, 0x00, 0x05, fileno, credit[3], credit[2], credit[1], credit[0], 0x00 };
                 CopyToSendBuff(Param);
-                bool res = TransmitToCard();
-                return res;
+                return TransmitToCard();
             }
             return false;
         }
@@ -1648,8 +1639,7 @@ namespace CardReaderLib.Cards
                     SendBuff[3] = 0x00;
                     SendBuff[4] = 0x00;
                     SendLen = 5;
-                    bool res = TransmitToCard();
-                    return res;
+                    return TransmitToCard();
                 }
                 else
                     return false;
@@ -1679,8 +1669,7 @@ namespace CardReaderLib.Cards
                     SendBuff[3] = 0x00;
                     SendBuff[4] = 0x00;
                     SendLen = 5;
-                    bool res = TransmitToCard();
-                    return res;
+                    return TransmitToCard();
                 }
                 else
                     return false;
