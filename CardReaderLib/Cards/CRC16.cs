@@ -148,7 +148,7 @@ namespace CardReaderLib.Cards
                     if ((crc & msbMask) != 0)
                     {
                         crc = crc << 1;
-                        crc = crc ^ 0x1021;
+                        crc = crc ^ polynomial;
                     }
                     else
                     {

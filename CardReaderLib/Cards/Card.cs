@@ -176,7 +176,7 @@ namespace CardReaderLib.Cards
 
         public bool EstablishContext()
         {
-            retCode = sCard.SCardEstablishContext(2, 0, 0, ref hContext);
+            retCode = sCard.SCardEstablishContext((int)SCardStatic.SCardScope.SCARD_SCOPE_SYSTEM, 0, 0, ref hContext);
 
             if (retCode != SCardStatic.SCARD_S_SUCCESS)
             {

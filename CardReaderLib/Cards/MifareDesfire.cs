@@ -231,7 +231,7 @@ namespace CardReaderLib.Cards
                 scardPci.cbPciLength = System.Runtime.InteropServices.Marshal.SizeOf(typeof(SCardStatic.SCARD_IO_REQUEST));
                 this.RecvLen = this.RecvBuff.Length;
                 int res = sCard.SCardTransmit(hCard, ref scardPci, ref this.SendBuff[0], this.SendLen, ref scardPci, ref this.RecvBuff[0], ref this.RecvLen);
-                if (0 != res)
+                if (SCardStatic.SCARD_S_SUCCESS != res)
                 {
                     string Info = SCardStatic.GetScardErrMsg(res);
                     return false;
@@ -586,7 +586,7 @@ namespace CardReaderLib.Cards
 
                 byte[] allparam = encRndA.Concat(RndABRndB_enc).ToArray();
                 byte[] sendparam = new byte[1 + allparam.Length];
-                sendparam[0] = 0xaf;
+                sendparam[0] = ST_ADDITIONAL_FRAME;
                 for (int i = 0; i < allparam.Length; i++)
                 {
                     sendparam[1 + i] = allparam[i];
@@ -972,7 +972,7 @@ namespace CardReaderLib.Cards
                 }
             }
 
-            if (RecvBuff[RecvLen - 1] == 0xAF)
+            if (RecvBuff[RecvLen - 1] == ST_ADDITIONAL_FRAME)
             {
                 ClearBuffers();
                 b = new byte[] { 0x90, 0xaf, 0x00, 0x00, 0x00 };
@@ -1487,7 +1487,7 @@ namespace CardReaderLib.Cards
                         for (int j = 0; j < loop; j++)
                         {
                             ClearBuffers();
-                            SendBuff[0] = 0xAF;
+                            SendBuff[0] = ST_ADDITIONAL_FRAME;
                             for (int i = 0; i < textdata.Length; i++)
                             {
                                 if (i > MoreThanCommand)
@@ -1569,7 +1569,7 @@ namespace CardReaderLib.Cards
                     {
                         if (state == "91 af")
                         {
-                            while (RecvBuff[RecvLen - 1] == 0xAF)
+                            while (RecvBuff[RecvLen - 1] == ST_ADDITIONAL_FRAME)
                             {
 
                                 ClearBuffers();
@@ -1761,7 +1761,7 @@ namespace CardReaderLib.Cards
                         for (int j = 0; j < loop; j++)
                         {
                             ClearBuffers();
-                            SendBuff[0] = 0xAF;
+                            SendBuff[0] = ST_ADDITIONAL_FRAME;
                             for (int i = 0; i < textdata.Length; i++)
                             {
                                 if (i > MoreThanCommand)
@@ -1844,7 +1844,7 @@ namespace CardReaderLib.Cards
                     {
                         if (state == "91 af")
                         {
-                            while (RecvBuff[RecvLen - 1] == 0xAF)
+                            while (RecvBuff[RecvLen - 1] == ST_ADDITIONAL_FRAME)
                             {
 
                                 ClearBuffers();
