@@ -52,8 +52,7 @@ namespace CardReaderLib.Cards
 
         public static byte[] ComputeChecksumBytes(byte[] bytes)
         {
-            byte[] data = compute(bytes);
-            return data;
+            return compute(bytes);
         }
 
         /// <summary>
@@ -149,7 +148,7 @@ namespace CardReaderLib.Cards
                     if ((crc & msbMask) != 0)
                     {
                         crc = crc << 1;
-                        crc = crc ^ 0x1021;
+                        crc = crc ^ polynomial;
                     }
                     else
                     {

@@ -218,8 +218,7 @@ namespace CardReaderLib.Cards
             this.SendBuff[8] = 0x00;
             this.SendLen = 9;
 
-            bool res = TransmitToCard();
-            return res;
+            return TransmitToCard();
         }
         private bool TransmitToCard()
         {
@@ -232,7 +231,7 @@ namespace CardReaderLib.Cards
                 scardPci.cbPciLength = System.Runtime.InteropServices.Marshal.SizeOf(typeof(SCardStatic.SCARD_IO_REQUEST));
                 this.RecvLen = this.RecvBuff.Length;
                 int res = sCard.SCardTransmit(hCard, ref scardPci, ref this.SendBuff[0], this.SendLen, ref scardPci, ref this.RecvBuff[0], ref this.RecvLen);
-                if (0 != res)
+                if (SCardStatic.SCARD_S_SUCCESS != res)
                 {
                     string Info = SCardStatic.GetScardErrMsg(res);
                     return false;
@@ -585,9 +584,9 @@ namespace CardReaderLib.Cards
                 byte[] RndAxorRndB = XorBlocks(encRndA, RndB_rot);
                 byte[] RndABRndB_enc = ct.TransformFinalBlock(RndAxorRndB, 0, RndAxorRndB.Length);
 
-                byte[] allparam = ((IEnumerable<byte>)encRndA).Concat(RndABRndB_enc).ToArray();
+                byte[] allparam = encRndA.Concat(RndABRndB_enc).ToArray();
                 byte[] sendparam = new byte[1 + allparam.Length];
-                sendparam[0] = 0xaf;
+                sendparam[0] = ST_ADDITIONAL_FRAME;
                 for (int i = 0; i < allparam.Length; i++)
                 {
                     sendparam[1 + i] = allparam[i];
@@ -657,7 +656,7 @@ namespace CardReaderLib.Cards
                 byte[] RndAxorRndB = XorBlocks(encRndA, RndB_rot);
                 byte[] RndABRndB_enc = ct.TransformFinalBlock(RndAxorRndB, 0, RndAxorRndB.Length);
 
-                byte[] allparam = ((IEnumerable<byte>)encRndA).Concat(RndABRndB_enc).ToArray();
+                byte[] allparam = encRndA.Concat(RndABRndB_enc).ToArray();
                 byte[] sendparam = new byte[1 + allparam.Length];
                 sendparam[0] = ST_ADDITIONAL_FRAME;
                 for (int i = 0; i < allparam.Length; i++)
@@ -763,13 +762,13 @@ namespace CardReaderLib.Cards
         /// Sends 90 INS 00 00 Lc, the plain bytes and the data deciphered with the session key in
         /// legacy send mode, DES or 3DES as the session was authenticated.
         /// </summary>
-        private bool TransmitEnciphered(byte ins, byte[] plain, byte[] xor)
+        private bool TransmitEnciphered(byte ins, byte[] plain, byte[] data)
         {
             if (authenticatedKey == null)
             {
                 return false;
             }
-            byte[] decryptionKeys = null;
+            byte[] deciphered = null;
             bool isTripleDES = authenticatedKey.Length > 8 && IsTypeOfTripleDES(authenticatedKey);
             if (isTripleDES)
             {
@@ -785,7 +784,7 @@ namespace CardReaderLib.Cards
                 {
                     return false;
                 }
-                decryptionKeys = DecipherInSendMode(ct, xor);
+                deciphered = DecipherInSendMode(ct, data);
             }
             else
             {
@@ -811,26 +810,26 @@ namespace CardReaderLib.Cards
                 {
                     return false;
                 }
-                decryptionKeys = DecipherInSendMode(ct, xor);
+                deciphered = DecipherInSendMode(ct, data);
             }
-            if (decryptionKeys == null)
+            if (deciphered == null)
             {
                 return false;
             }
 
-            byte[] Rc4Param = new byte[decryptionKeys.Length + plain.Length + 6];
-            Rc4Param[0] = 0x90;
-            Rc4Param[1] = ins;
-            Rc4Param[2] = 0x00;
-            Rc4Param[3] = 0x00;
-            Rc4Param[4] = (byte)(decryptionKeys.Length + plain.Length);
-            plain.CopyTo(Rc4Param, 5);
-            for (int i = 0; i < decryptionKeys.Length; i++)
+            byte[] command = new byte[deciphered.Length + plain.Length + 6];
+            command[0] = 0x90;
+            command[1] = ins;
+            command[2] = 0x00;
+            command[3] = 0x00;
+            command[4] = (byte)(deciphered.Length + plain.Length);
+            plain.CopyTo(command, 5);
+            for (int i = 0; i < deciphered.Length; i++)
             {
-                Rc4Param[i + 5 + plain.Length] = decryptionKeys[i];
+                command[i + 5 + plain.Length] = deciphered[i];
             }
-            Rc4Param[Rc4Param.Length - 1] = 0x00;
-            CopyToSendBuff(Rc4Param);
+            command[command.Length - 1] = 0x00;
+            CopyToSendBuff(command);
             bool res = TransmitToCard();
             string state = BitConverter.ToString(RecvBuff, 0, 2).Replace("-", " ").ToLower();
             return res;
@@ -867,8 +866,7 @@ namespace CardReaderLib.Cards
                 byte[] c2 = CRC16.ComputeChecksumBytes(b2);
                 byte[] c3 = AddToArray(b2, c2);
                 byte[] padd = new byte[6];
-                byte[] keyPlus = AddToArray(c3, padd);
-                return keyPlus;
+                return AddToArray(c3, padd);
             }
             catch
             {
@@ -900,8 +898,7 @@ namespace CardReaderLib.Cards
                 byte[] c3 = CRC16.ComputeChecksumBytes(b2);
                 byte[] c4 = AddToArray(c2, c3);
                 byte[] padd = new byte[4];
-                byte[] keyPlus = AddToArray(c4, padd);
-                return keyPlus;
+                return AddToArray(c4, padd);
             }
             catch
             {
@@ -975,7 +972,7 @@ namespace CardReaderLib.Cards
                 }
             }
 
-            if (RecvBuff[RecvLen - 1] == 0xAF)
+            if (RecvBuff[RecvLen - 1] == ST_ADDITIONAL_FRAME)
             {
                 ClearBuffers();
                 b = new byte[] { 0x90, 0xaf, 0x00, 0x00, 0x00 };
@@ -1240,8 +1237,7 @@ namespace CardReaderLib.Cards
 											};
 
             CopyToSendBuff(ValueParam);
-            bool res = TransmitToCard();
-            return res;
+            return TransmitToCard();
         }
 
 
@@ -1293,8 +1289,7 @@ namespace CardReaderLib.Cards
         {
             byte[] b = new byte[] { 0x90, 0xdf, 0x00, 0x00, 0x01, fileno, 0x00 };
             CopyToSendBuff(b);
-            bool res = TransmitToCard();
-            return res;
+            return TransmitToCard();
         }
 
         /// <summary>
@@ -1316,8 +1311,7 @@ namespace CardReaderLib.Cards
                         state = state.Substring(0, state.Length - 5);
                         string[] sword = SplitInGroups(state, 2);
                         string sword2 = sword[3] + sword[2] + sword[1] + sword[0];
-                        int iresult = HexConverter.HexToInt(sword2);
-                        return iresult;
+                        return HexConverter.HexToInt(sword2);
                     }
                 }
                 return 0;
@@ -1350,8 +1344,7 @@ namespace CardReaderLib.Cards
                 }
                 byte[] Param = new byte[] { 0x90, 0x0c, 0x00, 0x00, 0x05, fileno, credit[3], credit[2], credit[1], credit[0], 0x00 };
                 CopyToSendBuff(Param);
-                bool res = TransmitToCard();
-                return res;
+                return TransmitToCard();
             }
             else
                 return false;
@@ -1380,8 +1373,7 @@ namespace CardReaderLib.Cards
                 byte[] Param = new byte[] { 0x90, 0xdc, 0x00, 0x00, 0x05, fileno, credit[3], credit[2], credit[1], credit[0], 0x00 };
 
                 CopyToSendBuff(Param);
-                bool res = TransmitToCard();
-                return res;
+                return TransmitToCard();
             }
             else
                 return false;
@@ -1409,8 +1401,7 @@ namespace CardReaderLib.Cards
                 }
                 byte[] Param = new byte[] { 0x90, 0x1c, 0x00, 0x00, 0x05, fileno, credit[3], credit[2], credit[1], credit[0], 0x00 };
                 CopyToSendBuff(Param);
-                bool res = TransmitToCard();
-                return res;
+                return TransmitToCard();
             }
             return false;
         }
@@ -1496,7 +1487,7 @@ namespace CardReaderLib.Cards
                         for (int j = 0; j < loop; j++)
                         {
                             ClearBuffers();
-                            SendBuff[0] = 0xAF;
+                            SendBuff[0] = ST_ADDITIONAL_FRAME;
                             for (int i = 0; i < textdata.Length; i++)
                             {
                                 if (i > MoreThanCommand)
@@ -1578,7 +1569,7 @@ namespace CardReaderLib.Cards
                     {
                         if (state == "91 af")
                         {
-                            while (RecvBuff[RecvLen - 1] == 0xAF)
+                            while (RecvBuff[RecvLen - 1] == ST_ADDITIONAL_FRAME)
                             {
 
                                 ClearBuffers();
@@ -1648,8 +1639,7 @@ namespace CardReaderLib.Cards
                     SendBuff[3] = 0x00;
                     SendBuff[4] = 0x00;
                     SendLen = 5;
-                    bool res = TransmitToCard();
-                    return res;
+                    return TransmitToCard();
                 }
                 else
                     return false;
@@ -1679,8 +1669,7 @@ namespace CardReaderLib.Cards
                     SendBuff[3] = 0x00;
                     SendBuff[4] = 0x00;
                     SendLen = 5;
-                    bool res = TransmitToCard();
-                    return res;
+                    return TransmitToCard();
                 }
                 else
                     return false;
@@ -1772,7 +1761,7 @@ namespace CardReaderLib.Cards
                         for (int j = 0; j < loop; j++)
                         {
                             ClearBuffers();
-                            SendBuff[0] = 0xAF;
+                            SendBuff[0] = ST_ADDITIONAL_FRAME;
                             for (int i = 0; i < textdata.Length; i++)
                             {
                                 if (i > MoreThanCommand)
@@ -1855,7 +1844,7 @@ namespace CardReaderLib.Cards
                     {
                         if (state == "91 af")
                         {
-                            while (RecvBuff[RecvLen - 1] == 0xAF)
+                            while (RecvBuff[RecvLen - 1] == ST_ADDITIONAL_FRAME)
                             {
 
                                 ClearBuffers();
