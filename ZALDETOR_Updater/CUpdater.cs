@@ -13,7 +13,7 @@ namespace ZALDETOR_Updater
     [System.Diagnostics.CodeAnalysis.ExcludeFromCodeCoverage]
     public class CUpdater : ServiceBase
     {
-        private Thread t;
+        private Thread updateThread;
         private string downloadPath = "";
         private string csPath = "";
         private string caPath = "";
@@ -31,8 +31,8 @@ namespace ZALDETOR_Updater
                 csPath = registrySetter.GetStringValueFromRegistry("CSPath");
                 updateRegistrySetter.SetRoot(registryRoot);
                 ServiceName = "Belleto Check-In Updater";
-                this.t = new Thread(UpdateZaldetorThread);
-                this.t.Start();
+                this.updateThread = new Thread(UpdateZaldetorThread);
+                this.updateThread.Start();
 
             }
             catch (Exception)
@@ -47,10 +47,10 @@ namespace ZALDETOR_Updater
             try
             {
 
-                if (t.ThreadState == System.Threading.ThreadState.Running)
+                if (updateThread.ThreadState == System.Threading.ThreadState.Running)
                 {
-                    t.Abort();
-                    t.Join();
+                    updateThread.Abort();
+                    updateThread.Join();
                 }
 
 
@@ -124,10 +124,7 @@ namespace ZALDETOR_Updater
         {
             try
             {
-                string csUpdatePath = "";
-
-
-                csUpdatePath = csPath;
+                string csUpdatePath = csPath;
 
                 downloadPath = csUpdatePath + "ZALDETORUpdate";
                 string targetPath = csUpdatePath;
@@ -172,7 +169,7 @@ namespace ZALDETOR_Updater
             }
         }
 
-        private static void GetFilesFromDirectory(string[] files, string targetPath, string sourcePath)
+        private static void CopyNewerFiles(string[] files, string targetPath, string sourcePath)
         {
             foreach (string s in files)
             {
@@ -232,10 +229,10 @@ namespace ZALDETOR_Updater
                     string[] files = Directory.GetFiles(sourcePath);
                     if (!StopService())
                     {
-                        return false; ;
+                        return false;
                     }
 
-                    GetFilesFromDirectory(files, targetPath, sourcePath);
+                    CopyNewerFiles(files, targetPath, sourcePath);
 
                     //Get all the files from the client folder
                     var directories = Directory.GetDirectories(sourcePath);
@@ -244,7 +241,7 @@ namespace ZALDETOR_Updater
                     {
                         files = Directory.GetFiles(subDirectory);
 
-                        GetFilesFromDirectory(files, targetPath, subDirectory);
+                        CopyNewerFiles(files, targetPath, subDirectory);
 
 
                     }

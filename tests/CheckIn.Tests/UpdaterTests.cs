@@ -42,7 +42,7 @@ namespace CheckIn.Tests
             File.WriteAllText(Path.Combine(folder, "ReaderConfig.xml"), "<readers>alt</readers>");
 
             typeof(updater::ZALDETOR_Updater.CUpdater)
-                .GetMethod("GetFilesFromDirectory", BindingFlags.NonPublic | BindingFlags.Static)
+                .GetMethod("CopyNewerFiles", BindingFlags.NonPublic | BindingFlags.Static)
                 .Invoke(null, new object[] { Directory.GetFiles(update), folder, update });
 
             Assert.Equal("<readers>neu</readers>", File.ReadAllText(Path.Combine(folder, "ReaderConfig.xml")));
