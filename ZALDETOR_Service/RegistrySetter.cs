@@ -283,16 +283,15 @@ namespace ZALDETOR_Service
             return false;
         }
 
-        private byte[] GetByteArrayFromString(string stco)
+        private byte[] GetByteArrayFromString(string text)
         {
-            var transformByteArray = new byte[stco.Length];
-            var chars = stco.ToCharArray();
+            var transformByteArray = new byte[text.Length];
+            var chars = text.ToCharArray();
             var i = 0;
             foreach (var c in chars)
                 try
                 {
-                    var b = Convert.ToByte(c);
-                    transformByteArray[i] = b;
+                    transformByteArray[i] = Convert.ToByte(c);
                     i++;
                 }
                 catch (OverflowException)
@@ -323,10 +322,10 @@ namespace ZALDETOR_Service
                     pos++;
                 }
 
-                var a = "";
+                var returnString = "";
                 var ch = Encoding.UTF8.GetString(erg).ToCharArray();
-                for (var i = 0; i < erg.Length; i++) a += ch[i];
-                return a;
+                for (var i = 0; i < erg.Length; i++) returnString += ch[i];
+                return returnString;
             }
             catch (Exception e)
             {

@@ -245,7 +245,7 @@ namespace ZALDETOR_Service
         {
             settingsKey = Registry.LocalMachine.OpenSubKey(root, true);
 
-            var propertyType = typeof(Settings).GetProperty(property);
+            var propertyInfo = typeof(Settings).GetProperty(property);
 
             if (type == typeof(string))
             {
@@ -257,12 +257,12 @@ namespace ZALDETOR_Service
                 }
 
 
-                propertyType?.SetValue(settings, value);
+                propertyInfo?.SetValue(settings, value);
             }
             else if (type == typeof(bool))
             {
                 bool value = Convert.ToBoolean(settingsKey?.GetValue(key));
-                propertyType?.SetValue(settings, value);
+                propertyInfo?.SetValue(settings, value);
             }
         }
 
@@ -309,24 +309,23 @@ namespace ZALDETOR_Service
 
         }
 
-        private byte[] GetByteArrayFromString(string stco)
+        private byte[] GetByteArrayFromString(string text)
         {
-            var b = new byte[stco.Length];
-            char[] c = stco.ToCharArray();
+            var bytes = new byte[text.Length];
+            char[] chars = text.ToCharArray();
             int i = 0;
 
-            foreach (char a in c)
+            foreach (char c in chars)
             {
                 try
                 {
-                    byte temp = Convert.ToByte(a);
-                    b[i] = temp;
+                    bytes[i] = Convert.ToByte(c);
                     i++;
                 }
                 catch (OverflowException) { return null; }
             }
 
-            return b;
+            return bytes;
 
 
         }
@@ -350,7 +349,7 @@ namespace ZALDETOR_Service
                         j = 0;
 
 
-                    newBytes[i] = (byte)((int)decBytes[j] ^ (int)encBytes[i]);
+                    newBytes[i] = (byte)(decBytes[j] ^ encBytes[i]);
 
                     j++;
 
@@ -377,33 +376,33 @@ namespace ZALDETOR_Service
         private byte[] GetDecriptionBytes()
         {
 
-            string test = "KEY_PLACEHOLDER";
-            var aBytes = GetByteArrayFromString(test);
+            string secretCryptKey = "KEY_PLACEHOLDER";
+            var keyBytes = GetByteArrayFromString(secretCryptKey);
 
             
 
-            if (aBytes == null)
+            if (keyBytes == null)
                 return null;
 
             string startCode = GetStringValueFromRegistry("startCode");
-            var a = GetByteArrayFromString(startCode);
+            var startCodeBytes = GetByteArrayFromString(startCode);
 
-            if (a == null)
+            if (startCodeBytes == null)
                 return null;
 
 
-            var returnBytes = new byte[a.Length];
+            var returnBytes = new byte[startCodeBytes.Length];
 
 
             int j = 0;
-            for (int i = 0; i < a.Length; i++)
+            for (int i = 0; i < startCodeBytes.Length; i++)
             {
 
-                if (i >= aBytes.Length)
+                if (i >= keyBytes.Length)
                     j = 0;
 
 
-                returnBytes[i] = (byte)((int)aBytes[j] ^ (int)a[i]);
+                returnBytes[i] = (byte)(keyBytes[j] ^ startCodeBytes[i]);
 
                 j++;
             }
