@@ -8,7 +8,7 @@ namespace ZALDETOR_Service
     {
         private OperatingSystem OsVersion;
         private Version version;
-        private string platform = "";
+        private string versionString = "";
 
         private readonly RegistryKey registryKey = Registry.LocalMachine.OpenSubKey(
             @"SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion");
@@ -41,11 +41,11 @@ namespace ZALDETOR_Service
             try
             {
                 if (OsVersion.Platform == PlatformID.Win32NT)
-                    platform = version.Major + "." + version.Minor + "." + version.Build;
+                    versionString = version.Major + "." + version.Minor + "." + version.Build;
                 else
-                    platform = version.Major + "." + version.Minor + "." + version.Build;
+                    versionString = version.Major + "." + version.Minor + "." + version.Build;
 
-                return platform;
+                return versionString;
             }
             catch
             {

@@ -10,7 +10,7 @@ namespace ZALDETOR_Service
     {
         OperatingSystem OsVersion;
         Version version;
-        string platform = "";
+        string versionString = "";
 
         RegistryKey registryKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\\\Microsoft\\\\Windows NT\\\\CurrentVersion");
 
@@ -58,13 +58,13 @@ namespace ZALDETOR_Service
             {
                 if (OsVersion.Platform == PlatformID.Win32NT)
                 {
-                    platform = version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString();
+                    versionString = version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString();
                 }
                 else
                 {
-                    platform = version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString();
+                    versionString = version.Major.ToString() + "." + version.Minor.ToString() + "." + version.Build.ToString();
                 }
-                return platform;
+                return versionString;
             }
             catch
             {

@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using static ZALDETOR_Service.Settings;
 
 namespace ZALDETOR_Service
 {
