@@ -30,7 +30,7 @@ namespace ZALDETOR_Service.Logging
             switch (this.WriteLogLevel)
             {
                 case LogLevel.Debug:   {WriteEntry(message, logEntryType); break;}
-                case LogLevel.Info:    {if(logLevel >= LogLevel.Info)    {WriteEntry(message, logEntryType); break;} break;}
+                case LogLevel.Info:    {if(logLevel >= LogLevel.Info)    {WriteEntry(message, logEntryType); }   break;}
                 case LogLevel.Warning: {if(logLevel >= LogLevel.Warning) {WriteEntry(message, logEntryType); }   break;}
                 case LogLevel.Error:   {if(logLevel >= LogLevel.Error)   {WriteEntry(message, logEntryType); }   break;}
             }

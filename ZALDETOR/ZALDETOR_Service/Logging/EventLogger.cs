@@ -28,7 +28,7 @@ namespace ZALDETOR_Service.Logging
         {
             var messageToPublish = message;
             if (e != null)
-                messageToPublish += ":\n " + (e == null ? null : e.ToString());
+                messageToPublish += ":\n " + e.ToString();
 
             Log(messageToPublish, logLevel, logEntryType);
         }
