@@ -131,7 +131,7 @@ namespace ZALDETOR_Service
         {
             var reqs = new PipeRequests();
             reqs.Requests.Add(req);
-            return (SendMessage(reqs));
+            return SendMessage(reqs);
         }
 
         /// <summary>

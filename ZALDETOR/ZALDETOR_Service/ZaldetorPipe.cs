@@ -105,9 +105,9 @@ namespace ZALDETOR_Service
             PipeClient?.Stop();
             PipeClient = new IPC_Pipe.Client.PipeClient(_pipeClientName);
 
-            using (ServiceController offlineSvc = new ServiceController("Belleto Check-In Service", Environment.MachineName))
+            using (ServiceController sc = new ServiceController("Belleto Check-In Service", Environment.MachineName))
             {
-                if (offlineSvc.Status != ServiceControllerStatus.Stopped)
+                if (sc.Status != ServiceControllerStatus.Stopped)
                 {
                     PipeClient.Start();
                 }
